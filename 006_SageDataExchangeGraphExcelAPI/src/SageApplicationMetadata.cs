@@ -1,0 +1,23 @@
+using System;
+
+namespace Sage.Data.Exchange.GraphExcelAPI
+{
+    public class SageApplicationMetadata
+    {
+        public SageApplicationMetadata()
+        {
+
+        }
+
+        public SageApplicationMetadata(Version version)
+        {
+            Version = version.ToString();
+        }
+
+        public string Version { get; set; }
+        public bool IsRolesEnabled { get; set; }
+        public bool AreRolesApplied { get; set; }
+        public DateTime? RoleApplyStartedUtc { get; set; }
+
+    }
+}

@@ -1,0 +1,99 @@
+using System.Collections.Generic;
+using System.Linq;
+using Sage.Data.Exchange.SyveVik.Properties;
+using Sage.Data.Exchange.Model;
+
+namespace Sage.Data.Exchange.SyveVik
+{
+    internal class BackupAppService : Sage.Data.Exchange.BackupAppService
+    {
+        private BackupProcessor BackupProcesor { get; set; }
+
+        public BackupAppService(AppAdapter appAdapter) : base(appAdapter)
+        {
+            BackupProcesor = new BackupProcessor(this);
+        }
+
+        protected AppAdapter MyAppAdapter
+        {
+            get { return (AppAdapter)AppAdapter; }
+        }
+
+        protected override IBackupProcessor OnGetBackupProcessor()
+        {
+            return BackupProcesor;
+        }
+
+        protected override List<string> OnToNotificationAddresses(IDataset dataset)
+        {
+            List<string> l = GetConfig().DataSources.First(ds => ds.Identifier == dataset.Identifier).ToNotificationAddresses;
+            return l == null ? new List<string>() : l;
+        }
+
+        protected override List<string> OnCcNotificationAddresses(IDataset dataset)
+        {
+            List<string> l = GetConfig().DataSources.First(ds => ds.Identifier == dataset.Identifier).CcNotificationAddresses;
+            return l == null ? new List<string>() : l;
+        }
+
+        protected override IEnumerable<IDataset> OnGetDatasets()
+        {
+            List<IDataset> d = new List<IDataset>();
+
+            Config myConfig = GetConfig();
+            if (myConfig != null)
+            {
+                foreach (var s in myConfig.DataSources)
+                {
+                    if (s.UseBackup)
+                        d.Add(new SyveVikBackupDataset(s));
+                }
+            }
+            return d;
+        }
+
+        protected override string OnGetDescription()
+        {
+            return "Sage Data Backup Adapter for Sage 50 US";
+        }
+
+        protected override string OnGetId()
+        {
+            return "Sage.Data.Exchange.SyveVik.BackupAppService";
+        }
+
+        protected override string OnGetName()
+        {
+            return "Sage 50 US Backup Adapter";
+        }
+
+        protected override string OnGetConnectivityAdapter(IDataset dataset)
+        {
+            return GetConfig().DataSources.First(ds => ds.Identifier == dataset.Identifier).BackupConnectivityAdapter;
+        }
+
+        public Config GetConfig()
+        {
+            return MyAppAdapter.GetConfig();
+        }
+
+        protected override IEnumerable<IPersistentScheduledTask> OnGetPersistentScheduledTasks()
+        {
+            List<IPersistentScheduledTask> l = new List<IPersistentScheduledTask>();
+
+            l.AddRange(base.OnGetPersistentScheduledTasks());
+
+            Config config = MyAppAdapter.GetConfig();
+
+            foreach (IDataset dataset in GetDatasets())
+            {
+
+                DataSource ds = config.DataSources.Where(x => x.Identifier == dataset.Identifier).FirstOrDefault();
+
+                l.AddRange(GetDataBackupTasks(dataset, ds.ScheduledBackups));
+
+            }
+            return l;
+        }
+    }
+}
