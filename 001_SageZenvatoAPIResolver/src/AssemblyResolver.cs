@@ -98,10 +98,10 @@ namespace Sage.Zenvato.API.Resolver
         private void PrependToEnvironmentPath(string folder)
         {
             string path = Environment.GetEnvironmentVariable("PATH");
-            string[] searchPaths = path.Split(';');
+            string[] searchPaths = path.Split(Path.PathSeparator);
             if ((searchPaths.Length == 0) || !CheckPathsMatch(searchPaths[0], folder))
             {
-                path = folder + ';' + path;
+                path = folder + Path.PathSeparator + path;
                 Environment.SetEnvironmentVariable("PATH", path);
             }
         }
@@ -131,7 +131,7 @@ namespace Sage.Zenvato.API.Resolver
             {
                 var parts = args.Name.Split(',');
                 var tempName = new AssemblyName(args.Name);
-                var nameTokenKey = BitConverter.ToString(tempName.GetPublicKeyToken());
+                var nameTokenKey = BitConverter.ToString(tempName.GetPublicKeyToken() ?? new byte[0]);
                 foreach (var folder in m_folders)
                 {
                     string requestedAssembly = System.IO.Path.Combine(folder, parts[0]) + ".dll";

@@ -254,6 +254,7 @@ namespace PRFormsUI
 			}
 			str = string.Concat(str, "FormViewer\\");
 			str = string.Concat(str, "forms.txt");
+			str = str.Replace('\\', System.IO.Path.DirectorySeparatorChar);
 			try
 			{
 				if (!System.IO.File.Exists(str))

@@ -106,7 +106,7 @@ namespace PRFormsUI
             FormFilterDialog.VendorLogin = "Sage 50";
             FormFilterDialog.m_AUFCompanyPath = PrFormData.AUFCompanyPath;
             FormFilterDialog.m_ProgramPath = PrFormData.ProgramPath;
-            FormFilterDialog.m_strPAWCompanyPath = PrFormData.AUFCompanyPath;
+            FormFilterDialog.m_strPAWCompanyPath = PrFormData.PAWCompanyPath;
             FormFilterDialog.m_strPAWCompanyDataPath = PrFormData.AUFCompanyPath;
             FormFilterDialog.m_strPAWCommonFilesPath = PrFormData.CommonFilesPath;
             FormFilterDialog.m_strRegisteredThroughDate = PrFormData.RegisteredThroughDate;

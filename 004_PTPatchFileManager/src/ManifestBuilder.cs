@@ -186,7 +186,7 @@ namespace PTPatchFileManager
 					// Remove the base path, leaving us with the last \\ on the base path...we don't need the \\;
 					string path;
 					path = this.m_parser.FindFileInFolder(entryName, this.m_directoryPathLookupTable[folderKey]).ToUpper()
-						.Replace(this.m_directoryPathLookupTable[folderKey].ToUpper(), "");
+						.Replace(this.m_directoryPathLookupTable[folderKey].ToUpper(), "").TrimStart(new Char[] { '\\', Path.DirectorySeparatorChar });
 					
 					if (!string.IsNullOrEmpty(path))
 					{

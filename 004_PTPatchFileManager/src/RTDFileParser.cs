@@ -76,7 +76,7 @@ namespace PTPatchFileManager
 			{
 				string full = this.FindFileInFolder(file, this.DirectoryPathLookupTable[folderNameKey]).ToUpper()
 					.Replace(this.DirectoryPathLookupTable[folderNameKey].ToUpper(), "");
-				full = full.TrimStart(new Char[] { '\\' });
+				full = full.TrimStart(new Char[] { '\\', Path.DirectorySeparatorChar });
 
 				if (!string.IsNullOrEmpty(full))
 				{

@@ -1,0 +1,11 @@
+namespace Sage.Core.Common.Retry
+{
+    /// <summary>
+    /// How the wait between retries grows.
+    /// </summary>
+    public enum BackOffStrategy
+    {
+        LinearBackoff,
+        ExponentialBackoff
+    }
+}
