@@ -162,6 +162,23 @@ namespace PRFormsUI.Tests
         }
 
         [Fact]
+        public void MissingFormsListClosesDialogWithCancel()
+        {
+            SigRdyFormData data = Company(Registered);
+            data.CommonFilesPath = m_Dir;
+            bool shown = false;
+            int result = Launch(data, form =>
+            {
+                shown = true;
+                form.Close();
+            });
+
+            Assert.False(shown);
+            Assert.Equal(0, result);
+            Assert.Null(LaunchPad_Aatrix.LastLaunched);
+        }
+
+        [Fact]
         public void RegisteredCompanyWithUnpaidSubscriptionGetsNoEFile()
         {
             Serve(port => new SubscriptionServer(port));
@@ -209,6 +226,33 @@ namespace PRFormsUI.Tests
             AUF_PR_FilterInfo info = LaunchPad_Aatrix.LastLaunched;
             Assert.Equal(new object[] { start, end, year, (uint)(period + 1), reportPeriod },
                 new object[] { info.strStartDate, info.strEndDate, info.strYear, info.unPeriodQuarter, info.unReportPeriod });
+        }
+
+        [Theory]
+        [InlineData(true, true, "TX", null, "DE 9 Quarterly|DE 34 New Hire Report")]
+        [InlineData(true, true, "CA", "NY", "NYS-45")]
+        [InlineData(false, true, "CA", null, "1099-NEC")]
+        [InlineData(false, false, "CA", null, "Click OK to see the list of forms")]
+        public void ReportListFollowsChoice(bool registered, bool hasPlan, string defaultState, string state, string reports)
+        {
+            Serve(port => new SubscriptionServer(port));
+            SigRdyFormData data = Company(Registered);
+            data.RegisteredThroughDate = registered ? data.RegisteredThroughDate : "";
+            data.bHasCurrentPlan = hasPlan;
+            data.DefaultPRState = defaultState;
+            string shown = null;
+            Launch(data, form =>
+            {
+                Find<RadioButton>(form, "radioButtonNewState").Checked = registered;
+                if (state != null)
+                {
+                    Find<ComboBox>(form, "comboBoxStateList").SelectedItem = state;
+                }
+                shown = string.Join("|", Items(Find<ListBox>(form, "listBoxReportList")));
+                Find<Button>(form, "buttonCancel").PerformClick();
+            });
+
+            Assert.Equal(reports, shown);
         }
 
         [Theory]
