@@ -33,7 +33,7 @@ namespace Sage.Data.Exchange.Utilities
             CurrentExecutablePath = Assembly.GetEntryAssembly().CodeBase;
             if (CurrentExecutablePath.StartsWith(FilePrefix))
             {
-                CurrentExecutablePath = CurrentExecutablePath.Substring(FilePrefix.Length);
+                CurrentExecutablePath = CurrentExecutablePath.Substring(FilePrefix.Length - (Path.DirectorySeparatorChar == '/' ? 1 : 0)); // keep the root '/' of a Unix path
             }
             CurrentExecutableName = Path.GetFileName(CurrentExecutablePath);
             WorkingDirectory = Directory.GetCurrentDirectory();
