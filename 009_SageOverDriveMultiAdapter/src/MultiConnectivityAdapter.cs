@@ -169,6 +169,7 @@ namespace Sage.OverDrive.MultiAdapter
 
     public async Task Initialise(IServiceProvider serviceProvider)
     {
+      Services = serviceProvider;
       var contextBuilder = new ContextType[Count];
       for (int i = 0; i < Count; ++i)
       {
