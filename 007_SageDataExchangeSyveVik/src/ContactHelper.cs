@@ -42,7 +42,7 @@ namespace Sage.Data.Exchange.SyveVik
         /// <param name="contactParentEntity"></param>
         /// <param name="verbView"></param>
         /// <param name="updateOperation"></param>
-        public static void SetContactProperties(Sage.Zenvato.API.Contact myContact, string contactType, dynamic contactParentEntity, VerbsModel.CreateUpdateContactView verbView, bool updateOperation=false)
+        public static void SetContactProperties(Sage.Zenvato.API.Contact myContact, string contactType, dynamic contactParentEntity, CreateUpdateContactView verbView, bool updateOperation=false)
         {   
             myContact.Email = GetStringValue(ContactValidation.GetValidatedPropertyValue(ContactValidation.PROP_NAME_EMAIL, verbView.Email));
             myContact.Title = GetStringValue(ContactValidation.GetValidatedPropertyValue(ContactValidation.PROP_NAME_TITLE, verbView.Title));            

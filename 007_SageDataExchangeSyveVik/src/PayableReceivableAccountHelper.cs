@@ -5,7 +5,6 @@ using System.Linq;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Sage.Data.Exchange.SyveVik.BackupConfig;
 using Sage.Data.Exchange.Engine;
 
 namespace Sage.Data.Exchange.SyveVik

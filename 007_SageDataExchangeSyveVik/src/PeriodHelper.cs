@@ -7,14 +7,14 @@ namespace Sage.Data.Exchange.SyveVik
 {
     public static class PeriodHelper
     {
-        public static List<PeriodView> GetPeriodList(Zenvato.Company company, DateTime asOfDate)
+        public static List<PeriodView> GetPeriodList(Zenvato.API.Company company, DateTime asOfDate)
         {
             return GetFullList(company, false)
                 .Where(x => x.GetStartDate() <= asOfDate)
                 .ToList();
         }
 
-        public static List<PeriodView> GetLastYearPeriodList(Zenvato.Company company)
+        public static List<PeriodView> GetLastYearPeriodList(Zenvato.API.Company company)
         {
             // можно использовать DateTime.UtcNow.Date, но пока нет достоверного способа получения часового пояса для датасета.
             var today = DateTime.Today;
@@ -23,7 +23,7 @@ namespace Sage.Data.Exchange.SyveVik
                 .ToList();
         }
 
-        public static List<PeriodView> GetFullList(Zenvato.Company company, bool includeSummary = true)
+        public static List<PeriodView> GetFullList(Zenvato.API.Company company, bool includeSummary = true)
         {
             var periodCount = 0;
             // PeriodView start date

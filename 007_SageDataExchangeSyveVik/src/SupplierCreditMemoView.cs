@@ -78,7 +78,7 @@ namespace Sage.Data.Exchange.SyveVik
         protected override string GetOriginatorType(dynamic entity)
         {
             // a credit memo may be applied to an invoice
-            return (entity.ApplyToInvoiceLines.Count > 0) ? typeof(Sage.Zenvato.API.SalesInvoice).Name : String.Empty;
+            return (entity.ApplyToInvoiceLines.Count > 0) ? typeof(Sage.Zenvato.API.PurchaseInvoice).Name : String.Empty;
         }
 
         /// <summary>

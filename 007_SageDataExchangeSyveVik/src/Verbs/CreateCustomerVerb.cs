@@ -44,7 +44,7 @@ namespace Sage.Data.Exchange.SyveVik.Verbs
             catch (DuplicateKeyValueException)
             {
                 //we found the customer already exists( defaulted) So we need to fetch it to create our Id map
-                String customerId = customerView.Description;
+                String customerId = myCustomer.ID;
                 
                 //Load the FilteredCustomerData
                 LoadModifiers lmod = LoadModifiers.Create();
