@@ -2,10 +2,10 @@
  * Reads pending request verbs from an inbox list and returns them to the exchange engine as a JSON
  * array string. DownloadVerbs gets a Microsoft API token and, outside Capture mode, makes sure the
  * verb response list exists. It then upserts the inbox list, whose schema domain and scope come
- * from the source string. When that upsert reports InUse it returns the empty array without
+ * from the source string. When that upsert reports Created it returns the empty array without
  * reading anything; otherwise each list item becomes a JSON object built from its od_-prefixed
  * fields, and items lacking od_id are dropped. Both upserts record the list as a protected
- * resource when it is reused outside Receive mode.
+ * resource when it is created outside Receive mode.
  */
 using System.Linq;
 using System.Threading.Tasks;
@@ -43,17 +43,17 @@ namespace Sage.OverDrive.SharePoint {
       // If we're reusing a potentially stale inbox or resetting then we'll
       // need to record protection so as we will not delete it should it
       // not be stale or in the right form
-      if (Context.PushMode != DataSyncPushMode.Receive && result == UpsertListResult.InUse) {
+      if (Context.PushMode != DataSyncPushMode.Receive && result == UpsertListResult.Created) {
         Office365Context.SyncState.AddProtectedResource(schema, "List");
       }
 
       // We just created the inbox where no inbox existed before or
       // where the inbox or verb response by any name has been deleted.
-      if (result == UpsertListResult.InUse) {
+      if (result == UpsertListResult.Created) {
         return EmptyJsonArray;
       }
 
-      // Passes 5000 along with the list; an empty result returns the same empty array as the InUse
+      // Passes 5000 along with the list; an empty result returns the same empty array as the Created
       // case.
       var allItems = await SharePointClient.GetAllItems(microsoftApiToken, list, 5000);
       if (!allItems.Any()) {
@@ -88,7 +88,7 @@ namespace Sage.OverDrive.SharePoint {
       // If we're reusing a potentially stale inbox or resetting then we'll
       // need to record protection so as we will not delete it should it
       // not be stale or in the right form
-      if (Context.PushMode != DataSyncPushMode.Receive && result == UpsertListResult.InUse) {
+      if (Context.PushMode != DataSyncPushMode.Receive && result == UpsertListResult.Created) {
         Office365Context.SyncState.AddProtectedResource(schema, "List");
       }
     }

@@ -113,7 +113,6 @@ namespace Sage.OverDrive.SharePoint
                         // marking the new items as touched. otherwise in discover
                         // mode
                         IdCache.MarkAsTouched(context, _touchedIds);
-                        return;
                     }
                     else
                     {

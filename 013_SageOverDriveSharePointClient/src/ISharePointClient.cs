@@ -18,7 +18,7 @@ namespace Sage.OverDrive.SharePoint.Client
         /// <summary>
         /// Creates the specified list if it is not present.
         /// </summary>
-        Task<UpsertListResult> EnsureListPresent(MicrosoftApiToken microsoftApiToken, SharePoint.Common.List list);
+        Task<UpsertListResult> EnsureListPresent(MicrosoftApiToken microsoftApiToken, List list);
 
         /// <summary>
         /// Gets all SharePoint SPLists in the provided SPSite.
@@ -35,7 +35,7 @@ namespace Sage.OverDrive.SharePoint.Client
         /// <param name="microsoftApiToken"></param>
         /// <param name="list">The list to retrieve all items from.</param>
         /// <param name="maxRows"></param>
-        Task<IEnumerable<SharePoint.Common.ListItem>> GetAllItems(MicrosoftApiToken microsoftApiToken, List list, int maxRows = 5000);
+        Task<IEnumerable<ListItem>> GetAllItems(MicrosoftApiToken microsoftApiToken, List list, int maxRows = 5000);
 
         /// <summary>
         /// Deletes the supplied lists by their SharePoint Internal name.
@@ -74,7 +74,7 @@ namespace Sage.OverDrive.SharePoint.Client
         /// <param name="microsoftApiToken"></param>
         /// <param name="list">The list to add these items to.</param>
         /// <param name="items">The items to add.</param>
-        Task AddItems(MicrosoftApiToken microsoftApiToken, List list, IEnumerable<SharePoint.Common.ListItem> items);
+        Task AddItems(MicrosoftApiToken microsoftApiToken, List list, IEnumerable<ListItem> items);
 
         /// <summary>
         /// Update the collection of items (by ID).
@@ -82,7 +82,7 @@ namespace Sage.OverDrive.SharePoint.Client
         /// <param name="microsoftApiToken"></param>
         /// <param name="list">The list to change items in.</param>
         /// <param name="itemsToUpdate">Items to update.</param>
-        Task UpdateItems(MicrosoftApiToken microsoftApiToken, List list, IEnumerable<SharePoint.Common.ListItem> itemsToUpdate);
+        Task UpdateItems(MicrosoftApiToken microsoftApiToken, List list, IEnumerable<ListItem> itemsToUpdate);
 
         /// <summary>
         /// Upserts the supplied items. Items that exist are overwritten, items that don't exist 
@@ -91,7 +91,7 @@ namespace Sage.OverDrive.SharePoint.Client
         /// <param name="microsoftApiToken"></param>
         /// <param name="list">The list to upsert items into.</param>
         /// <param name="itemsToUpsert">The items to update/add.</param>
-        Task UpsertItems(MicrosoftApiToken microsoftApiToken, List list, IEnumerable<SharePoint.Common.ListItem> itemsToUpsert);
+        Task UpsertItems(MicrosoftApiToken microsoftApiToken, List list, IEnumerable<ListItem> itemsToUpsert);
 
         /// <summary>
         /// Grants list permissions to the supplied groups.

@@ -19,5 +19,9 @@ namespace Sage.OverDrive.SharePoint.Client
         /// The list was created (new, could have had same ID as deleted list).
         /// </summary>
         Created,
+        /// <summary>
+        /// The list was already ensured earlier in this operation.
+        /// </summary>
+        Unknown,
     }
 }

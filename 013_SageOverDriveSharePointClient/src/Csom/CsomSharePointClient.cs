@@ -453,7 +453,7 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
 
         #region Internals
 
-        private Task<IEnumerable<ListItem>> GetAllItems(MicrosoftApiToken microsoftApiToken, SharePoint.Common.List list, int maxRows)
+        private Task<IEnumerable<ListItem>> GetAllItems(MicrosoftApiToken microsoftApiToken, List list, int maxRows)
         {
             _sharePointToken = microsoftApiToken.SharePointBearerTokenString;
 
