@@ -105,10 +105,10 @@ namespace Sage.Data.Exchange.Tests
         }
 
         [Theory]
-        [InlineData("/dataset:zz", "Dataset 'zz' was not found.")]
+        [InlineData("/app:TestApp /dataset:zz", "Dataset 'zz' was not found.")]
         [InlineData("/job:j1,Backup", "The job type 'Backup' does not run this operation.")]
         [InlineData("/app:Other", "No app service of type 'DataSyncAppService' was found for 'Other'.")]
-        [InlineData("/conn:Other", "Connectivity adapter 'Other' was not found.")]
+        [InlineData("/app:TestApp /conn:Other", "Connectivity adapter 'Other' was not found.")]
         public void FactoryRefusesWhatIsNotThere(string option, string message)
         {
             Assert.Equal(message, Assert.Throws<ArgumentException>(() => CreateValues("DataSync Sync " + option)).Message);
@@ -132,7 +132,7 @@ namespace Sage.Data.Exchange.Tests
             Assert.Same(adapter, _core.GetInitializedConnectivityAdapter(TestConnectivityAdapter.AdapterId));
             Assert.Same(_core, adapter.GetService<DataExchangeCoreEngine>());
             Assert.IsType<SQLiteObjectStore>(adapter.GetService<IObjectStore>());
-            Assert.Throws<ArgumentException>(() => _core.GetInitializedConnectivityAdapter("Sage.OverDrive.Excel"));
+            Assert.Throws<ArgumentException>(() => _core.GetInitializedConnectivityAdapter("No.Such.Adapter"));
             _core.Dispose();
             Assert.Equal(new[] { "init", "initAsync", "dispose" }, World.Events);
         }
