@@ -187,9 +187,12 @@ namespace Sage.Data.Exchange.Engine
             return Select(context).Any();
         }
 
+        /// <summary>
+        /// The ids not touched whose rows the object cache of the same name no longer holds (deleted at source)
+        /// </summary>
         public IEnumerable<string> GetUntouched(DataContext context, IEnumerable<string> touched)
         {
-            return Select(context).Select(p => p.Key).Except(touched).ToList();
+            return Select(context).Select(p => p.Key).Except(touched).Except(new ObjectCache(Storage, CacheName).GetObjects(context).Keys).ToList();
         }
 
         public void Remove(DataContext context, IEnumerable<string> ids)

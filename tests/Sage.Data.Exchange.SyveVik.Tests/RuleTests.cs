@@ -115,6 +115,17 @@ namespace Sage.Data.Exchange.SyveVik.Tests
         }
 
         [Fact]
+        public void AccountStatusRowsAreKeyedOnTheirIdAndTypedAsText()
+        {
+            using (var c = new TestCompany())
+            using (var reader = new AccountStatusQuery(c.App).Run(new DataContext(null, c.Connectivity, c.Dataset)))
+            {
+                Assert.Equal("id", reader.Schema.Key.Name);
+                Assert.All(reader.Schema.Properties, p => Assert.Equal(typeof(string), p.Type));
+            }
+        }
+
+        [Fact]
         public void QueuedVerbsComeBackFirstInFirstOut()
         {
             using (var c = new TestCompany())

@@ -169,8 +169,9 @@ namespace Sage.Data.Exchange.Tests
             var all = new DataContext(null, adapter, dataset);
 
             Assert.False(cache.HasState(customers));
-            cache.MarkAsTouched(customers, new[] { "1", "2", "3" });
+            cache.MarkAsTouched(customers, new[] { "1", "2", "3", "4" });
             cache.Remove(customers, new[] { "3" });
+            new ObjectCache(_storage, "SharePoint").SetObjects(customers, new Dictionary<string, string> { ["4"] = "{}" }, new string[0]);
             Assert.Equal(new[] { "2" }, cache.GetUntouched(customers, new[] { "1" }));
             cache.RemoveAll(all);
             Assert.False(cache.HasState(customers));

@@ -32,14 +32,13 @@ namespace Sage.OverDrive.SharePoint.Tests
             await Sync();
             Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, Names());
 
-            // c1 vanishes (stale at Complete), c2 changes, c3 is deleted at source, c4 is new
-            TestData.Customers.RemoveAt(0);
-            TestData.Customers[0] = new object[] { "c2", "Beta 2", 20m, false };
-            TestData.Customers[1] = new object[] { "c3", "Gamma", 30m, true };
+            // c1 is unchanged (so not uploaded, and left alone), c2 changes, c3 is deleted at source, c4 is new
+            TestData.Customers[1] = new object[] { "c2", "Beta 2", 20m, false };
+            TestData.Customers[2] = new object[] { "c3", "Gamma", 30m, true };
             TestData.Customers.Add(new object[] { "c4", "Delta", 40m, false });
             await Sync();
 
-            Assert.Equal(new[] { "Beta 2", "Delta" }, Names());
+            Assert.Equal(new[] { "Alpha", "Beta 2", "Delta" }, Names());
             Assert.Contains(Server.Send(HttpMethod.Get, "/jobhub/api/notify"), n => (string)n["groupId"] == Server.GroupId(Dataset) && n["resourceTypes"].Any(t => (string)t == "customer"));
         }
 

@@ -66,7 +66,7 @@ namespace Sage.Data.Exchange.SyveVik.Queries
     {
         public AccountStatusQuery(DataSyncAppService appService)
             : base(appService, "accountStatus", (company, stateBefore) =>
-                new RowReader("accountStatus", new[] { "name", "numeric", "description" }, CustomerCreditStatuses.GetCreditStatusList()))
+                new RowReader("accountStatus", new[] { "id", "numeric", "description" }, CustomerCreditStatuses.GetCreditStatusList()))
         {
         }
     }

@@ -116,7 +116,7 @@ namespace Sage.Data.Exchange.SyveVik.Queries
     }
 
     /// <summary>
-    /// A reader over rows of values with the given property names.
+    /// A reader over rows of values with the given property names, typed by the first row's values.
     /// </summary>
     internal class RowReader : ViewReader<object[]>
     {
@@ -135,7 +135,7 @@ namespace Sage.Data.Exchange.SyveVik.Queries
 
         protected override PropertySchema[] GetProperties()
         {
-            return _names.Select(n => new PropertySchema(n, typeof(object))).ToArray();
+            return _names.Select((n, i) => new PropertySchema(n, List.FirstOrDefault()?[i]?.GetType() ?? typeof(object))).ToArray();
         }
     }
 }
