@@ -11,6 +11,7 @@ using Sage.Data.Exchange.Common;
 using Sage.Data.Exchange.Engine;
 using Sage.Data.Exchange.GraphExcelAPI.Common;
 using Sage.Data.Exchange.Model;
+using Sage.Zenvato.API;
 using Xunit;
 
 namespace Sage.OverDrive.Office365.Tests
@@ -244,6 +245,40 @@ namespace Sage.OverDrive.Office365.Tests
             await Sync();
             Assert.Equal(new[] { "1", "2", "3" }, await WorkbookIds(group, "account"));
             Assert.Equal(new[] { "c1" }, await _server.ListIds(group, "sage.overdrive.customer.default"));
+        }
+
+        [Fact]
+        public async Task UploadOfAStandInCompanyOfTheAppAdapterFillsWorkbooksAndListsOnceRolesApply()
+        {
+            ZenvatoSession.DataPath = Path.Combine(Path.GetTempPath(), _id, "companies");
+            Directory.CreateDirectory(Path.Combine(ZenvatoSession.DataPath, "co"));
+            File.WriteAllText(Path.Combine(ZenvatoSession.DataPath, "co", "company.json"), JsonConvert.SerializeObject(new { Guid = _id, CompanyName = "Stand-in Co" }));
+            var company = new ZenvatoSession().Open(new ZenvatoSession().CompanyList().Single(), true);
+            var customer = company.Factories.CustomerFactory.Create();
+            customer.ID = "ALDRED";
+            customer.Save();
+            company.Close();
+
+            // the app adapter as its start leaves it after the licence check, which stays closed here
+            var adapter = new Data.Exchange.SyveVik.AppAdapter();
+            adapter.Initialise(_core);
+            var app = (Data.Exchange.SyveVik.DataSyncAppService)adapter.GetAppServices().First();
+            var extractor = app.GetExtractor();
+            extractor.GetType().GetMethod("Initialise").Invoke(extractor, null);
+            var config = app.GetConfig();
+            config.DataSources.Single().UseDataSync = true;
+            app.SaveConfig(config, true);
+            var dataset = app.GetDatasets().Single();
+
+            await _sync.Sync(app, dataset, _adapter);
+            var group = (string)(await Group(dataset.Identifier))["id"];
+            Assert.Equal("Stand-in Co", (string)WorkbookWriter.Read(await _server.GetFile(group, "sageData/company.xlsx"), "company").Single()["name"]);
+            Assert.Empty(await _server.ListIds(group, "sage.overdrive.customer.default"));
+
+            // the roles are applied: the start of their application is cleared
+            await _server.PutFile(group, "sageData/_groupMetadata.txt", new { Version = "1.2.0.0", IsRolesEnabled = true });
+            await _sync.Sync(app, dataset, _adapter);
+            Assert.Single(await _server.ListIds(group, "sage.overdrive.customer.default"));
         }
     }
 }
