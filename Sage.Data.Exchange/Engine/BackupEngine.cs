@@ -16,7 +16,7 @@ namespace Sage.Data.Exchange.Engine
         /// <summary>
         /// The folder of the adapter's file store the backups go to
         /// </summary>
-        public const string BackupBasePath = "Backups";
+        public const string BackupBasePath = "Backup";
 
         public BackupEngine(DataExchangeCoreEngine coreEngine)
             : base(coreEngine)

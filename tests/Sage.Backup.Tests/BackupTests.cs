@@ -37,9 +37,9 @@ namespace Sage.Backup.Tests
                 Assert.True(exit == 0, output);
 
                 string group = (string)_fx.Json($"/v1.0/groups?$filter=sageGlobalIdentifier eq '{co.Id}'")["value"].Single()["id"];
-                string name = (string)_fx.Json($"/v1.0/groups/{group}/drive/root:/Backups:/children")["value"].Single()["name"];
+                string name = (string)_fx.Json($"/v1.0/groups/{group}/drive/root:/Backup:/children")["value"].Single()["name"];
                 Assert.Matches(@"^BOLT \d{4}-\d\d-\d\d\.ptb$", name);
-                using (var zip = new ZipArchive(new MemoryStream(await _fx.Server.GetFile(group, "Backups/" + name))))
+                using (var zip = new ZipArchive(new MemoryStream(await _fx.Server.GetFile(group, "Backup/" + name))))
                 {
                     Assert.Contains(zip.Entries, e => e.FullName == "company.json");
                 }

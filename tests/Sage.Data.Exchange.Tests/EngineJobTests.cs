@@ -119,7 +119,7 @@ namespace Sage.Data.Exchange.Tests
                 System.Diagnostics.Trace.Listeners.Remove(listener);
             }
 
-            Assert.StartsWith("Backups/", World.Files.Single());
+            Assert.StartsWith("Backup/", World.Files.Single());
             Assert.EndsWith(".ptb=backup", World.Files.Single());
             Assert.Equal(new[] { "mail:boss@example.com:Backed up." }, World.Events);
             Assert.Equal(1, ClientTests.CountLog(_storage.DatabasePath, "EngineType = 'Backup' AND ApplicationCode = 'BackupUpload' AND Dataset = 'ds1' AND AppAdapter = 'TestApp'"));

@@ -194,8 +194,8 @@ namespace Sage.OverDrive.Office365.Tests
             Assert.Equal(await _server.GetFile(group, "sageData/account.xlsx"), File.ReadAllBytes(local));
 
             File.WriteAllText(local, "backup");
-            await (await _adapter.CreateFileOperation(Company.Dataset, "Backups")).UploadFile(local, "company.ptb");
-            Assert.Equal("backup", Encoding.UTF8.GetString(await _server.GetFile(group, "Backups/company.ptb")));
+            await (await _adapter.CreateFileOperation(Company.Dataset, "Backup")).UploadFile(local, "company.ptb");
+            Assert.Equal("backup", Encoding.UTF8.GetString(await _server.GetFile(group, "Backup/company.ptb")));
 
             await (await _adapter.CreateEmailNotificationContext(Company.Dataset)).SendNotification(new[] { "to@example.com" }, new[] { "cc@example.com" }, _id, "Done");
             var mail = (await _server.Json("GET", "/_stub/mail")).Last(m => (string)m["subject"] == _id);
