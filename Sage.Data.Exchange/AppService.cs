@@ -20,10 +20,6 @@ namespace Sage.Data.Exchange
 
         public string Id => OnGetId();
 
-        public string Name => OnGetName();
-
-        public string Description => OnGetDescription();
-
         public IEnumerable<IDataset> GetDatasets()
         {
             return OnGetDatasets();

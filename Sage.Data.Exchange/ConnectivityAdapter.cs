@@ -25,12 +25,6 @@ namespace Sage.Data.Exchange
 
         public string Id => OnGetId();
 
-        public string Name => OnGetName();
-
-        public string Description => OnGetDescription();
-
-        public System.Drawing.Image Logo => OnGetLogo();
-
         /// <summary>
         /// Hands the adapter its services, then runs its initialisation
         /// </summary>

@@ -48,8 +48,8 @@ namespace Sage.Data.Exchange.Tests
                 "/conn:c1", "/app:TestApp", "/job:j1,DataRefresh", "/listener:100,2000", "/project:p", "/parameters:" + parameters
             });
 
-            Assert.Equal(new object[] { "DataSync", "Sync", "ds1", "x.db", "c1", "TestApp", "j1", "DataRefresh", 100, 2000 },
-                new object[] { args.EngineType, args.Operation, args.Dataset, args.DatabasePath, args.ConnectivityAdapter, args.AppAdapter, args.JobId, args.JobType, args.ListenerInterval, args.ListenerWait });
+            Assert.Equal(new object[] { "DataSync", "Sync", "ds1", "x.db", "c1", "TestApp", "DataRefresh", 100, 2000 },
+                new object[] { args.EngineType, args.Operation, args.Dataset, args.DatabasePath, args.ConnectivityAdapter, args.AppAdapter, args.JobType, args.ListenerInterval, args.ListenerWait });
             Assert.Equal(new[] { "console", "nodb" }, args.Logs);
             Assert.Equal("in/box", args.Parameters["PATH"]);
             Assert.True(new ChildMonitor(new string[0], args).ShouldLaunchMonitoredChild);

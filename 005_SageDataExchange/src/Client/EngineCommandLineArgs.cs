@@ -80,11 +80,7 @@ namespace Sage.Data.Exchange.Client
 
         public bool IsMonitoredChild { get; private set; }
 
-        public string JobId { get; private set; }
-
         public string JobType { get; private set; }
-
-        public string JobAffected { get; private set; }
 
         private bool SetSwitch(string name, string value)
         {
@@ -121,9 +117,7 @@ namespace Sage.Data.Exchange.Client
                     return true;
                 case "job":
                     string[] job = Split(Required(name, value));
-                    JobId = job[0];
                     JobType = job.ElementAtOrDefault(1);
-                    JobAffected = job.ElementAtOrDefault(2);
                     return true;
                 default:
                     return false;
