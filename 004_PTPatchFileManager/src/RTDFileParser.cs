@@ -67,7 +67,7 @@ namespace PTPatchFileManager
 			{
 				builder.Append(entry).Append("\r\n");
 			}
-			File.AppendAllText(this.PathKeysFilePath, builder.ToString().TrimEnd());
+			File.WriteAllText(this.PathKeysFilePath, builder.ToString().TrimEnd());
 		}
 
 		private void WriteToOutput(string folderNameKey)

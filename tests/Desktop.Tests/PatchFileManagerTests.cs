@@ -38,6 +38,8 @@ namespace Desktop.Tests
 			Write("forced/REPORTS/A.RPT", "report");
 			Write(Path.Combine(Path.GetDirectoryName(builder.ManifestFilePath), ManifestBuilder.FORCED_FILE_LIST_FILE_NAME), "PROGRAM_PATH,FORCED.TXT\r\nDATA_PATH,REPORTS\r\n");
 
+			// Parsed twice, as a rebuild in the same working folder does.
+			builder.ParseRTDFiles();
 			builder.ParseRTDFiles();
 			builder.CreateManifest();
 			return builder;

@@ -100,12 +100,10 @@ namespace Sage.Zenvato.API
 
     public class SalesOrder : CustomerTransaction<SalesOrder>
     {
-        public List<TransactionLine> Lines { get; set; } = new List<TransactionLine>();
     }
 
     public class Proposal : CustomerTransaction<Proposal>
     {
-        public List<TransactionLine> Lines { get; set; } = new List<TransactionLine>();
     }
 
     /// <summary>What sales invoices and customer credit memos share.</summary>
@@ -158,7 +156,6 @@ namespace Sage.Zenvato.API
 
     public class PurchaseOrder : VendorTransaction<PurchaseOrder>
     {
-        public List<TransactionLine> Lines { get; set; } = new List<TransactionLine>();
     }
 
     /// <summary>What purchase invoices and vendor credit memos share.</summary>
