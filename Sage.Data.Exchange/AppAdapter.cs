@@ -24,12 +24,6 @@ namespace Sage.Data.Exchange
         public void Initialise(IServiceProvider serviceProvider)
         {
             _serviceProvider = serviceProvider;
-            OnInitialise();
-        }
-
-        public void Uninitialise()
-        {
-            OnUninitialise();
         }
 
         /// <summary>
@@ -42,24 +36,11 @@ namespace Sage.Data.Exchange
 
         public TService GetService<TService>() where TService : class
         {
-            return OnGetService<TService>();
+            return _serviceProvider?.GetService<TService>();
         }
 
         protected abstract string OnGetId();
 
         protected abstract IEnumerable<AppService> OnGetAppServices();
-
-        protected virtual void OnInitialise()
-        {
-        }
-
-        protected virtual void OnUninitialise()
-        {
-        }
-
-        protected virtual TService OnGetService<TService>() where TService : class
-        {
-            return _serviceProvider?.GetService<TService>();
-        }
     }
 }

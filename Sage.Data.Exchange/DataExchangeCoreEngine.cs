@@ -118,7 +118,6 @@ namespace Sage.Data.Exchange
             }
 
             _appServices.ForEach(s => s.Uninitialise());
-            _appAdapters?.ForEach(a => a.Uninitialise());
             _adapters.Clear();
             _adapterOrder.Clear();
         }

@@ -83,12 +83,7 @@ namespace Sage.Data.Exchange.Model
     /// </summary>
     public class ApplicationCodeException : Exception
     {
-        public ApplicationCodeException(string message, Exception innerException = null)
-            : this(message, null, innerException)
-        {
-        }
-
-        public ApplicationCodeException(string message, string applicationCode, Exception innerException = null)
+        public ApplicationCodeException(string message, string applicationCode = null, Exception innerException = null)
             : base(message, innerException)
         {
             ApplicationCode = applicationCode;

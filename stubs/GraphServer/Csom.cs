@@ -67,7 +67,7 @@ namespace GraphServer
                         return new JObject { ["hasException"] = true, ["serverErrorTypeName"] = e.Type, ["errorMessage"] = e.Message };
                     }
                 case "loadWeb":
-                    return new JObject { ["title"] = site.SiteName };
+                    return null;
                 case "loadLists":
                     return new JArray(site.Lists.Select(l => new JObject { ["title"] = l.Title, ["description"] = l.Description }));
                 case "loadList":
@@ -86,7 +86,7 @@ namespace GraphServer
                     {
                         throw new CsomError(SPException, "A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title.");
                     }
-                    site.Lists.Add(new SpList { Title = title, Description = (string)op["description"], Template = (int?)op["template"] == 100 ? "genericList" : (string)op["template"] });
+                    site.Lists.Add(new SpList { Title = title, Description = (string)op["description"] });
                     return null;
                 case "deleteList":
                     site.Lists.Remove(CsomList(site, title));

@@ -27,12 +27,7 @@ namespace GraphServer
         private void MapGraph()
         {
             const string G = "/groups/([^/]+)", L = G + "/sites/root/lists", T = L + "/([^/]+)", I = T + "/items/([^/]+)", D = G + "/drive/root:/(.+?)";
-            _graph.Map("GET", "/sites/root", (r, c) => Resp.Ok(new JObject
-            {
-                ["id"] = Store.HostName,
-                ["webUrl"] = "https://" + Store.HostName,
-                ["siteCollection"] = new JObject { ["hostname"] = Store.HostName }
-            }));
+            _graph.Map("GET", "/sites/root", (r, c) => Resp.Ok(new JObject { ["siteCollection"] = new JObject { ["hostname"] = Store.HostName } }));
             _graph.Map("GET", "/groups", (r, c) => OData.Page(r, OData.Filter(_store.Groups.Select(g => g.Props), r.Q("$filter"))));
             _graph.Map("POST", "/groups", CreateGroup);
             _graph.Map("PATCH", G, (r, c) =>
@@ -45,7 +40,7 @@ namespace GraphServer
                 return Resp.Empty();
             });
             _graph.Map("GET", G + "/members", (r, c) => OData.Page(r, _store.Group(c[0]).Members));
-            _graph.Map("GET", G + "/sites/root", (r, c) => Resp.Ok(_store.Group(c[0]).SiteJson()));
+            _graph.Map("GET", G + "/sites/root", (r, c) => Resp.Ok(new JObject { ["name"] = _store.Group(c[0]).SiteName }));
             _graph.Map("GET", L, (r, c) => OData.Page(r, _store.Group(c[0]).Lists.Select(l => l.ToJson())));
             _graph.Map("POST", L, CreateList);
             _graph.Map("GET", T, (r, c) => Resp.Ok(_store.Group(c[0]).List(c[1]).ToJson()));
@@ -160,7 +155,6 @@ namespace GraphServer
             ["id"] = file.Id,
             ["name"] = path.Substring(path.LastIndexOf('/') + 1),
             ["size"] = file.Content.Length,
-            ["lastModifiedDateTime"] = file.Modified.ToString("yyyy-MM-ddTHH:mm:ssZ"),
             ["file"] = new JObject { ["mimeType"] = "application/octet-stream" }
         };
 
@@ -171,7 +165,6 @@ namespace GraphServer
             var existed = site.Files.TryGetValue(path, out var file);
             file = file ?? new DriveFile();
             file.Content = r.Body ?? new byte[0];
-            file.Modified = DateTime.UtcNow;
             site.Files[path] = file;
             return Resp.Ok(DriveItem(path, file), existed ? 200 : 201);
         }

@@ -155,8 +155,7 @@ namespace GraphServer
             {
                 ["groupId"] = body["groupId"],
                 ["resourceTypes"] = body["resourceTypes"],
-                ["clientId"] = r.Headers["x-client-id"],
-                ["receivedUtc"] = DateTime.UtcNow.ToString("o")
+                ["clientId"] = r.Headers["x-client-id"]
             });
             return Resp.Ok(new JObject());
         }

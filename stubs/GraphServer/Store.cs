@@ -104,13 +104,6 @@ namespace GraphServer
             return id;
         }
 
-        public JObject SiteJson() => new JObject
-        {
-            ["id"] = $"{Store.HostName},{Id},{Id}",
-            ["name"] = SiteName,
-            ["displayName"] = Props["displayName"],
-            ["webUrl"] = $"https://{Store.HostName}/sites/{SiteName}"
-        };
     }
 
     internal class SpList
@@ -204,6 +197,5 @@ namespace GraphServer
     {
         public readonly string Id = Guid.NewGuid().ToString("N").ToUpperInvariant();
         public byte[] Content;
-        public DateTime Modified;
     }
 }

@@ -82,7 +82,7 @@ namespace Microsoft.SharePoint.Client
 
         public List Add(ListCreationInformation parameters)
         {
-            _context.Queue(new JObject { ["op"] = "addList", ["list"] = parameters.Title, ["description"] = parameters.Description, ["template"] = parameters.TemplateType });
+            _context.Queue(new JObject { ["op"] = "addList", ["list"] = parameters.Title, ["description"] = parameters.Description });
             return new List(_context, parameters.Title) { Description = parameters.Description };
         }
 
@@ -125,7 +125,7 @@ namespace Microsoft.SharePoint.Client
         public void DeleteObject() => _context.Queue(new JObject { ["op"] = "deleteList", ["list"] = Title });
 
         public void BreakRoleInheritance(bool copyRoleAssignments, bool clearSubscopes) =>
-            _context.Queue(new JObject { ["op"] = "breakInheritance", ["list"] = Title, ["copy"] = copyRoleAssignments, ["clearSubscopes"] = clearSubscopes });
+            _context.Queue(new JObject { ["op"] = "breakInheritance", ["list"] = Title, ["copy"] = copyRoleAssignments });
 
         JObject ILoadable.LoadOperation() => new JObject { ["op"] = "loadList", ["list"] = Title };
 

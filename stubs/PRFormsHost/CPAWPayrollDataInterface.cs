@@ -35,6 +35,11 @@ namespace PRForms
             return m_Values.TryGetValue(name, out value) ? value : null;
         }
 
+        private bool Flag(string name)
+        {
+            return "true".Equals(Value(name), StringComparison.OrdinalIgnoreCase);
+        }
+
         public void PRFormsHelp(int hwnd, int helpId)
         {
         }
@@ -54,15 +59,14 @@ namespace PRForms
             return data.strEIN != null;
         }
 
-        // the stand-in host never sends anyone to the production service
         public bool UseProdutionAtrixWebService()
         {
-            return false;
+            return Flag("UseProductionWebService");
         }
 
         public bool GetbDataInterfaceDiagnosticMode()
         {
-            return "true".Equals(Value("DiagnosticMode"), StringComparison.OrdinalIgnoreCase);
+            return Flag("DiagnosticMode");
         }
 
         public bool GetLatestTaxRegistrationInfo(PR_TaxRegistrationInfo info)
@@ -71,7 +75,7 @@ namespace PRForms
             {
                 return false;
             }
-            info.RegisteredForEFile = "true".Equals(Value("RegisteredForEFile"), StringComparison.OrdinalIgnoreCase);
+            info.RegisteredForEFile = Flag("RegisteredForEFile");
             info.NumEINs = Convert.ToInt32(Value("NumEINs") ?? "0");
             info.TaxPackage = Convert.ToInt32(Value("TaxPackage") ?? "0");
             info.strCustID = Value("CustID");

@@ -47,7 +47,7 @@ namespace RenriBex
         }
 
         /// <summary>
-        /// Writes the backup file; the config's paths end with a backslash.
+        /// Writes the backup file, over one of the same name (the caller asks to overwrite); the config's paths end with a backslash.
         /// </summary>
         private static BackupStatus Run(BackupConfig config)
         {
@@ -59,14 +59,6 @@ namespace RenriBex
 
             string name = config.IncludeCompanyName ? config.CompanyName : new DirectoryInfo(companyPath).Name;
             string backupFile = Path.Combine(config.BackupPath.TrimEnd('\\'), string.Format("{0} {1:yyyy-MM-dd}{2}", name, DateTime.Now, Suffix));
-            for (int i = 1; File.Exists(backupFile) && config.BackupExistMode == BackupExistModeEnum.Rename; i++)
-            {
-                backupFile = Path.Combine(Path.GetDirectoryName(backupFile), string.Format("{0} {1:yyyy-MM-dd} ({2}){3}", name, DateTime.Now, i, Suffix));
-            }
-            if (File.Exists(backupFile) && config.BackupExistMode == BackupExistModeEnum.Stop)
-            {
-                return BackupStatus.STATUS_ERR_BACKUP_FILE_EXISTS;
-            }
 
             FileStream target;
             try

@@ -190,7 +190,7 @@ namespace Sage.Data.Exchange.Tests
 
             var first = new ProcessDeltasWorker(_core, context, query, state);
             Assert.Equal(3, first.Process(schema, Rows("[{id:'1',name:'a'},{id:'2',name:'b'},{id:'5',name:'e'}]"), false).NewArray.Count);
-            Assert.Null(ProcessDeltasWorker.GetDeltaState(_storage.GetObjectStore(), new DataContext(null, adapter, context.Dataset, query)));
+            Assert.Null(ProcessDeltasWorker.GetDeltaState(new SQLiteObjectStore(_storage), new DataContext(null, adapter, context.Dataset, query)));
             first.SaveState();
 
             var second = new ProcessDeltasWorker(_core, context, query, null);
@@ -199,14 +199,9 @@ namespace Sage.Data.Exchange.Tests
             Assert.Equal(new[] { "1", "2" }, result.ExistingArray.Select(r => (string)r["id"]));
             second.SaveState();
 
-            Assert.Equal(new DateTime(2020, 1, 1), ProcessDeltasWorker.GetDeltaState(_storage.GetObjectStore(), new DataContext(null, adapter, context.Dataset, query)).GetValue());
+            Assert.Equal(new DateTime(2020, 1, 1), ProcessDeltasWorker.GetDeltaState(new SQLiteObjectStore(_storage), new DataContext(null, adapter, context.Dataset, query)).GetValue());
             Assert.Equal(2, new ProcessDeltasWorker(_core, context, query, null).Process(schema, Rows("[{id:'2',name:'B'},{id:'3',name:'c'}]"), true).NewArray.Count);
             Assert.Empty(new ProcessDeltasWorker(_core, context, query, null).Process(schema, Rows("[{id:'2',name:'B'},{id:'3',name:'c'},{id:'1',isDeleted:true}]"), false).ExistingArray);
         }
-    }
-
-    internal static class StorageExtensions
-    {
-        public static IObjectStore GetObjectStore(this SQLiteStorage storage) => new SQLiteObjectStore(storage);
     }
 }

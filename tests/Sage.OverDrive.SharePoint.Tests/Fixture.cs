@@ -1,14 +1,9 @@
 // The stand-in Graph server, the engine with the SharePoint adapter, and a small app service of the tests' own.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Sage.Core.Microsoft.Graph.Client;
@@ -18,6 +13,7 @@ using Sage.Data.Exchange.Common;
 using Sage.Data.Exchange.Engine;
 using Sage.Data.Exchange.Model;
 using Sage.OverDrive.Office365;
+using Sage.OverDrive.Office365.Tests;
 using Sage.OverDrive.SharePoint.Client;
 using Xunit;
 
@@ -32,53 +28,18 @@ namespace Sage.OverDrive.SharePoint.Tests
 
     public class ServerFixture : IDisposable
     {
-        private readonly Process _server;
-        private readonly HttpClient _http = new HttpClient();
+        private readonly GraphServerFixture _graph = new GraphServerFixture();
 
         public ServerFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Base = "http://127.0.0.1:" + port;
-            _server = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GraphServer.exe")}\" {port}")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            _server.StandardOutput.ReadLine();
-            GraphConfig.GraphApiUri = GraphConfig.AzureAdUri = Base;
-            GraphConfig.SchemaBaseUri = Base + "/schemas/";
-            GraphConfig.JobHubApiUrl = Base + "/jobhub";
-            Environment.SetEnvironmentVariable("Microsoft.SharePoint.Client.ServerUri", Base);
-
-            var signIn = Send(HttpMethod.Post, "/common/oauth2/token", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["grant_type"] = "password", ["username"] = "user@example.com", ["password"] = "secret", ["resource"] = Base
-            }));
-            TokenCache = new JObject { ["refreshToken"] = signIn["refresh_token"] }.ToString();
-            Token = (string)Send(HttpMethod.Post, "/common/oauth2/token", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["grant_type"] = "refresh_token", ["refresh_token"] = (string)signIn["refresh_token"], ["resource"] = Base
-            }))["access_token"];
+            Environment.SetEnvironmentVariable("Microsoft.SharePoint.Client.ServerUri", _graph.Uri);
+            TokenCache = new JObject { ["refreshToken"] = _graph.RefreshToken }.ToString();
         }
-
-        public string Base { get; }
 
         public string TokenCache { get; }
 
-        public string Token { get; }
-
-        /// <summary>Sends a request to the server with the tests' token and returns its JSON answer.</summary>
-        public JToken Send(HttpMethod method, string path, object body = null)
-        {
-            var request = new HttpRequestMessage(method, Base + path);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
-            request.Content = body as HttpContent ?? (body == null ? null : new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json"));
-            var text = _http.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
-            return text.Length == 0 ? null : JToken.Parse(text);
-        }
+        /// <summary>Sends a request to the server with the tests' token and returns its JSON answer, or null when it failed.</summary>
+        public JToken Send(HttpMethod method, string path, object body = null) => _graph.Json(method.Method, path, body).Result;
 
         public void Fail(int status, int count, string path) => Send(HttpMethod.Post, "/_stub/fail", new { status, count, path });
 
@@ -89,17 +50,13 @@ namespace Sage.OverDrive.SharePoint.Tests
         public List<JObject> Items(IDataset dataset, string list)
         {
             var answer = Send(HttpMethod.Get, $"/v1.0/groups/{GroupId(dataset)}/sites/root/lists/{list}/items?expand=fields&$top=999");
-            return (answer["value"] as JArray)?.Select(i => (JObject)i["fields"]).ToList();
+            return (answer?["value"] as JArray)?.Select(i => (JObject)i["fields"]).ToList();
         }
 
         public string[] Lists(IDataset dataset) =>
             Send(HttpMethod.Get, $"/v1.0/groups/{GroupId(dataset)}/sites/root/lists")["value"].Select(l => (string)l["displayName"]).ToArray();
 
-        public void Dispose()
-        {
-            _server.Kill();
-            _server.Dispose();
-        }
+        public void Dispose() => _graph.Dispose();
     }
 
     /// <summary>The engine over a fresh store, with the adapter signed in, for one dataset of its own.</summary>

@@ -5,7 +5,6 @@ namespace Sage.Core.Common.Retry
     /// </summary>
     public enum BackOffStrategy
     {
-        LinearBackoff,
         ExponentialBackoff
     }
 }

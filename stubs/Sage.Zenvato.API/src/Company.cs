@@ -24,7 +24,6 @@ namespace Sage.Zenvato.API
         });
 
         private static Company current;
-        private readonly object gate = new object();
 
         internal Company(CompanyIdentifier companyIdentifier, CompanyDefaults defaults)
         {
@@ -56,11 +55,7 @@ namespace Sage.Zenvato.API
 
         internal List<Entity> Query(Type type, LoadModifiers loadModifiers)
         {
-            IEnumerable<Entity> items;
-            lock (gate)
-            {
-                items = Read(type).Select(o => Materialize(type, o)).ToList();
-            }
+            IEnumerable<Entity> items = Read(type).Select(o => Materialize(type, o)).ToList();
             if (loadModifiers?.Filters != null)
             {
                 items = items.Where(loadModifiers.Filters.Matches);
@@ -77,52 +72,43 @@ namespace Sage.Zenvato.API
 
         internal Entity Find(Type type, Guid key)
         {
-            lock (gate)
-            {
-                var found = Read(type).FirstOrDefault(o => KeyOf(o) == key);
-                return found == null ? null : Materialize(type, found);
-            }
+            var found = Read(type).FirstOrDefault(o => KeyOf(o) == key);
+            return found == null ? null : Materialize(type, found);
         }
 
         internal void Save(Entity entity)
         {
             var type = entity.GetType();
-            lock (gate)
+            var items = Read(type);
+            var id = type.GetProperty("ID")?.GetValue(entity) as string;
+            if (id != null && items.Any(o => (string)o["ID"] == id && KeyOf(o) != entity.KeyGuid))
             {
-                var items = Read(type);
-                var id = type.GetProperty("ID")?.GetValue(entity) as string;
-                if (id != null && items.Any(o => (string)o["ID"] == id && KeyOf(o) != entity.KeyGuid))
-                {
-                    throw new DuplicateKeyValueException(type.Name + " ID '" + id + "' already exists.");
-                }
-                if (entity.KeyGuid == Guid.Empty)
-                {
-                    entity.KeyGuid = Guid.NewGuid();
-                }
-                entity.LastSavedAt = DateTime.Now;
-                entity.OnSaving();
-                var saved = JObject.FromObject(entity, Json);
-                var index = items.FindIndex(o => KeyOf(o) == entity.KeyGuid);
-                if (index < 0)
-                {
-                    items.Add(saved);
-                }
-                else
-                {
-                    items[index] = saved;
-                }
-                Write(type, items);
+                throw new DuplicateKeyValueException(type.Name + " ID '" + id + "' already exists.");
             }
+            if (entity.KeyGuid == Guid.Empty)
+            {
+                entity.KeyGuid = Guid.NewGuid();
+            }
+            entity.LastSavedAt = DateTime.Now;
+            entity.OnSaving();
+            var saved = JObject.FromObject(entity, Json);
+            var index = items.FindIndex(o => KeyOf(o) == entity.KeyGuid);
+            if (index < 0)
+            {
+                items.Add(saved);
+            }
+            else
+            {
+                items[index] = saved;
+            }
+            Write(type, items);
         }
 
         internal void Delete(Entity entity)
         {
-            lock (gate)
-            {
-                var items = Read(entity.GetType());
-                items.RemoveAll(o => KeyOf(o) == entity.KeyGuid);
-                Write(entity.GetType(), items);
-            }
+            var items = Read(entity.GetType());
+            items.RemoveAll(o => KeyOf(o) == entity.KeyGuid);
+            Write(entity.GetType(), items);
         }
 
         /// <summary>Transactions of the given types dated on or before asOf that are still open.</summary>

@@ -27,8 +27,6 @@ namespace Sage.Core.Microsoft.Graph.Client
 
     public interface IGraphResponse
     {
-        HttpStatusCode StatusCode { get; }
-
         byte[] Content { get; }
 
         /// <summary>
@@ -46,13 +44,10 @@ namespace Sage.Core.Microsoft.Graph.Client
     {
         private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
 
-        public GraphResponse(HttpStatusCode statusCode, byte[] content)
+        public GraphResponse(byte[] content)
         {
-            StatusCode = statusCode;
             Content = content;
         }
-
-        public HttpStatusCode StatusCode { get; }
 
         public byte[] Content { get; }
 
@@ -110,7 +105,7 @@ namespace Sage.Core.Microsoft.Graph.Client
                     var content = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                     if (response.IsSuccessStatusCode)
                     {
-                        return new GraphResponse(response.StatusCode, content);
+                        return new GraphResponse(content);
                     }
 
                     var retryAfter = response.Headers.RetryAfter;

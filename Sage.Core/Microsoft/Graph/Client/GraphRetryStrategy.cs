@@ -7,8 +7,8 @@ namespace Sage.Core.Microsoft.Graph.Client
 {
     /// <summary>
     /// When and after how long a failed Graph request is sent again: on 429 and 5xx, and on the
-    /// status codes given. A Retry-After from the server sets the wait; otherwise it grows from
-    /// 500 ms by the back-off strategy, up to a maximum.
+    /// status codes given. A Retry-After from the server sets the wait; otherwise it doubles from
+    /// 500 ms, up to a maximum.
     /// </summary>
     public class GraphRetryStrategy
     {
@@ -16,7 +16,6 @@ namespace Sage.Core.Microsoft.Graph.Client
         private const int DefaultMaxBackoffSeconds = 30;
         private static readonly TimeSpan DeltaBackoff = TimeSpan.FromMilliseconds(500);
 
-        private readonly BackOffStrategy _backOffStrategy;
         private readonly int _maxRetries;
         private readonly TimeSpan _maxBackoff;
         private readonly HashSet<int> _retryStatusCodes;
@@ -32,7 +31,6 @@ namespace Sage.Core.Microsoft.Graph.Client
         /// <param name="retryStatusCodes">status codes retried besides 429 and 5xx</param>
         public GraphRetryStrategy(BackOffStrategy backOffStrategy, int maxRetries, int maxBackoffSeconds, int[] retryStatusCodes)
         {
-            _backOffStrategy = backOffStrategy;
             _maxRetries = maxRetries;
             _maxBackoff = TimeSpan.FromSeconds(maxBackoffSeconds);
             _retryStatusCodes = new HashSet<int>(retryStatusCodes ?? new int[0]);
@@ -53,8 +51,7 @@ namespace Sage.Core.Microsoft.Graph.Client
                 return true;
             }
 
-            var steps = _backOffStrategy == BackOffStrategy.ExponentialBackoff ? 1L << Math.Min(attempt, 20) : attempt + 1;
-            delay = TimeSpan.FromTicks(Math.Min(DeltaBackoff.Ticks * steps, _maxBackoff.Ticks));
+            delay = TimeSpan.FromTicks(Math.Min(DeltaBackoff.Ticks << Math.Min(attempt, 20), _maxBackoff.Ticks));
             return true;
         }
     }

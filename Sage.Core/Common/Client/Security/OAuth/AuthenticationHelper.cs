@@ -13,9 +13,6 @@ namespace Sage.Core.Common.Client.Security.OAuth
 {
     public enum AuthenticationBehaviour
     {
-        /// <summary>An unreadable token cache is an error.</summary>
-        Default,
-
         /// <summary>An unreadable token cache is taken as empty.</summary>
         IgnoreTokenCacheErrors
     }
@@ -50,7 +47,7 @@ namespace Sage.Core.Common.Client.Security.OAuth
         /// </summary>
         public async Task<SecureString> GetTokenAsync(AuthenticationBehaviour behaviour, string cacheKey = null)
         {
-            var cache = ReadCache(behaviour);
+            var cache = ReadCache();
             if (cache.AccessTokens.TryGetValue(_resourceUrl, out var cached) && cached.ExpiresOnUtc.ToUniversalTime() - DateTime.UtcNow > MinimumValidity)
             {
                 return SecureStringHelper.ToSecureString(cached.Token);
@@ -90,14 +87,14 @@ namespace Sage.Core.Common.Client.Security.OAuth
             }
         }
 
-        private CacheData ReadCache(AuthenticationBehaviour behaviour)
+        private CacheData ReadCache()
         {
             CacheData cache = null;
             try
             {
                 cache = string.IsNullOrEmpty(TokenCache) ? null : JsonConvert.DeserializeObject<CacheData>(TokenCache);
             }
-            catch (JsonException) when (behaviour == AuthenticationBehaviour.IgnoreTokenCacheErrors)
+            catch (JsonException)
             {
             }
 
