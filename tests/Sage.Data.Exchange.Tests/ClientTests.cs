@@ -43,13 +43,10 @@ namespace Sage.Data.Exchange.Tests
             }
         }
 
-        [Theory]
-        [InlineData("Nope", "Sync", "Engine type 'Nope' was not found.")]
-        [InlineData("DataSync", "Nope", "Operation 'Nope' was not found.")]
-        public void UnknownEngineTypeOrOperationGivesErrorJsonUnderMono(string engineType, string operation, string message)
+        private static int RunUnderMono(out string output, string arguments)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sage.Data.Exchange.Client.exe");
-            var start = new ProcessStartInfo("mono", $"\"{exe}\" {engineType} {operation} \"/path:{Db}\" /suppressShadowCopy:true")
+            var start = new ProcessStartInfo("mono", $"\"{exe}\" {arguments}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -58,13 +55,29 @@ namespace Sage.Data.Exchange.Tests
 
             using (Process process = Process.Start(start))
             {
-                string output = process.StandardOutput.ReadToEnd();
+                output = process.StandardOutput.ReadToEnd();
                 process.StandardError.ReadToEnd();
                 process.WaitForExit();
-
-                Assert.Equal(1, process.ExitCode);
-                Assert.Equal(message, (string)JObject.Parse(output.Trim())["Message"]);
+                return process.ExitCode;
             }
+        }
+
+        [Theory]
+        [InlineData("Nope", "Sync", "Engine type 'Nope' was not found.")]
+        [InlineData("DataSync", "Nope", "Operation 'Nope' was not found.")]
+        public void UnknownEngineTypeOrOperationGivesErrorJsonUnderMono(string engineType, string operation, string message)
+        {
+            Assert.Equal(1, RunUnderMono(out string output, $"{engineType} {operation} \"/path:{Db}\" /suppressShadowCopy:true"));
+            Assert.Equal(message, (string)JObject.Parse(output.Trim())["Message"]);
+        }
+
+        [Fact]
+        public void ListenerChildGetsPayloadWithQuotesAndSpaceUnchanged()
+        {
+            Assert.Equal(0, RunUnderMono(out _, $@"DataSync SetConfig /conn:Test.Adapter ""/path:{Db}"" ""/payload:{{\""TenantName\"":\""C:\\\\dir\\\\child two\""}}"" /listener:50,20000"));
+
+            Run(out string output, "DataSync", "GetConfig", "/conn:Test.Adapter", "/path:" + Db);
+            Assert.Equal(@"{""TenantName"":""C:\\dir\\child two""}", output);
         }
 
         [Theory]

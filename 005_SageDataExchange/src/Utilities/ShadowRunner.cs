@@ -6,6 +6,7 @@ namespace Sage.Data.Exchange.Utilities
     using System.Linq;
     using System.Reflection;
     using System.Text;
+    using System.Text.RegularExpressions;
 
     [Serializable]
     class ShadowRunner
@@ -183,6 +184,12 @@ namespace Sage.Data.Exchange.Utilities
                 return string.Empty;
             }
 
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Mono on Linux splits a command line by shell rules, not the Windows ones: single quotes keep an argument as it is
+                return string.Join(" ", args.Select(a => "'" + a.Replace("'", @"'\''") + "'"));
+            }
+
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < args.Length; i++)
             {
@@ -191,12 +198,13 @@ namespace Sage.Data.Exchange.Utilities
                     sb.Append(' ');
                 }
                 string arg = args[i];
-                bool quote = arg.Contains(" ");
+                bool quote = arg.Length == 0 || arg.IndexOfAny(new[] { ' ', '\t', '"' }) >= 0;
                 if (quote)
                 {
                     sb.Append('"');
                 }
-                sb.Append(arg);
+                // Windows command-line rules: a quote is escaped, and so are the backslashes before a quote or the closing quote
+                sb.Append(quote ? Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") : arg);
                 if (quote)
                 {
                     sb.Append('"');
