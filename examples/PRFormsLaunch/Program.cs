@@ -11,6 +11,8 @@ static class Program
     [STAThread]
     static int Main(string[] args)
     {
+        // the host is the US accounting program: its dates are M/d/yyyy
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
         object data = new SigRdyFormData();
         foreach (string arg in args)
         {
