@@ -14,6 +14,7 @@ namespace Sage.Data.Exchange.GraphExcelAPI
     internal class ExcelUploadContext : IDataSyncUploadContext
     {
         private readonly DataContext _context;
+        private readonly HashSet<string> _replaced = new HashSet<string>();
 
         public ExcelUploadContext(DataContext context)
         {
@@ -37,8 +38,8 @@ namespace Sage.Data.Exchange.GraphExcelAPI
                 }
 
                 var item = new ItemIdentifier(OverDriveSchema.sageFolder, WorkbookHelper.GetFilename(result.Schema.Name, result.Schema.SecurityCategory));
-                // a push replaces the workbook; otherwise the changes go into the one there is
-                var workbook = push ? null : await client.GetContentAsync(null, drive, item);
+                // a push replaces the workbook once per upload (several queries may fill one resource); otherwise the changes go into the one there is
+                var workbook = push && _replaced.Add(item.Path) ? null : await client.GetContentAsync(null, drive, item);
                 await client.UploadAsync(null, drive, item, WorkbookWriter.Write(workbook, result));
                 result.OnUploadComplete();
             }

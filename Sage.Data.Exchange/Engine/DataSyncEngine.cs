@@ -33,7 +33,8 @@ namespace Sage.Data.Exchange.Engine
                 IConnectivityContext connectivity = await Connect(appService, context);
                 try
                 {
-                    await Upload(context, appService.GetExtractor().GetQueries().Select(query => RunQuery(context, query)));
+                    var schemas = new Dictionary<string, ObjectSchema>();
+                    await Upload(context, appService.GetExtractor().GetQueries().Select(query => RunQuery(context, query, schemas)));
                     if (context.PushMode == DataSyncPushMode.Push)
                     {
                         SetPushMode(connectivity, context, DataSyncPushMode.Normal);
@@ -217,7 +218,7 @@ namespace Sage.Data.Exchange.Engine
 
         private IJsonAdapterConfigurationProvider GetConfigProvider(IConnectivityAdapter adapter)
         {
-            return CoreEngine.GetJsonConfigurationProvider(adapter)
+            return CoreEngine.GetJsonConfigurationProvider(adapter ?? throw new ArgumentException("A connectivity adapter is required (/conn:<id>)."))
                 ?? throw new NotSupportedException(string.Format("The connectivity adapter '{0}' has no JSON configuration.", adapter.Id));
         }
 
@@ -281,16 +282,16 @@ namespace Sage.Data.Exchange.Engine
         }
 
         /// <summary>
-        /// Sends the results through one upload context and completes it
+        /// Sends the results through one upload context, those of one schema together, and completes it
         /// </summary>
         private static async Task Upload(DataContext context, IEnumerable<IResult> results)
         {
             IDataSyncUploadContext upload = Require(await context.ConnectivityAdapter.CreateUpload(context), "uploads");
             try
             {
-                foreach (IResult result in results)
+                foreach (IGrouping<object, IResult> group in results.GroupBy(result => (object)(result as IDataQueryResult)?.Schema ?? result))
                 {
-                    await upload.UploadResults(new[] { result });
+                    await upload.UploadResults(group.ToList());
                 }
 
                 await upload.Complete();
@@ -310,9 +311,10 @@ namespace Sage.Data.Exchange.Engine
         }
 
         /// <summary>
-        /// Runs the query from its delta state (none when pushing) and splits its rows against the object cache
+        /// Runs the query from its delta state (none when pushing) and splits its rows against the object cache;
+        /// the results of one resource share the schema instance of the first (kept in schemas by name and category)
         /// </summary>
-        private IResult RunQuery(DataContext context, IDataQuery query)
+        private IResult RunQuery(DataContext context, IDataQuery query, Dictionary<string, ObjectSchema> schemas)
         {
             DataContext queryContext = QueryContext(context, query);
             bool push = context.PushMode == DataSyncPushMode.Push;
@@ -339,7 +341,13 @@ namespace Sage.Data.Exchange.Engine
             state.Value = started.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
             state.TypeValue = state.TypeValue ?? typeof(DateTime).FullName;
             var worker = new ProcessDeltasWorker(CoreEngine, queryContext, query, state);
-            return new DataQueryResult(schema, worker.Process(schema, rows, push), worker);
+            string resource = schema.Name + "." + schema.SecurityCategory?.Name;
+            if (!schemas.TryGetValue(resource, out ObjectSchema shared))
+            {
+                schemas[resource] = shared = schema;
+            }
+
+            return new DataQueryResult(shared, worker.Process(schema, rows, push), worker);
         }
 
         /// <summary>
