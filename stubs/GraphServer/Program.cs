@@ -143,7 +143,7 @@ namespace GraphServer
             });
         }
 
-        /// <summary>JobHub: records each notification.</summary>
+        /// <summary>JobHub: records each notification; on "applyroles" it applies the roles at once and marks the group's metadata so.</summary>
         private Resp Notify(Req r, string[] c)
         {
             if (!_store.IsAuthorized(r))
@@ -151,6 +151,14 @@ namespace GraphServer
                 return Unauthorized();
             }
             var body = r.Json;
+            var group = _store.FindGroup((string)body["groupId"]);
+            if (group != null && body["resourceTypes"]?.Any(t => (string)t == "applyroles") == true && group.Files.TryGetValue("sageData/_groupMetadata.txt", out var file))
+            {
+                var metadata = JObject.Parse(Encoding.UTF8.GetString(file.Content));
+                metadata["AreRolesApplied"] = true;
+                metadata["RoleApplyStartedUtc"] = null;
+                file.Content = Encoding.UTF8.GetBytes(metadata.ToString(Formatting.None));
+            }
             _store.Notifications.Add(new JObject
             {
                 ["groupId"] = body["groupId"],

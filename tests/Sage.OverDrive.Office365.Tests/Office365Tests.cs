@@ -190,6 +190,7 @@ namespace Sage.OverDrive.Office365.Tests
             var local = Path.Combine(Path.GetTempPath(), _id, "file");
 
             Assert.Contains("account.xlsx", JArray.Parse(await _sync.ListFiles(_app, Company.Dataset, _adapter, "sageData")).Select(f => (string)f["Name"]));
+            Assert.Contains("sageData", JArray.Parse(await _sync.ListFiles(_app, Company.Dataset, _adapter, "")).Select(f => (string)f["Name"]));
             await _sync.GetFile(_app, Company.Dataset, _adapter, "sageData", "account.xlsx", local);
             Assert.Equal(await _server.GetFile(group, "sageData/account.xlsx"), File.ReadAllBytes(local));
 
@@ -235,20 +236,21 @@ namespace Sage.OverDrive.Office365.Tests
             Assert.Empty(await _server.ListIds(group, "sage.overdrive.customer.default"));
             Assert.Contains("applyroles", await Notified(group));
 
+            // the hub is still applying the roles: the start of their application is set
+            await _server.PutFile(group, "sageData/_groupMetadata.txt", new { Version = "1.2.0.0", IsRolesEnabled = true, RoleApplyStartedUtc = DateTime.UtcNow });
             Company.Rows["account"].Add(new object[] { "3", "Card", false });
             await Sync();
             Assert.Equal(new[] { "1", "2" }, await WorkbookIds(group, "account"));
             Assert.Empty(await _server.ListIds(group, "sage.overdrive.customer.default"));
 
-            // the roles are applied: the start of their application is cleared
-            await _server.PutFile(group, "sageData/_groupMetadata.txt", new { Version = "1.2.0.0", IsRolesEnabled = true });
+            // the stand-in hub applied the roles when that sync notified it
             await Sync();
             Assert.Equal(new[] { "1", "2", "3" }, await WorkbookIds(group, "account"));
             Assert.Equal(new[] { "c1" }, await _server.ListIds(group, "sage.overdrive.customer.default"));
         }
 
-        [Fact]
-        public async Task UploadOfAStandInCompanyOfTheAppAdapterFillsWorkbooksAndListsOnceRolesApply()
+        /// <summary>A stand-in company with one customer, and the app adapter as its start leaves it after the licence check, which stays closed here</summary>
+        private (DataSyncAppService, IDataset) StandInCompany(Action<Zenvato.API.Factories.CompanyFactories, Customer> add = null)
         {
             ZenvatoSession.DataPath = Path.Combine(Path.GetTempPath(), _id, "companies");
             Directory.CreateDirectory(Path.Combine(ZenvatoSession.DataPath, "co"));
@@ -257,9 +259,9 @@ namespace Sage.OverDrive.Office365.Tests
             var customer = company.Factories.CustomerFactory.Create();
             customer.ID = "ALDRED";
             customer.Save();
+            add?.Invoke(company.Factories, customer);
             company.Close();
 
-            // the app adapter as its start leaves it after the licence check, which stays closed here
             var adapter = new Data.Exchange.SyveVik.AppAdapter();
             adapter.Initialise(_core);
             var app = (Data.Exchange.SyveVik.DataSyncAppService)adapter.GetAppServices().First();
@@ -268,17 +270,48 @@ namespace Sage.OverDrive.Office365.Tests
             var config = app.GetConfig();
             config.DataSources.Single().UseDataSync = true;
             app.SaveConfig(config, true);
-            var dataset = app.GetDatasets().Single();
+            return (app, app.GetDatasets().Single());
+        }
+
+        [Fact]
+        public async Task UploadOfAStandInCompanyOfTheAppAdapterFillsWorkbooksAndListsOnceRolesApply()
+        {
+            var (app, dataset) = StandInCompany();
 
             await _sync.Sync(app, dataset, _adapter);
             var group = (string)(await Group(dataset.Identifier))["id"];
             Assert.Equal("Stand-in Co", (string)WorkbookWriter.Read(await _server.GetFile(group, "sageData/company.xlsx"), "company").Single()["name"]);
             Assert.Empty(await _server.ListIds(group, "sage.overdrive.customer.default"));
 
-            // the roles are applied: the start of their application is cleared
-            await _server.PutFile(group, "sageData/_groupMetadata.txt", new { Version = "1.2.0.0", IsRolesEnabled = true });
+            // the stand-in hub applied the roles when the first sync notified it
             await _sync.Sync(app, dataset, _adapter);
             Assert.Single(await _server.ListIds(group, "sage.overdrive.customer.default"));
+        }
+
+        [Fact]
+        public async Task ResetThenSyncOfTheAppAdapterKeepsTheTransactionsOfEveryQuery()
+        {
+            void Sold<T>(CustomerTransaction<T> transaction, Customer customer) where T : Transaction<T>
+            {
+                transaction.CustomerReference = customer.Key;
+                transaction.Date = DateTime.Today;
+                transaction.Amount = 10;
+                transaction.Save();
+            }
+            // an invoice and a receipt: rows of the one "transaction" resource from two queries
+            var (app, dataset) = StandInCompany((f, customer) =>
+            {
+                Sold(f.SalesInvoiceFactory.Create(), customer);
+                Sold(f.ReceiptFactory.Create(), customer);
+            });
+            await _sync.Sync(app, dataset, _adapter);
+
+            await _sync.Reset(app, dataset, _adapter);
+            await _sync.Sync(app, dataset, _adapter);
+
+            var group = (string)(await Group(dataset.Identifier))["id"];
+            Assert.Equal(2, (await WorkbookIds(group, "transaction")).Length);
+            Assert.Equal(2, (await _server.ListIds(group, "sage.overdrive.transaction.default")).Length);
         }
     }
 }
