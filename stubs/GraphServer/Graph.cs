@@ -75,6 +75,7 @@ namespace GraphServer
             _graph.Map("PUT", D + ":/content", PutFile);
             _graph.Map("GET", D + ":/content", (r, c) => new Resp { Bytes = File(_store.Group(c[0]), c[1]).Content });
             _graph.Map("GET", D + ":/children", Children);
+            _graph.Map("GET", G + "/drive/root/children", Children);
             _graph.Map("DELETE", G + "/drive/root:/(.+)", DeleteFile);
             _graph.Map("POST", "/me/sendMail", (r, c) =>
             {
@@ -172,9 +173,9 @@ namespace GraphServer
         private Resp Children(Req r, string[] c)
         {
             var site = _store.Group(c[0]);
-            var prefix = c[1].Trim('/') + "/";
+            var prefix = c.Length > 1 ? c[1].Trim('/') + "/" : "";
             var entries = site.Files.Where(f => f.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).OrderBy(f => f.Key).ToList();
-            if (entries.Count == 0)
+            if (entries.Count == 0 && prefix.Length > 0)
             {
                 throw HttpError.NotFound($"Item '{c[1]}'");
             }

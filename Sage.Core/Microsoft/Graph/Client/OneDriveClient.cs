@@ -49,7 +49,9 @@ namespace Sage.Core.Microsoft.Graph.Client
 
         public async Task<IEnumerable<DriveItem>> GetChildrenAsync(SecureString token, IDriveIdentifier drive, string folder)
         {
-            var response = await Send(nameof(GetChildrenAsync), $"{drive.DrivePath}/root:/{Escape(folder.Trim('/'))}:/children", token, _HttpMethod.GET).ConfigureAwait(false);
+            // Graph names the root itself "root", an item below it "root:/<path>:"
+            string path = folder.Trim('/');
+            var response = await Send(nameof(GetChildrenAsync), path.Length == 0 ? $"{drive.DrivePath}/root/children" : $"{drive.DrivePath}/root:/{Escape(path)}:/children", token, _HttpMethod.GET).ConfigureAwait(false);
             return response?.DeserializeGroup<DriveItem>(token ?? _bearerToken, _request);
         }
 
