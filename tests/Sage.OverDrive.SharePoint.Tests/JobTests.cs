@@ -119,6 +119,9 @@ namespace Sage.OverDrive.SharePoint.Tests
             var permissions = Server.Send(HttpMethod.Get, $"/_stub/groups/{token.GroupId}/lists/{list.Title}/permissions");
             Assert.True((bool)permissions["hasUniqueRoleAssignments"]);
             Assert.Equal(new[] { "Approvers" }, permissions["roleAssignments"].Select(a => (string)a["loginName"]));
+            // a second call clears the list's own grants
+            await client.BreakAndClearPermissions(token, list);
+            Assert.Empty(Server.Send(HttpMethod.Get, $"/_stub/groups/{token.GroupId}/lists/{list.Title}/permissions")["roleAssignments"]);
 
             Assert.Contains(list.Title, (await client.GetLists(token)).Select(l => l.Title));
             await client.DeleteLists(token, new[] { list });

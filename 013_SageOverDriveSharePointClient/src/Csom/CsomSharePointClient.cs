@@ -405,7 +405,7 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
                         {
                             using (scope.StartTry())
                             {
-                                context.SPContext.Web.RoleAssignments.GetByPrincipalId(roleAssignment.PrincipalId).DeleteObject();
+                                context.SPContext.Web.Lists.GetByTitle(list.Title).RoleAssignments.GetByPrincipalId(roleAssignment.PrincipalId).DeleteObject();
                             }
 
                             using (scope.StartCatch())
