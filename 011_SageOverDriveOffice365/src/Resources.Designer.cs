@@ -75,7 +75,7 @@ namespace Sage.OverDrive.Office365 {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Applying data version upgrade to v{0}.
+        ///   Looks up a localized string similar to Applying data version upgrade to v{1}.
         /// </summary>
         internal static string UpgradedDataVersion {
             get {
