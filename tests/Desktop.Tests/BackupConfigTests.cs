@@ -43,6 +43,12 @@ namespace Desktop.Tests
 		}
 
 		[Fact]
+		public void Encrypt_FailingAfterTheHashIsMade_ReportsItsOwnError()
+		{
+			Assert.Throws<NullReferenceException>(() => Encryption.Encrypt(EncryptionLevel.Standard, new byte[] { 1 }, null));
+		}
+
+		[Fact]
 		public void RijndaelHelpers_RoundTrip()
 		{
 			byte[] key = new byte[32], iv = new byte[16];

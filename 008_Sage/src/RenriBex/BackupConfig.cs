@@ -421,7 +421,7 @@ namespace RenriBex
         // override object.GetHashCode
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (this.CompanyPath ?? string.Empty).GetHashCode();
             }
 
         #region Convenience methods
