@@ -94,7 +94,7 @@ namespace Sage.Data.Exchange.Utilities
                 UseShellExecute = false
             };
 
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
         }
 
         public void Copy()
