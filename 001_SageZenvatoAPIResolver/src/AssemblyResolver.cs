@@ -130,6 +130,7 @@ namespace Sage.Zenvato.API.Resolver
             if ((args != null) && !string.IsNullOrEmpty(args.Name))
             {
                 var parts = args.Name.Split(',');
+                bool reflectionOnly = (args.RequestingAssembly != null) && args.RequestingAssembly.ReflectionOnly;
                 var tempName = new AssemblyName(args.Name);
                 var nameTokenKey = BitConverter.ToString(tempName.GetPublicKeyToken() ?? new byte[0]);
                 foreach (var folder in m_folders)
@@ -144,7 +145,7 @@ namespace Sage.Zenvato.API.Resolver
                         if (foundAsmName.FullName == tempName.FullName)
                         {
                             Trace.WriteLine("Sage.Zenvato.API.Resolver - Assembly FullName values match exactly.  Assembly accepted.");
-                            foundAssembly = Assembly.LoadFrom(requestedAssembly);
+                            foundAssembly = reflectionOnly ? Assembly.ReflectionOnlyLoadFrom(requestedAssembly) : Assembly.LoadFrom(requestedAssembly);
                             break;
                         }
                         else
@@ -162,7 +163,7 @@ namespace Sage.Zenvato.API.Resolver
                                         && nameTokenKey.Equals(foundAsmTokenKey))
                                     {
                                         Trace.WriteLine("Assembly accepted.");
-                                        foundAssembly = Assembly.LoadFrom(requestedAssembly);
+                                        foundAssembly = reflectionOnly ? Assembly.ReflectionOnlyLoadFrom(requestedAssembly) : Assembly.LoadFrom(requestedAssembly);
                                         break;
                                     }
                                 }

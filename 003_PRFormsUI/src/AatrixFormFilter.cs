@@ -315,7 +315,10 @@ namespace PRFormsUI
 						{
 							aatrixForm.Description = strArrays[8];
 						}
-						this.m_AatrixFormArrayList.Add(aatrixForm);
+						if (strArrays.Length > 3)
+						{
+							this.m_AatrixFormArrayList.Add(aatrixForm);
+						}
 					}
 					streamReader.Close();
 					flag = true;
@@ -798,7 +801,9 @@ namespace PRFormsUI
 				this.dateTimePickerStartDate.Visible = true;
 				this.dateTimePickerEndDate.Visible = true;
 				DateTime dateTime = Convert.ToDateTime(this.m_strPAWTodaysDate);
+				this.dateTimePickerStartDate.ValueChanged -= new System.EventHandler(this.dateTimePickerStartDate_ValueChanged);
 				this.dateTimePickerStartDate.Value = dateTime;
+				this.dateTimePickerStartDate.ValueChanged += new System.EventHandler(this.dateTimePickerStartDate_ValueChanged);
 				DateTime dateTime1 = Convert.ToDateTime(this.m_strPAWTodaysDate);
 				this.dateTimePickerEndDate.Value = dateTime1;
 			}

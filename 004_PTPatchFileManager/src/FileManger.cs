@@ -27,12 +27,14 @@ namespace PTPatchFileManager
 
 			// Open the manifest file:
 			XmlSerializer ser = new XmlSerializer(typeof(Manifest));
-			StreamReader reader = new StreamReader(manifestFileName);
-			Manifest localManifest = (Manifest)ser.Deserialize(reader);
-			reader.Close();
+			Manifest localManifest;
+			using (StreamReader reader = new StreamReader(manifestFileName))
+			{
+				localManifest = (Manifest)ser.Deserialize(reader);
+			}
 
 			// Find all the files which do not match their expected checksum
-			var filesNotMatchingExpected = localManifest.File.Where(file => String.Compare(file.DirectoryKey, directoryKey) == 0)
+			var filesNotMatchingExpected = (localManifest.File ?? new ManifestFile[0]).Where(file => String.Compare(file.DirectoryKey, directoryKey) == 0)
 				.Where(file => !this.VerifyChecksum(Path.Combine(directoryPath, file.FileName), file.Checksum));
 
 			// Create the string of file names which did not match the expected
@@ -57,7 +59,7 @@ namespace PTPatchFileManager
 		public bool VerifyChecksum(string fileName, string expectedChecksum)
 		{
 			expectedChecksum = this.Cleanup(expectedChecksum);
-			return String.Compare(this.GetFileChecksum(fileName), expectedChecksum) == 0;
+			return File.Exists(this.Cleanup(fileName)) && String.Compare(this.GetFileChecksum(fileName), expectedChecksum) == 0;
 		}
 
 		/// <summary>

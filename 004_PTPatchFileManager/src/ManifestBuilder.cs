@@ -198,7 +198,7 @@ namespace PTPatchFileManager
 
 			foreach (string entryToBeRemoved in entriesToBeRemoved)
 			{
-				rtdPatchOutputFileLines.RemoveAll(entry => entry.Equals(entryToBeRemoved));
+				rtdPatchOutputFileLines.RemoveAll(entry => entry.Equals(entryToBeRemoved, StringComparison.OrdinalIgnoreCase));
 			}
 
 			rtdPatchOutputFileLines.Remove("PROGRAM_PATH,AdvisorRules.xml");

@@ -22,9 +22,11 @@ namespace PTPatchFileManager
 		/// <returns>The users intended UI action (this value is replaced in the batch file)</returns>
 		public string ShowPatchFailMessage()
 		{
-			PatchFailMessage patchFailMsg = new PatchFailMessage();
-			patchFailMsg.ShowDialog(new WindowWrapper(GetActiveWindow()));
-			return patchFailMsg.WillReboot ? "Reboot" : "Dont_Reboot";
+			using (PatchFailMessage patchFailMsg = new PatchFailMessage())
+			{
+				patchFailMsg.ShowDialog(new WindowWrapper(GetActiveWindow()));
+				return patchFailMsg.WillReboot ? "Reboot" : "Dont_Reboot";
+			}
 		}
 	}
 }

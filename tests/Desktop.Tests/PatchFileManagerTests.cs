@@ -26,7 +26,7 @@ namespace Desktop.Tests
 		}
 
 		// A program report adding one file and modifying another (its name split over two rows), and a forced file and folder.
-		ManifestBuilder BuildManifest()
+		ManifestBuilder BuildManifest(string forcedList = "PROGRAM_PATH,FORCED.TXT\r\nDATA_PATH,REPORTS\r\n")
 		{
 			ManifestBuilder builder = new ManifestBuilder();
 			builder.Init(Path.Combine(root, "rtd"), Path.Combine(root, "src"), Path.Combine(root, "work"), Path.Combine(root, "forced"));
@@ -36,7 +36,7 @@ namespace Desktop.Tests
 			Write("work/progpath/OLDFILE.DLL", "old");
 			Write("forced/FORCED.TXT", "forced");
 			Write("forced/REPORTS/A.RPT", "report");
-			Write(Path.Combine(Path.GetDirectoryName(builder.ManifestFilePath), ManifestBuilder.FORCED_FILE_LIST_FILE_NAME), "PROGRAM_PATH,FORCED.TXT\r\nDATA_PATH,REPORTS\r\n");
+			Write(Path.Combine(Path.GetDirectoryName(builder.ManifestFilePath), ManifestBuilder.FORCED_FILE_LIST_FILE_NAME), forcedList);
 
 			// Parsed twice, as a rebuild in the same working folder does.
 			builder.ParseRTDFiles();
@@ -60,6 +60,24 @@ namespace Desktop.Tests
 				Assert.Equal(new[] { "PROGRAM_PATH,NEW.DLL", "PROGRAM_PATH,OLDFILE.DLL", "PROGRAM_PATH,FORCED.TXT", "DATA_PATH," + report },
 					manifest.File.Select(file => file.DirectoryKey + "," + file.FileName));
 			}
+		}
+
+		[Fact]
+		public void ManifestBuilder_DropsAnAddedFileListedInAnotherCase()
+		{
+			Write("forced/New.dll", "new");
+			ManifestBuilder builder = this.BuildManifest("PROGRAM_PATH,New.dll\r\n");
+
+			Assert.Equal(new[] { "PROGRAM_PATH,OLDFILE.DLL", "DATA_PATH,VerInfo.ini" }, File.ReadAllLines(builder.OutputPathForRTDParsing));
+		}
+
+		[Fact]
+		public void VerifyManifestChecksums_NamesAMissingFile()
+		{
+			ManifestBuilder builder = this.BuildManifest();
+			string programPath = Path.Combine(root, "work", "progpath");
+
+			Assert.Equal(Path.Combine(programPath, "FORCED.TXT") + "|", new FileManger().VerifyManifestChecksums(builder.ManifestFilePath, "PROGRAM_PATH", programPath));
 		}
 
 		[Fact]

@@ -211,6 +211,7 @@ namespace PRFormsUI.Tests
         [InlineData("941 Quarterly", "Quarterly", 3, "2023", "10/1/2023", "12/31/2023", 3u)]
         [InlineData("Tax Liability Report", "Monthly", 1, "2024", "2/1/2024", "2/29/2024", 4u)]
         [InlineData("Tax Liability Report", "Yearly", -1, "2023", "1/1/2023", "12/31/2023", 2u)]
+        [InlineData("Tax Liability Report", "Daily", -1, "2024", "5/15/2024", "5/15/2024", 5u)]
         public void PeriodChoiceFillsDates(string formName, string frequency, int period, string year, string start, string end, uint reportPeriod)
         {
             Serve(port => new SubscriptionServer(port));
