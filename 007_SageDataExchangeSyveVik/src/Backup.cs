@@ -67,6 +67,7 @@ namespace Sage.Data.Exchange.SyveVik
             progress?.UpdateProgress(2, null, string.Format(Resources.BackingUpDataSet, Dataset.Name));
             pr.WaitForExit();
             BackupStatus backupStatus = (BackupStatus)pr.ExitCode;
+            pr.Dispose();
             if (backupStatus == BackupStatus.STATUS_OK)
             {
                 foreach (string p in Directory.EnumerateFiles(tempFolder))

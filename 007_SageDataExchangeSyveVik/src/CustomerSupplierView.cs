@@ -75,7 +75,7 @@ namespace Sage.Data.Exchange.SyveVik
             Id = SUPPLIER_DOES_NOT_EXIST_GUID;
             Code = SUPPLIER_DOES_NOT_EXIST_NAME;
             Description = SUPPLIER_DOES_NOT_EXIST_NAME;
-            LastModified = DateTime.Now.ToString(DATE_FORMAT_STRING);
+            LastModified = DateTime.UtcNow.ToString(DATE_FORMAT_STRING);
         }
         private void Initialize(dynamic myEntity)
         {

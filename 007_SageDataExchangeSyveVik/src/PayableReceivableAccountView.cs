@@ -60,7 +60,7 @@ namespace Sage.Data.Exchange.SyveVik
             Id = transactionCount.ToString();
             OverdueDescription = label;
             Initialize("Other", overDueCategory, string.Empty, agingData);
-            if (transactionType == CommonDeleteRowsTransactionType.NonTradePayable)
+            if (transactionType == CommonDeleteRowsTransactionType.PayableAccount)
             {
                 Balance = -Balance;
                 FinancialOverdue = -FinancialOverdue;

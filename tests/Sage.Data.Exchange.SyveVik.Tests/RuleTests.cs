@@ -64,6 +64,19 @@ namespace Sage.Data.Exchange.SyveVik.Tests
             }
         }
 
+        [Fact]
+        public void AnExpensePostedWithoutAFileServiceIsSavedWithoutAnAttachment()
+        {
+            using (var c = new TestCompany())
+            {
+                c.Apply("posttransaction", new JObject { ["type"] = "CashPayment", ["linkId"] = c.Cash.Key.Guid, ["accountId"] = c.Rent.Key.Guid, ["supplierId"] = "NO-SUPPLIER", ["reference"] = "R-2", ["netAmount"] = 9m });
+
+                Payment payment = c.All(f => f.PaymentFactory).Single(x => x.ReferenceNumber == "R-2");
+                Assert.Equal("Office 365 Payment|Expense|9", string.Join("|", payment.MainAddress.Name, payment.ExpenseLines.Single().Description, payment.ExpenseLines.Single().Amount));
+                Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(c.CompanyPath, "Attachments")));
+            }
+        }
+
         [Theory]
         [InlineData("Dr. Jane Q. Public, Jr.", "Dr|Jane|Q|Public|Jr", "Dr. Jane Q. Public, Jr")]
         [InlineData("Cher", "|Cher|||", "Cher ")]
@@ -111,6 +124,30 @@ namespace Sage.Data.Exchange.SyveVik.Tests
                 JArray receivable = c.Run(new ReceivableQuery(c.App));
                 Assert.Equal(new[] { -20m, 50m, 0m }, receivable.Skip(receivable.Count - 3).Select(r => (decimal)r["overdue"]));
                 Assert.Equal($"({TestCompany.Today:yyyy-MM},Over1)", (string)receivable.Last(r => (string)r["period"] == "Over1")["id"]);
+            }
+        }
+
+        [Fact]
+        public void ThePayableOtherRowsHaveTheSignOfTheSupplierRows()
+        {
+            using (var c = new TestCompany())
+            {
+                Company company = c.Open();
+                for (int i = 1; i <= 6; i++)
+                {
+                    Vendor vendor = company.Factories.VendorFactory.Create();
+                    vendor.ID = vendor.Name = "V" + i;
+                    vendor.Save();
+                    PurchaseInvoice invoice = company.Factories.PurchaseInvoiceFactory.Create();
+                    invoice.VendorReference = vendor.Key;
+                    invoice.Date = invoice.DateDue = TestCompany.Today;
+                    invoice.Amount = invoice.AmountDue = i;
+                    invoice.Save();
+                }
+                company.Close();
+
+                JArray rows = c.Run(new PayableAccountQuery(c.App));
+                Assert.Equal("V6=6,Other=3", string.Join(",", rows.Where(r => (string)r["Period"] == "Over0" && ((string)r["code"] == "V6" || (string)r["code"] == "Other")).Select(r => r["code"] + "=" + (decimal)r["overdue"])));
             }
         }
 

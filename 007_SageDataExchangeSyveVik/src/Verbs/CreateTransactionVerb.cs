@@ -115,7 +115,7 @@ namespace Sage.Data.Exchange.SyveVik.Verbs
                 error.WriteError("Unable to download attachment for " + myVerbView.Reference + " : " + ex.Message);
                 return false;
             }
-            return true;
+            return newSage50AttachmentFullPath != String.Empty;
         }
     }
 }

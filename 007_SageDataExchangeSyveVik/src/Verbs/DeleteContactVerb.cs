@@ -30,12 +30,12 @@ namespace Sage.Data.Exchange.SyveVik.Verbs
 
             dynamic parent = ContactHelper.GetSage50ParentEntity(contactView.LinkType, contactView.LinkId, company);
             var contactKey = EntityReference.Create<Contact>(new System.Guid(contactView.Id));
-            var contact = company.Factories.ContactFactory.Load(contactKey);
+            var contact = parent.Contacts.GetItemByKey(contactKey);
             if (contact == null)
             {
                 return;
             }
-            parent.Contacts.GetItemByKey(contactKey).MarkForDeletion();
+            contact.MarkForDeletion();
             parent.Save();
         }
     }
