@@ -30,7 +30,7 @@ namespace Microsoft.SharePoint.Client
         public void Dispose() => _onDispose?.Invoke();
     }
 
-    public class ClientRuntimeContext
+    public class ClientRuntimeContext : IDisposable
     {
         private const string ServerUriSetting = "Microsoft.SharePoint.Client.ServerUri";
 
@@ -46,6 +46,8 @@ namespace Microsoft.SharePoint.Client
         }
 
         public string Url { get; }
+
+        public void Dispose() { }
 
         public event EventHandler<WebRequestEventArgs> ExecutingWebRequest;
 

@@ -89,9 +89,9 @@ namespace Sage.OverDrive.SharePoint.Tests
         protected Task Sync() => DataSync.Sync(App, Dataset, Adapter);
 
         /// <summary>A SharePoint client and token over a connectivity context of the adapter, as its contexts build them.</summary>
-        protected async Task<(ISharePointClient, MicrosoftApiToken)> Connect()
+        protected async Task<(ISharePointClient, MicrosoftApiToken)> Connect(IDataset dataset = null)
         {
-            var context = new DataContext(Adapter, Adapter, Dataset);
+            var context = new DataContext(Adapter, Adapter, dataset ?? Dataset);
             context.ConnectivityContext = await Adapter.GetConnectivityContext(context);
             var graph = context.ConnectivityContext.GetOffice365Context().GraphContext;
             return (new DefaultSharePointClientFactory().Create(new GraphRequest(new GraphRetryStrategy()), null, graph.HostName, graph.RootSiteName), await new MicrosoftApiToken(context).GetToken());

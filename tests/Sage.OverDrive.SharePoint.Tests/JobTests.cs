@@ -4,7 +4,11 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Sage.Core.Common.Security;
+using Sage.Core.Microsoft.Graph.Client;
 using Sage.OverDrive.SharePoint.Client;
+using Sage.OverDrive.SharePoint.Client.Csom;
+using Sage.OverDrive.SharePoint.Client.Graph;
+using Sage.OverDrive.SharePoint.Client.SharePoint;
 using Xunit;
 using Config = Sage.Core.Microsoft.Graph.Entities.Config;
 using Field = Sage.OverDrive.SharePoint.Client.Field;
@@ -126,6 +130,51 @@ namespace Sage.OverDrive.SharePoint.Tests
             Assert.Contains(list.Title, (await client.GetLists(token)).Select(l => l.Title));
             await client.DeleteLists(token, new[] { list });
             Assert.DoesNotContain(list.Title, Server.Lists(Dataset));
+        }
+
+        private static readonly Common.List IdsList = new Common.List { Title = "sage.overdrive.ids.default", PrimaryKeyFieldName = "od_id", Fields = new[] { new Field { Title = "od_id", DataType = typeof(string) }, new Field { Title = "od_n", DataType = typeof(int) } } };
+
+        private static GraphSharePointClient GraphClient() => new GraphSharePointClient(new GraphRequest(new GraphRetryStrategy()), null, GraphConfig.GraphApiUri, GraphConfig.GraphApiVersion);
+
+        private static Common.ListItem[] Items(params (string Id, int N)[] items) =>
+            items.Select(i => new Common.ListItem { Values = new Dictionary<string, object> { ["od_id"] = i.Id, ["od_n"] = i.N } }).ToArray();
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task AClientReadsItsOwnAddsAndDeletesOnTheNextCall(bool csom)
+        {
+            var (client, token) = await Connect();
+            var csomClient = new CsomSharePointClient(((SharePointClient)client).HostName, ((SharePointClient)client).SiteName);
+            var graphClient = GraphClient();
+            Task Upsert(params (string, int)[] items) => csom ? csomClient.UpsertItems(token, IdsList, Items(items)) : graphClient.UpsertItems(token, IdsList, Items(items));
+            await client.EnsureListPresent(token, IdsList);
+
+            await Upsert(("a", 1));
+            await Upsert(("a", 2), ("b", 3));
+            await (csom ? csomClient.Delete(token, IdsList, new[] { "b" }) : graphClient.Delete(token, IdsList, new[] { "b" }));
+            await Upsert(("b", 4));
+
+            Assert.Equal(new[] { "a2", "b4" }, Server.Items(Dataset, IdsList.Title).Select(i => $"{i["od_id"]}{i["od_n"]}").OrderBy(r => r));
+        }
+
+        [Fact]
+        public async Task AGraphClientKeepsTheIdsOfEachGroupsListApart()
+        {
+            var other = new Sage.Data.Exchange.Common.Dataset(Guid.NewGuid().ToString("N"), "Other", "Company", null, null, false);
+            var (client, token) = await Connect();
+            var (_, otherToken) = await Connect(other);
+            var graphClient = GraphClient();
+            await client.EnsureListPresent(token, IdsList);
+            await client.EnsureListPresent(otherToken, IdsList);
+            await client.AddItems(token, IdsList, Items(("a", 1)));
+
+            // the first group's map is read by the update, and the second group's list has the same title
+            await graphClient.UpsertItems(token, IdsList, Items(("a", 2)));
+            await graphClient.UpsertItems(otherToken, IdsList, Items(("a", 3)));
+
+            Assert.Equal(2, (int)(long)Server.Items(Dataset, IdsList.Title).Single()["od_n"]);
+            Assert.Equal(3, (int)(long)Server.Items(other, IdsList.Title).Single()["od_n"]);
         }
 
         [Theory]

@@ -93,6 +93,8 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
 				this.Log(string.Format("Did NOT complete after {0} requests", _requestCount));
 				_isComplete = true;
 			}
+
+			this.SPContext.Dispose();
 		}
 
 		public void ExecuteWithRetry()

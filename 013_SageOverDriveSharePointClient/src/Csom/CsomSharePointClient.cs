@@ -169,6 +169,7 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
                     context.ExecuteWithRetry();
                 },
                 DefaultPageSize);
+            _currentIdMapListTitle = null;
             return Task.FromResult(false);
         }
 
@@ -243,6 +244,7 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
                     context.ExecuteWithRetry();
                 },
                 DefaultPageSize);
+            _currentIdMapListTitle = null;
             return Task.FromResult(false);
         }
 
@@ -296,6 +298,7 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
                     context.ExecuteWithRetry();
                 },
                 pageSize: DefaultPageSize);
+            _currentIdMapListTitle = null;
             return Task.FromResult(false);
         }
 
@@ -594,6 +597,7 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
                     context.ExecuteWithRetry();
                 },
                 pageSize: DefaultPageSize);
+            _currentIdMapListTitle = null;
         }
 
         private IEnumerable<Microsoft.SharePoint.Client.ListItem> GetAllSPItems(string _sharePointToken, List list, int maxRows = SharePointQueryRowLimit)

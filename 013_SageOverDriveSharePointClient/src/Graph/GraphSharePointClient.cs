@@ -77,6 +77,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
                     var exists = await ItemExists(microsoftApiToken, list, "od_id", id);
                     return !exists;
                 });
+            _currentIdMapListTitle = null;
         }
 
         public async Task Delete(MicrosoftApiToken microsoftApiToken, List list, IEnumerable<string> idsToDelete)
@@ -114,6 +115,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
                     var exists = await ItemExists(microsoftApiToken, list, "od_id", id);
                     return exists;
                 });
+            _currentIdMapListTitle = null;
         }
 
         public async Task DeleteExcept(MicrosoftApiToken microsoftApiToken, List list, IEnumerable<string> idsToKeep)
@@ -144,6 +146,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
                     var list = await GetListByTitle(microsoftApiToken, item.Title);
                     return list != null;
                 });
+            _currentIdMapListTitle = null;
         }
 
         public async Task<UpsertListResult> EnsureListPresent(MicrosoftApiToken microsoftApiToken, List list)
@@ -575,10 +578,10 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
         {
             return await ReauthenticateIfRequired(microsoftApiToken, async () =>
             {
-                if (_currentIdMapListTitle != list.Title)
+                if (_currentIdMapListTitle != $"{microsoftApiToken.GroupId}/{list.Title}")
                 {
                     _currentIdMap = await LoadFullIdMap(microsoftApiToken, list);
-                    _currentIdMapListTitle = list.Title;
+                    _currentIdMapListTitle = $"{microsoftApiToken.GroupId}/{list.Title}";
                 }
                 return _currentIdMap;
             });
@@ -614,6 +617,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
                     await DeleteItem(microsoftApiToken, list.Title, id);
                 }
             }
+            _currentIdMapListTitle = null;
         }
 
         private async Task<Core.Microsoft.Graph.Entities.ListItem> GetItemById(MicrosoftApiToken microsoftApiToken, string title, int id)
@@ -682,7 +686,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
                 case "System.Byte":
                 case "System.SByte":
                 case "System.Double":
-                case "System.Float":
+                case "System.Single":
                 case "System.Decimal":
                     {
                         newField.Number = new NumberColumn();
