@@ -11,6 +11,7 @@ using Sage.Data.Exchange.Common;
 using Sage.Data.Exchange.Engine;
 using Sage.Data.Exchange.GraphExcelAPI.Common;
 using Sage.Data.Exchange.Model;
+using Sage.OverDrive.MultiAdapter;
 using Sage.Zenvato.API;
 using Xunit;
 
@@ -133,6 +134,39 @@ namespace Sage.OverDrive.Office365.Tests
             Assert.Empty(await _server.ListIds(group, Inbox));
         }
 
+        /// <summary>An inner upload that completes what it is given</summary>
+        private class CompletingUpload : IDataSyncUploadContext
+        {
+            public Task UploadResults(IEnumerable<IResult> results)
+            {
+                foreach (var result in results)
+                {
+                    result.OnUploadComplete();
+                }
+                return Task.FromResult(0);
+            }
+
+            public Task Complete() => Task.FromResult(0);
+        }
+
+        /// <summary>The adapter's upload over a completing inner upload for each contained adapter</summary>
+        private class UploadOverCompleting : MultiUploadContext
+        {
+            public UploadOverCompleting(MultiConnectivityAdapter adapter) : base(adapter, null)
+            {
+                AdapterContexts = new IDataSyncUploadContext[] { new CompletingUpload(), new CompletingUpload() };
+            }
+        }
+
+        [Fact]
+        public async Task AVerbResultIsCompletedByTheVerbEnabledAdapterAlone()
+        {
+            var verb = new VerbResult();
+            await new UploadOverCompleting((MultiConnectivityAdapter)_adapter).UploadResults(new[] { verb });
+
+            Assert.True(verb.Completed);
+        }
+
         [Fact]
         public async Task ResetClearsWorkbooksAndLists()
         {
@@ -218,6 +252,19 @@ namespace Sage.OverDrive.Office365.Tests
 
             var metadata = JObject.Parse(Encoding.UTF8.GetString(await _server.GetFile(group, "sageData/_groupMetadata.txt")));
             Assert.Equal(new object[] { "1.2.0.0", roles, reset }, new object[] { (string)metadata["Version"], (bool?)metadata["IsRolesEnabled"] == true, await _server.GetFile(group, "sageData/old.xlsx") == null });
+        }
+
+        [Fact]
+        public async Task AGroupUpgradeThatFailedIsTriedAgainByTheNextFileListing()
+        {
+            var group = await CreateGroup("1.1.0.0");
+            await _server.Json("POST", "/_stub/fail", new { status = 500, count = 1, path = "_groupMetadata" });
+
+            Assert.NotNull(await Record.ExceptionAsync(() => _sync.ListFiles(_app, Company.Dataset, _adapter, "sageData")));
+            await Record.ExceptionAsync(() => _sync.ListFiles(_app, Company.Dataset, _adapter, "sageData"));
+
+            var metadata = JObject.Parse(Encoding.UTF8.GetString(await _server.GetFile(group, "sageData/_groupMetadata.txt")));
+            Assert.Equal("1.2.0.0", (string)metadata["Version"]);
         }
 
         [Fact]

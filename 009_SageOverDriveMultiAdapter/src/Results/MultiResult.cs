@@ -1,3 +1,4 @@
+using System.Linq;
 using Sage.Data.Exchange.Model;
 
 namespace Sage.OverDrive.MultiAdapter.Results
@@ -18,7 +19,8 @@ namespace Sage.OverDrive.MultiAdapter.Results
             Context = context;
             Result = result;
 
-            _adapterCount = Context.Adapter.ContainedAdapters.Length;
+            // a verb result goes only to the contexts of the verb-enabled adapters
+            _adapterCount = result is IVerbResult ? Context.Adapter.GetVerbEnabledAdapterIds().Count() : Context.Adapter.ContainedAdapters.Length;
         }
 
         public MultiUploadContext Context { get; }

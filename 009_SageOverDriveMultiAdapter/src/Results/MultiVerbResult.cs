@@ -57,19 +57,19 @@ namespace Sage.OverDrive.MultiAdapter.Results
         public string Location
         {
             get { return (Result as IVerbResultWithContext)?.Location; }
-            set { (Result as IVerbResultWithContext).Location = value; }
+            set { if (Result is IVerbResultWithContext withContext) withContext.Location = value; }
         }
 
         public VerbEnvelope VerbEnvelope
         {
             get { return (Result as IVerbResultWithContext)?.VerbEnvelope; }
-            set { (Result as IVerbResultWithContext).VerbEnvelope = value; }
+            set { if (Result is IVerbResultWithContext withContext) withContext.VerbEnvelope = value; }
         }
 
         public string VerbSource
         {
             get { return (Result as IVerbResultWithContext)?.VerbSource; }
-            set { (Result as IVerbResultWithContext).VerbSource = value; }
+            set { if (Result is IVerbResultWithContext withContext) withContext.VerbSource = value; }
         }
     }
 }
