@@ -50,6 +50,8 @@ namespace Sage.OverDrive.Office365
         public async Task Reauthenticate()
         {
             GraphBearerToken = await OfficeConfigHelper.GetToken(ObjectStore, DataContext.Dataset);
+            // the retry client holds the token it was made with
+            _retryOneDriveClient = null;
         }
 
         protected virtual async Task OnInitialise(IServiceProvider serviceProvider)

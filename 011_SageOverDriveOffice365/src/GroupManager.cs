@@ -53,8 +53,8 @@ namespace Sage.OverDrive.Office365
                 var groupId = await _excelClient.GetOrInitializeGroupAsync<SageApplicationMetadata>(bearerToken, name, globalIdentifier, installId, metadata);
 
 
-                _groupMappings.Add(localId, groupId);
                 await ProcessGroupForOverDrive(bearerToken, dataset, groupId);
+                _groupMappings.Add(localId, groupId);
 
                 return groupId;
             }

@@ -29,7 +29,7 @@ namespace Sage.OverDrive.Office365
 
         public void Dispose()
         {
-            SyncState.Save();
+            SyncState?.Save();
         }
 
         public async Task Initialise(IServiceProvider serviceProvider, bool isResetting)

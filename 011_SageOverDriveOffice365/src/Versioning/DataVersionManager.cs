@@ -139,6 +139,8 @@ namespace Sage.OverDrive.Office365.Versioning
             {
                 SourceVersion = new Version(this.CurrentVersionMetadata.Version);
             }
+
+            IsRoleEnabled = this.CurrentVersionMetadata.IsRolesEnabled;
         }
 
         /// <summary>
