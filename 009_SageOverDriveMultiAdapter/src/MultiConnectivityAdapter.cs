@@ -171,23 +171,13 @@ namespace Sage.OverDrive.MultiAdapter
     {
       Services = serviceProvider;
       var contextBuilder = new ContextType[Count];
-      try
+      for (int i = 0; i < Count; ++i)
       {
-        for (int i = 0; i < Count; ++i)
-        {
-          var adapter = Adapter.ContainedAdapters[i];
+        var adapter = Adapter.ContainedAdapters[i];
 
-          var context = await GetInitializedContext(adapter, serviceProvider);
+        var context = await GetInitializedContext(adapter, serviceProvider);
 
-          contextBuilder[i] = context;
-        }
-      }
-      catch
-      {
-        // the contexts created before the failure are disposed, as the caller never gets this one
-        AdapterContexts = contextBuilder;
-        await DisposeAsync();
-        throw;
+        contextBuilder[i] = context;
       }
 
       AdapterContexts = contextBuilder;
