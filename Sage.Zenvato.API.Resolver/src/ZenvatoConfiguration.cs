@@ -42,7 +42,7 @@ namespace Sage.Zenvato.API.Resolver
         {
             get
             {
-                if (String.IsNullOrEmpty(s_programPath) && String.IsNullOrEmpty(s_programPath))
+                if (String.IsNullOrEmpty(s_programPath))
                 {
                     s_programPath = GetProgramPathFromINI();
                 }
