@@ -38,14 +38,14 @@ namespace Sage.OverDrive.SharePoint
                     await RefreshGraphSharePointToken();
                 }
             
-            MicrosoftApiToken MicrosoftApiToken = new MicrosoftApiToken(Context);
+            MicrosoftApiToken apiToken = new MicrosoftApiToken(Context);
 
-                MicrosoftApiToken.SharePointBearerTokenString = await GraphContextProvider.GetSharePointToken();
+                apiToken.SharePointBearerTokenString = await GraphContextProvider.GetSharePointToken();
                
-                MicrosoftApiToken.GraphBearerTokenString = SecureStringHelper.convertToUnSecureString(GraphContextProvider.GraphBearerToken);
+                apiToken.GraphBearerTokenString = SecureStringHelper.convertToUnSecureString(GraphContextProvider.GraphBearerToken);
 
 
-            return MicrosoftApiToken;
+            return apiToken;
         }
 
         public async Task ForceRefresh()
