@@ -69,7 +69,6 @@ namespace PTPatchFileManager
 		/// <returns>A string containing the checksum</returns>
 		public string GetFileChecksum(string fileName)
 		{
-			string checksum = string.Empty;
 			fileName = this.Cleanup(fileName);
 
 			return this.CalculateChecksum(fileName);

@@ -150,7 +150,6 @@ namespace PTPatchFileManager
 					.Where((line, index) => index >= 34 && line != LINE_SEPARATOR && line != TABLE_BOTTOME_LINE &&
 											line != EMPTY_LINE && !string.IsNullOrEmpty(line.Trim()));
 
-			int totalCount = rtdInformation.ToList().Count;
 			List<TableEntry> allEntries = new List<TableEntry>();
 			// de-couple one line at a time, and deal with the dirty data
 			foreach (string fileInformation in rtdInformation)
