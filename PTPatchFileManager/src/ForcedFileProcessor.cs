@@ -165,8 +165,7 @@ namespace PTPatchFileManager
 		/// <param name="fullPath">Full file path</param>
 		private static void AddFileInformation(List<string> forcedFiles, string directoryKey, string filePath, string fullPath)
 		{
-			string fileContent = string.Format("{0},{1},{2}", directoryKey, filePath, fullPath);
-			forcedFiles.Add(fileContent);
+			forcedFiles.Add(string.Format("{0},{1},{2}", directoryKey, filePath, fullPath));
 		}
 
 		/// <summary>

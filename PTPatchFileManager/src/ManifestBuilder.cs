@@ -190,8 +190,7 @@ namespace PTPatchFileManager
 					
 					if (!string.IsNullOrEmpty(path))
 					{
-						string fullPath = folderKey + "," + path;
-						entriesToBeRemoved.Add(fullPath);
+						entriesToBeRemoved.Add(folderKey + "," + path);
 					}
 				}
 			}
