@@ -190,8 +190,8 @@ namespace PTPatchFileManager
 				if (endOfDirectory > 0)
 				{
 					string directoryStructure = entryValues[1].Substring(0, endOfDirectory);
-					string fullDirectoryPath = string.Format(MAKEDIR, System.IO.Path.Combine(forcedFilePath, directoryStructure));
-					forcedFileCommands.AppendLine(fullDirectoryPath);
+					string makeDirectoryCommand = string.Format(MAKEDIR, System.IO.Path.Combine(forcedFilePath, directoryStructure));
+					forcedFileCommands.AppendLine(makeDirectoryCommand);
 				}
 			}
 		}
