@@ -11,7 +11,7 @@ namespace PTPatchFileManager
 		/// </summary>
 		/// <returns>Handle to the current active window</returns>
 		[DllImport("user32.dll")]
-		static extern global::System.IntPtr GetActiveWindow();
+		static extern IntPtr GetActiveWindow();
 
 		/// <summary>
 		/// Creates the patch fail attempt message if the patch fails twice.
