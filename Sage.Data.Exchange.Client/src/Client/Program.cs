@@ -79,7 +79,7 @@ namespace Sage.Data.Exchange.Client
                         string.Format(Properties.Resources.EngineNotFound, processedArgs.EngineType));
                 }
 
-                InternalEngineInvoker invoker = new InternalEngineInvoker(engine, processedArgs.Operation.ToString());
+                InternalEngineInvoker invoker = new InternalEngineInvoker(engine, processedArgs.Operation);
 
                 var parameters = ConstructParameters(coreEngine, processedArgs, invoker);
                 ILogWriter logWriter = coreEngine.GetService<ILogWriter>();
@@ -144,7 +144,7 @@ namespace Sage.Data.Exchange.Client
                 Duration = elapsedTime,
                 Dataset = processedArgs.Dataset,
                 EngineType = processedArgs.EngineType,
-                Operation = processedArgs.Operation.ToString(),
+                Operation = processedArgs.Operation,
                 Message = GetMessage(processedArgs, ex),
                 Severity = GetSeverity(processedArgs, ex),
                 StackTrace = GetStackTrace(processedArgs, ex),
