@@ -77,7 +77,7 @@ namespace Sage.Data.Exchange.GraphExcelAPI.Common
 
                 var header = sheet.Row(1).CellsUsed().ToList();
                 return sheet.RowsUsed().Skip(1)
-                    .Select(row => new JObject(header.Select(name => new JProperty(name.GetString(), JToken.FromObject(row.Cell(name.Address.ColumnNumber).Value)))))
+                    .Select(row => new JObject(header.Select(headerCell => new JProperty(headerCell.GetString(), JToken.FromObject(row.Cell(headerCell.Address.ColumnNumber).Value)))))
                     .ToList();
             }
         }
