@@ -16,7 +16,7 @@ namespace Sage.Data.Exchange.GraphExcelAPI.Common
                 OverDriveSchema.excelExtension);
         }
 
-        private static object GetSuffix(SecurityCategory securityCategory)
+        private static string GetSuffix(SecurityCategory securityCategory)
         {
             if (securityCategory == null) { return SecurityCategory.Default.Suffix; }
             else { return securityCategory.Suffix; }
