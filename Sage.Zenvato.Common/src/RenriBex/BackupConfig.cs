@@ -309,17 +309,17 @@ namespace RenriBex
             nodeCompany.Attributes.Append(attribute);
             nodeCompany.Attributes.Append(attribute2);
 
-            string ipaddress = null;
+            string uncPath = null;
 
             // Make a valid UNC path for the company and backup paths.
             XmlElement nodeCompanyPath = m_doc.CreateElement(AutomaticBackupXMLTags.CompanyPath.ToString());
-            ipaddress = MakeUNCPath(CompanyPath);
-            XmlText companyPath = m_doc.CreateTextNode(ipaddress);
+            uncPath = MakeUNCPath(CompanyPath);
+            XmlText companyPath = m_doc.CreateTextNode(uncPath);
             nodeCompanyPath.AppendChild(companyPath);
 
             XmlElement nodeBackupPath = m_doc.CreateElement(AutomaticBackupXMLTags.BackupPath.ToString());
-            ipaddress = MakeUNCPath(BackupPath);
-            XmlText backupPath = m_doc.CreateTextNode(ipaddress);
+            uncPath = MakeUNCPath(BackupPath);
+            XmlText backupPath = m_doc.CreateTextNode(uncPath);
             nodeBackupPath.AppendChild(backupPath);
 
             XmlElement nodeIncludeCompanyName = m_doc.CreateElement(AutomaticBackupXMLTags.IncludeCompanyName.ToString());

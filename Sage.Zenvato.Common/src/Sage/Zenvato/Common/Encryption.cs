@@ -407,9 +407,9 @@ namespace Sage.Zenvato.Common
 		/// <returns>Returns the decrypted string</returns>
 		public static string DecryptBase64StringWithRijndael(string value, byte[] key, byte[] iv)
 		{
-			RijndaelManaged rm = new RijndaelManaged();
+			RijndaelManaged cryptoProvider = new RijndaelManaged();
 			byte[] decodedValue = Convert.FromBase64String(value);
-			byte[] decodedResult = RijndaelDecryptHelper(rm, decodedValue, key, iv);
+			byte[] decodedResult = RijndaelDecryptHelper(cryptoProvider, decodedValue, key, iv);
 			return Encoding.UTF8.GetString(decodedResult);
 		}
 
