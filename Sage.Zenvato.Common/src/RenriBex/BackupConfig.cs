@@ -488,8 +488,7 @@ namespace RenriBex
 
         private string BackupExistModeEnumToString(BackupExistModeEnum backupExistMode)
         {
-            string ToReturn = backupExistMode.ToString();
-            return ToReturn;
+            return backupExistMode.ToString();
         }
 
         private string BoolToString(bool boolean)

@@ -324,7 +324,7 @@ namespace Sage.Zenvato.Common
 				encryptedValueBytes = Encrypt(level, valueBytes, keyBytes);
 			}
 
-			int len = (int)(1.33333333333333333333 * (double)encryptedValueBytes.Length);
+			int len = (int)(1.33333333333333333333 * encryptedValueBytes.Length);
 			if (len % 4 != 0)
 			{
 				len = len + (4 - (len % 4));
