@@ -154,15 +154,15 @@ namespace Sage.OverDrive.MultiAdapter
     {
       for (int i = 0; i < this.Count; ++i)
       {
-        var adapterDownloadContext = AdapterContexts[i];
+        var adapterContext = AdapterContexts[i];
 
-        if (adapterDownloadContext is IDisposableAsync disposable)
+        if (adapterContext is IDisposableAsync disposable)
         {
           await disposable.DisposeAsync();
         }
-        else if (adapterDownloadContext is IDisposable consumer)
+        else if (adapterContext is IDisposable syncDisposable)
         {
-          consumer.Dispose();
+          syncDisposable.Dispose();
         }
       }
     }
