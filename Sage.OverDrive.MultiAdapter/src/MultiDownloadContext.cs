@@ -53,9 +53,7 @@ namespace Sage.OverDrive.MultiAdapter
                 jsonWriter.WriteEndArray();
 
                 // combine the results into a json array
-                var downloads = writer.ToString();
-
-                return downloads;
+                return writer.ToString();
             }
         }
 
