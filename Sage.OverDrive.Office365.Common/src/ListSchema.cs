@@ -25,8 +25,8 @@ namespace Sage.OverDrive.Office365
         {
             if (string.IsNullOrEmpty(location))
             {
-                var f = isRequest ? OverDriveSchema.verbRequestSuffix : OverDriveSchema.verbResponseSuffix;
-                return GetListName($"{OverDriveSchema.verbs}{f}", SecurityCategory.Default);
+                var suffix = isRequest ? OverDriveSchema.verbRequestSuffix : OverDriveSchema.verbResponseSuffix;
+                return GetListName($"{OverDriveSchema.verbs}{suffix}", SecurityCategory.Default);
             }
             else
                 if (isRequest) return GetListName($"{OverDriveSchema.verbs}{location}", SecurityCategory.Default);
