@@ -12,8 +12,7 @@ namespace Sage.OverDrive.Office365
 
         public static ObjectSchema GetVerbsCombinedSchema()
         {
-            ObjectSchema schema = new ObjectSchema { Name = OverDriveSchema.verbs };
-            return schema;
+            return new ObjectSchema { Name = OverDriveSchema.verbs };
         }
 
         public static ObjectSchema GetVerbSchema()
