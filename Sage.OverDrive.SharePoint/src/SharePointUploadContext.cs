@@ -76,10 +76,10 @@ namespace Sage.OverDrive.SharePoint
             _currentSchema = newSchema;
             if (_currentSchema != null)
             {
-                var definition = await SchemaManager.UpsertList(microsoftApiToken, Context.PushMode, _currentSchema);
+                var upsertListResult = await SchemaManager.UpsertList(microsoftApiToken, Context.PushMode, _currentSchema);
 
-                Changed = definition.Item1;
-                List = definition.Item2;
+                Changed = upsertListResult.Item1;
+                List = upsertListResult.Item2;
 
                 if (Context.PushMode != DataSyncPushMode.Push &&
                     Changed == UpsertListResult.Created)
@@ -147,9 +147,9 @@ namespace Sage.OverDrive.SharePoint
             }
         }
 
-        private void FinishResults(IEnumerable<IResult> enumerable)
+        private void FinishResults(IEnumerable<IResult> results)
         {
-            foreach (var result in enumerable)
+            foreach (var result in results)
             {
                 result.OnUploadComplete();
             }
@@ -240,13 +240,13 @@ namespace Sage.OverDrive.SharePoint
 
             if (result is IVerbResultWithContext resultWithContext)
             {
-                var envolope = resultWithContext.VerbEnvelope;
+                var envelope = resultWithContext.VerbEnvelope;
 
-                listItem.Values["userId"] = envolope.UserId;
-                listItem.Values["extensionProperties"] = envolope.ExtensionProperties?.ToString();
-                listItem.Values["hash"] = envolope.Hash;
-                listItem.Values["verb"] = envolope.Verb;
-                listItem.Values["created"] = envolope.Created;
+                listItem.Values["userId"] = envelope.UserId;
+                listItem.Values["extensionProperties"] = envelope.ExtensionProperties?.ToString();
+                listItem.Values["hash"] = envelope.Hash;
+                listItem.Values["verb"] = envelope.Verb;
+                listItem.Values["created"] = envelope.Created;
             }
 
             listItem.Values["lastModified"] = System.DateTime.UtcNow.ToString("u");
@@ -313,14 +313,14 @@ namespace Sage.OverDrive.SharePoint
             await UpsertItems(microsoftApiToken, result.Schema, list, result.ExistingJsonArray);
         }
 
-        private async Task UpsertItems(MicrosoftApiToken microsoftApiToken, ObjectSchema schema, List list, string array)
+        private async Task UpsertItems(MicrosoftApiToken microsoftApiToken, ObjectSchema schema, List list, string jsonArray)
         {
-            if (array == EmptyJsonArray)
+            if (jsonArray == EmptyJsonArray)
             {
                 return;
             }
 
-            var parsed = JArray.Parse(array);
+            var parsed = JArray.Parse(jsonArray);
 
             var keyName = schema.Key?.Name;
             if (keyName != null)
@@ -331,7 +331,7 @@ namespace Sage.OverDrive.SharePoint
                 }
             }
 
-            var works = ApplyPrivateDeltas(schema, parsed, out var insertArray, out var toUpdateArray, out var toDeleteArray);
+            var worker = ApplyPrivateDeltas(schema, parsed, out var insertArray, out var toUpdateArray, out var toDeleteArray);
 
             if (insertArray.Any())
             {
@@ -366,15 +366,15 @@ namespace Sage.OverDrive.SharePoint
                 await SharePointClient.Delete(microsoftApiToken, list, deleteItems);
             }
 
-            works.SaveState();
+            worker.SaveState();
         }
 
         private ProcessDeltasWorker ApplyPrivateDeltas(ObjectSchema schema, JArray parsed, out JArray toInsert, out JArray toUpdate, out JArray toDelete)
         {
             var context = GetDataContext(schema);
-            var work = new ProcessDeltasWorker(ServiceProvider, context, context.Query, null);
+            var worker = new ProcessDeltasWorker(ServiceProvider, context, context.Query, null);
 
-            var result = work.Process(schema, parsed, false);
+            var result = worker.Process(schema, parsed, false);
 
             toInsert = new JArray();
             toDelete = new JArray();
@@ -387,14 +387,14 @@ namespace Sage.OverDrive.SharePoint
 
             foreach (JObject item in result.ExistingArray)
             {
-                if (item.TryGetValue("isDeleted", out var a) && IsTruthy(a.ToString()))
+                if (item.TryGetValue("isDeleted", out var isDeleted) && IsTruthy(isDeleted.ToString()))
                 {
                     toDelete.Add(item);
                 }
                 else { toUpdate.Add(item); }
             }
 
-            return work;
+            return worker;
         }
 
         private DataContext GetDataContext(ObjectSchema schema)
