@@ -17,6 +17,7 @@ using Sage.Data.Exchange;
 using Sage.Data.Exchange.Model;
 using Sage.OverDrive.Office365;
 using Sage.OverDrive.SharePoint.Client;
+using Sage.OverDrive.SharePoint.Schema;
 
 namespace Sage.OverDrive.SharePoint {
   class SharePointDownloadContext : SharePointBaseContext, IDataSyncDownloadContext {
@@ -44,7 +45,7 @@ namespace Sage.OverDrive.SharePoint {
       // need to record protection so as we will not delete it should it
       // not be stale or in the right form
       if (Context.PushMode != DataSyncPushMode.Receive && result == UpsertListResult.Created) {
-        Office365Context.SyncState.AddProtectedResource(schema, "List");
+        Office365Context.SyncState.AddProtectedResource(schema, SyncResourceKinds.List);
       }
 
       // We just created the inbox where no inbox existed before or
@@ -55,7 +56,7 @@ namespace Sage.OverDrive.SharePoint {
 
       // Passes 5000 along with the list; an empty result returns the same empty array as the Created
       // case.
-      var allItems = await SharePointClient.GetAllItems(microsoftApiToken, list, 5000);
+      var allItems = await SharePointClient.GetAllItems(microsoftApiToken, list, Client.SharePoint.SharePointClient.SharePointQueryRowLimit);
       if (!allItems.Any()) {
         return EmptyJsonArray;
       }
@@ -89,7 +90,7 @@ namespace Sage.OverDrive.SharePoint {
       // need to record protection so as we will not delete it should it
       // not be stale or in the right form
       if (Context.PushMode != DataSyncPushMode.Receive && result == UpsertListResult.Created) {
-        Office365Context.SyncState.AddProtectedResource(schema, "List");
+        Office365Context.SyncState.AddProtectedResource(schema, SyncResourceKinds.List);
       }
     }
 
@@ -106,8 +107,8 @@ namespace Sage.OverDrive.SharePoint {
       // with od_id 7, od_payload {"a":1} and Title yields id 7 and payload as a nested object, and
       // Title is left out.
       foreach (var pair in item.Values) {
-        if (pair.Key.StartsWith("od_")) {
-          string name = pair.Key.Substring("od_".Length);
+        if (pair.Key.StartsWith(SharePointSchemaManager.FieldPrefix)) {
+          string name = pair.Key.Substring(SharePointSchemaManager.FieldPrefix.Length);
           object value = pair.Value;
 
           // The od_id key being present is enough to mark the item as a verb, even when its value

@@ -71,7 +71,7 @@ namespace Sage.OverDrive.SharePoint {
       IEnumerable<List> lists = await SharePointClient.GetLists(microsoftApiToken);
 
       var uniqueLists = from l in lists
-                        where l.Title.StartsWith("sage.overdrive")
+                        where l.Title.StartsWith(ListSchema.ListNamePrefix)
                         select l;
 
       // When no list matches, DeleteLists is never called with an empty set.

@@ -84,7 +84,7 @@ namespace Sage.OverDrive.SharePoint
                 if (Context.PushMode != DataSyncPushMode.Push &&
                     Changed == UpsertListResult.Created)
                 {
-                    Office365Context.SyncState.AddProtectedResource(_currentSchema, "List");
+                    Office365Context.SyncState.AddProtectedResource(_currentSchema, SyncResourceKinds.List);
                 }
 
                 // clear out the id and object cache if push mode is set
@@ -176,7 +176,7 @@ namespace Sage.OverDrive.SharePoint
 
                 if (Context.PushMode == DataSyncPushMode.Push ||
                     Office365Context.SyncState.CanUploadContents(
-                        result.Schema, "List"))
+                        result.Schema, SyncResourceKinds.List))
                 {
                     await AddItems(microsoftApiToken, List, result);
                     await UpdateItems(microsoftApiToken, List, result);
@@ -283,7 +283,7 @@ namespace Sage.OverDrive.SharePoint
             var listItem = new ListItem();
             foreach (var prop in schema.Properties)
             {
-                if (!prop.Name.Equals("isDeleted", System.StringComparison.InvariantCultureIgnoreCase) &&
+                if (!prop.Name.Equals(OverDriveSchema.sysisdeleted, System.StringComparison.InvariantCultureIgnoreCase) &&
                     resultItem.TryGetValue(prop.Name, out var value))
                 {
                     try
@@ -387,7 +387,7 @@ namespace Sage.OverDrive.SharePoint
 
             foreach (JObject item in result.ExistingArray)
             {
-                if (item.TryGetValue("isDeleted", out var isDeleted) && IsTruthy(isDeleted.ToString()))
+                if (item.TryGetValue(OverDriveSchema.sysisdeleted, out var isDeleted) && IsTruthy(isDeleted.ToString()))
                 {
                     toDelete.Add(item);
                 }

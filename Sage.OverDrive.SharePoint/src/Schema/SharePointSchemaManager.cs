@@ -80,7 +80,7 @@ namespace Sage.OverDrive.SharePoint.Schema
             if (ListSchema.IsVerbList(schema.Name))
             {
                 string context = string.IsNullOrEmpty(schema.Domain) && string.IsNullOrEmpty(schema.Scope) ? null : $"{schema.Domain}.{schema.Scope}";
-                listName = ListSchema.GetVerbListName(context, schema.Name == "verbRequest");
+                listName = ListSchema.GetVerbListName(context, schema.Name == OverDriveSchema.sheetChangeRequests);
             }
             else
             {
@@ -106,7 +106,7 @@ namespace Sage.OverDrive.SharePoint.Schema
             var fields = new List<Field>();
             foreach (var prop in schema.Properties)
             {
-                if (!prop.Name.Equals("isDeleted", System.StringComparison.InvariantCultureIgnoreCase))
+                if (!prop.Name.Equals(OverDriveSchema.sysisdeleted, System.StringComparison.InvariantCultureIgnoreCase))
                 {
                     var field = new Field
                     {
