@@ -59,9 +59,7 @@ namespace Sage.OverDrive.SharePoint
 
 			// set Overdrive dynamic schema to this version
 			var config = GetSchemaConfig();
-			var provider = new AzureBlobStorageProvider();
-			var cache = new NoopCache();
-			var schema = new OverdriveSchema(provider, cache);
+			var schema = new OverdriveSchema(new AzureBlobStorageProvider(), new NoopCache());
 			// Initialised with the JSON config before being registered, so anything that resolves
 			// ISchemaService from this provider gets a configured instance.
 			schema.Initialise(config);
