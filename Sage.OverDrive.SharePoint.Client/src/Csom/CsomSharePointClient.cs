@@ -468,7 +468,7 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
         /// Invokes <paramref name="processPage"/> for each page of the list, each with its own context.
         /// </summary>
         private void PageWithContext<TElement>(
-            string _sharePointToken,
+            string sharePointToken,
             string operationName,
             IEnumerable<TElement> list,
             Action<IEnumerable<TElement>, ClientContext> processPage,
@@ -477,7 +477,7 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
             var pager = new CollectionPager<TElement>(list, pageSize);
             foreach (IEnumerable<TElement> page in pager)
             {
-                DoWithContext<string>(_sharePointToken, $"{operationName}.{nameof(PageWithContext)}", context =>
+                DoWithContext<string>(sharePointToken, $"{operationName}.{nameof(PageWithContext)}", context =>
                 {
                     processPage(page, context);
                     return null;
@@ -485,15 +485,15 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
             }
         }
 
-        private ClientContext GetContext(string _sharePointToken, string operationName)
+        private ClientContext GetContext(string sharePointToken, string operationName)
         {
-            var context = new ClientContext(_sharePointToken, operationName, HostUrl, SiteName, UserAgent);
+            var context = new ClientContext(sharePointToken, operationName, HostUrl, SiteName, UserAgent);
             return context;
         }
 
-        private void DoWithContext(string _sharePointToken, string operationName, Action<ClientContext> doWork)
+        private void DoWithContext(string sharePointToken, string operationName, Action<ClientContext> doWork)
         {
-            DoWithContext<string>(_sharePointToken, operationName, context =>
+            DoWithContext<string>(sharePointToken, operationName, context =>
             {
                 doWork(context);
                 return null;
@@ -506,9 +506,9 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
         /// The intent is for suppliers to be able to only write the method to with with the provided
         /// ClientContext and not worry about the rest of the boilerplate stuff.
         /// </summary>
-        private TResult DoWithContext<TResult>(string _sharePointToken, string operationName, Func<ClientContext, TResult> doWork)
+        private TResult DoWithContext<TResult>(string sharePointToken, string operationName, Func<ClientContext, TResult> doWork)
         {
-            using (var context = GetContext(_sharePointToken, operationName))
+            using (var context = GetContext(sharePointToken, operationName))
             {
                 try
                 {
@@ -553,14 +553,14 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
         /// <summary>
         /// Adds fields to a list.
         /// </summary>
-        private void AddFields(string _sharePointToken, List list, IEnumerable<Field> fieldsToAdd)
+        private void AddFields(string sharePointToken, List list, IEnumerable<Field> fieldsToAdd)
         {
             if (!fieldsToAdd.Any())
             {
                 return;
             }
 
-            DoWithContext(_sharePointToken, $"{nameof(AddFields)}({list.Title})", context =>
+            DoWithContext(sharePointToken, $"{nameof(AddFields)}({list.Title})", context =>
             {
                 Microsoft.SharePoint.Client.List spList = context.SPContext.Web.Lists.GetByTitle(list.Title);
 
@@ -576,15 +576,15 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
             });
         }
 
-        private void DeleteKnownItems(string _sharePointToken, List list, IEnumerable<Microsoft.SharePoint.Client.ListItem> items)
+        private void DeleteKnownItems(string sharePointToken, List list, IEnumerable<Microsoft.SharePoint.Client.ListItem> items)
         {
-            DeleteKnownItems(_sharePointToken, list, Enumerate(items, item => item.Id));
+            DeleteKnownItems(sharePointToken, list, Enumerate(items, item => item.Id));
         }
 
-        private void DeleteKnownItems(string _sharePointToken, List list, IEnumerable<int> ids)
+        private void DeleteKnownItems(string sharePointToken, List list, IEnumerable<int> ids)
         {
             PageWithContext(
-                _sharePointToken,
+                sharePointToken,
                 $"{nameof(DeleteKnownItems)}({list.Title})",
                 ids,
                 (page, context) =>
@@ -600,9 +600,9 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
             _currentIdMapListTitle = null;
         }
 
-        private IEnumerable<Microsoft.SharePoint.Client.ListItem> GetAllSPItems(string _sharePointToken, List list, int maxRows = SharePointQueryRowLimit)
+        private IEnumerable<Microsoft.SharePoint.Client.ListItem> GetAllSPItems(string sharePointToken, List list, int maxRows = SharePointQueryRowLimit)
         {
-            return DoWithContext(_sharePointToken, $"{nameof(GetAllSPItems)}({list.Title})", context =>
+            return DoWithContext(sharePointToken, $"{nameof(GetAllSPItems)}({list.Title})", context =>
             {
                 Microsoft.SharePoint.Client.List spList = context.SPContext.Web.Lists.GetByTitle(list.Title);
                 CamlQuery all = CamlQuery.CreateAllItemsQuery(maxRows);
@@ -617,25 +617,25 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
         /// <summary>
         /// Gets the mapped ID for each item in the list as represented in SharePoint.
         /// </summary>
-        private Dictionary<string, int> GetIdMap(string _sharePointToken, List list)
+        private Dictionary<string, int> GetIdMap(string sharePointToken, List list)
         {
             if (_currentIdMapListTitle != list.Title)
             {
-                _currentIdMap = LoadFullIdMap(_sharePointToken, list);
+                _currentIdMap = LoadFullIdMap(sharePointToken, list);
                 _currentIdMapListTitle = list.Title;
             }
 
             return _currentIdMap;
         }
 
-        private Dictionary<string, int> LoadFullIdMap(string _sharePointToken, List list)
+        private Dictionary<string, int> LoadFullIdMap(string sharePointToken, List list)
         {
             Dictionary<string, int> itemIds = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
             int maxId = -1;
             bool doneLastPage = false;
             do
             {
-                DoWithContext(_sharePointToken, $"{nameof(LoadFullIdMap)}({list.Title})", context =>
+                DoWithContext(sharePointToken, $"{nameof(LoadFullIdMap)}({list.Title})", context =>
                 {
                     Microsoft.SharePoint.Client.List spList = context.SPContext.Web.Lists.GetByTitle(list.Title);
 
