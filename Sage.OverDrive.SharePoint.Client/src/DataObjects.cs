@@ -135,13 +135,12 @@ namespace Sage.OverDrive.SharePoint.Client
 		/// </summary>
 		public static Microsoft.SharePoint.Client.ListCreationInformation ToCreateInfo(this List list)
 		{
-			var createInfo = new Microsoft.SharePoint.Client.ListCreationInformation
+			return new Microsoft.SharePoint.Client.ListCreationInformation
 			{
 				Title = list.Title,
 				Description = list.Description,
 				TemplateType = (int)Microsoft.SharePoint.Client.ListTemplateType.GenericList
 			};
-			return createInfo;
 		}
 
 		/// <summary>
@@ -150,13 +149,12 @@ namespace Sage.OverDrive.SharePoint.Client
 		/// </summary>
 		public static List ToModel(this Microsoft.SharePoint.Client.List spList)
 		{
-			var list = new List
+			return new List
 			{
 				ListObject = spList,
 				Title = spList.Title,
 				Description = spList.Description
 			};
-			return list;
 		}
 
 		public static ListItem ToModel(this Microsoft.SharePoint.Client.ListItem spItem)
@@ -203,12 +201,11 @@ namespace Sage.OverDrive.SharePoint.Client
 
 		public static Field ToModel(this Microsoft.SharePoint.Client.Field spField)
 		{
-			var field = new Field
+			return new Field
 			{
 				FieldObject = spField,
 				Title = spField.Title,
 			};
-			return field;
 		}
 
 		/// <summary>
@@ -216,8 +213,7 @@ namespace Sage.OverDrive.SharePoint.Client
 		/// </summary>
 		public static Microsoft.SharePoint.Client.ListItemCreationInformation ToCreateInfo(this ListItem item)
 		{
-			var createInfo = new Microsoft.SharePoint.Client.ListItemCreationInformation();
-			return createInfo;
+			return new Microsoft.SharePoint.Client.ListItemCreationInformation();
 		}
 
 		/// <summary>

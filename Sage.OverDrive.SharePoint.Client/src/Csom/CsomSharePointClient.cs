@@ -487,8 +487,7 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
 
         private ClientContext GetContext(string sharePointToken, string operationName)
         {
-            var context = new ClientContext(sharePointToken, operationName, HostUrl, SiteName, UserAgent);
-            return context;
+            return new ClientContext(sharePointToken, operationName, HostUrl, SiteName, UserAgent);
         }
 
         private void DoWithContext(string sharePointToken, string operationName, Action<ClientContext> doWork)
