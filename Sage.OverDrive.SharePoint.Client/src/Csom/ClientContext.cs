@@ -123,11 +123,11 @@ namespace Sage.OverDrive.SharePoint.Client.Csom
 
 						string retryAfterSeconds = response.GetResponseHeader(RetryAfterHeaderName);
 
-						decimal temp;
+						decimal retryAfterValue;
 
-						if (!string.IsNullOrEmpty(retryAfterSeconds) && decimal.TryParse(retryAfterSeconds, out temp))
+						if (!string.IsNullOrEmpty(retryAfterSeconds) && decimal.TryParse(retryAfterSeconds, out retryAfterValue))
 						{
-							sleepDurationInMs = (int)(1000 * temp);
+							sleepDurationInMs = (int)(1000 * retryAfterValue);
 						}
 
 						this.Log(string.Format(Resources.InfoThrottled, sleepDurationInMs));
