@@ -253,24 +253,24 @@ namespace Sage.OverDrive.SharePoint.Client
 				case "System.UInt16":
 				case "System.Byte":
 				case "System.SByte":
-					return "Integer";
+					return SPDataTypes.Integer;
 				case "System.Double":
 				case "System.Single":
 				case "System.Decimal":
-					return "Number";
+					return SPDataTypes.Number;
 				case "System.DateTime":
-					return "DateTime";
+					return SPDataTypes.DateTime;
 				case "System.String":
-					if (field.MaxLength > 255)
+					if (field.MaxLength > SPDataTypes.TextMaxLength)
 					{
-						return "Note";
+						return SPDataTypes.Note;
 					}
 					else
 					{
-						return "Text";
+						return SPDataTypes.Text;
 					}
 				default: // Handles things like GUIDs
-					return "Text";
+					return SPDataTypes.Text;
 			}
 		}
 
@@ -288,7 +288,7 @@ namespace Sage.OverDrive.SharePoint.Client
 			var fieldType = field.SharePointDataType;
 			switch (fieldType)
 			{
-				case "Text":
+				case SPDataTypes.Text:
 					if (value == null)
 					{
 						return string.Empty;
@@ -296,10 +296,10 @@ namespace Sage.OverDrive.SharePoint.Client
 					else
 					{
 						string s = value.ToString();
-						int stringLength = Math.Min(255, s.Length);
+						int stringLength = Math.Min(SPDataTypes.TextMaxLength, s.Length);
 						return s.Substring(0, stringLength); // this is a silly limit.
 					}
-				case "DateTime":
+				case SPDataTypes.DateTime:
 					// DateTime values pass through, strings go through DateTime.Parse under the
 					// current culture, which throws on unreadable text, and any other type becomes
 					// null.

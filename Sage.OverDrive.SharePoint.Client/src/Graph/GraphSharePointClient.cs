@@ -702,7 +702,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
                         newField.Text = new TextColumn
                         {
                             MaxLength = field.MaxLength > 0 ? field.MaxLength : 100,
-                            AllowMultipleLines = field.MaxLength >= 255
+                            AllowMultipleLines = field.MaxLength >= SPDataTypes.TextMaxLength
                         };
                         return newField;
                     }
@@ -712,7 +712,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
                         newField.Text = new TextColumn
                         {
                             MaxLength = field.MaxLength > 0 ? field.MaxLength : 100,
-                            AllowMultipleLines = field.MaxLength >= 255
+                            AllowMultipleLines = field.MaxLength >= SPDataTypes.TextMaxLength
                         };
                         return newField;
                     }
