@@ -12,7 +12,6 @@ using Sage.Core.Microsoft.Graph.Entities;
 using Sage.Core.Microsoft.Graph.Model;
 using Sage.Core.Microsoft.Graph.Telemetry;
 using Sage.Core.Services.Telemetry;
-using _HttpMethod = Sage.Core.Microsoft.Graph.Model._HttpMethod;
 
 namespace Sage.OverDrive.SharePoint.Client.Graph
 {
@@ -111,7 +110,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
                 },
                 async item =>
                 {
-                    var id = (string)((Dictionary<string, object>)item.Values)["od_id"];
+                    var id = (string)item.Values["od_id"];
                     var exists = await ItemExists(microsoftApiToken, list, "od_id", id);
                     return exists;
                 });
@@ -199,7 +198,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
             {
                 var i = new ListItem
                 {
-                    Values = (Dictionary<string, object>)item.Values
+                    Values = item.Values
                 };
                 items.Add(i);
             }
@@ -254,7 +253,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
                         var fieldname = field.Key;
                         var prevValue = itemToUpdate[fieldname];
                         {
-                            var modifiedFields = ((Dictionary<string, object>)itemToUpdate.Values).Where(f => f.Key.Contains(FieldPrefix));
+                            var modifiedFields = itemToUpdate.Values.Where(f => f.Key.Contains(FieldPrefix));
 
                             if (!modifiedFields.Contains(field))
                             {
