@@ -186,8 +186,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
             var getresponse = await InvokeGraphOperation(microsoftApiToken, nameof(GetAllItems), async (graphToken, groupId) =>
             {
                 refreshedToken = graphToken;
-                var result = await _graphSharePointRequest.SendRequestWithClient(string.Format(_getItems, _baseUri, _version, groupId, list.Title), graphToken, _HttpMethod.GET);
-                return result;
+                return await _graphSharePointRequest.SendRequestWithClient(string.Format(_getItems, _baseUri, _version, groupId, list.Title), graphToken, _HttpMethod.GET);
             });
 
             var spitems = getresponse?.DeserializeGroup<Core.Microsoft.Graph.Entities.ListItem>(refreshedToken, _graphSharePointRequest);
@@ -213,8 +212,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
             var response = await InvokeGraphOperation(microsoftApiToken, nameof(GetLists), async (graphToken, groupId) =>
             {
                 refreshedToken = graphToken;
-                var result = await _graphSharePointRequest.SendRequestWithClient(string.Format(_getListsforASite, _baseUri, _version, groupId), graphToken, _HttpMethod.GET);
-                return result;
+                return await _graphSharePointRequest.SendRequestWithClient(string.Format(_getListsforASite, _baseUri, _version, groupId), graphToken, _HttpMethod.GET);
             });
 
             var spLists = response?.DeserializeGroup<Core.Microsoft.Graph.Entities.List>(refreshedToken, _graphSharePointRequest);
@@ -442,7 +440,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
 
         private async Task UpdateItem(MicrosoftApiToken microsoftApiToken, string listTitle, Core.Microsoft.Graph.Entities.ListItem itemToUpdate, int rowId)
         {
-            var response = await InvokeGraphOperation(microsoftApiToken, $"{nameof(UpdateItem)}({listTitle})",
+            await InvokeGraphOperation(microsoftApiToken, $"{nameof(UpdateItem)}({listTitle})",
                 async (graphToken, groupId) =>
                 await _graphSharePointRequest.SendRequestWithClient(string.Format(_item, _baseUri, _version, groupId, listTitle, rowId), graphToken, _HttpMethod.PATCH, body: itemToUpdate));
         }
@@ -555,8 +553,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
                 return await _graphSharePointRequest.SendRequestWithClient(string.Format(_getItems, _baseUri, _version, groupId, list.Title), graphToken, _HttpMethod.GET);
             });
 
-            var items = response?.DeserializeGroup<Core.Microsoft.Graph.Entities.ListItem>(refreshedToken, _graphSharePointRequest);
-            return items;
+            return response?.DeserializeGroup<Core.Microsoft.Graph.Entities.ListItem>(refreshedToken, _graphSharePointRequest);
         }
 
         private async Task<bool> ItemExists(MicrosoftApiToken microsoftApiToken, List list, string identifierField, string identifierValue)
@@ -570,7 +567,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
             });
             var sPItems = result?.DeserializeGroup<Core.Microsoft.Graph.Entities.ListItem>(refreshedToken, _graphSharePointRequest);
 
-            return sPItems != null && sPItems.Any() ? true : false;
+            return sPItems != null && sPItems.Any();
         }
 
         private async Task<Dictionary<string, int>> GetIdMap(MicrosoftApiToken microsoftApiToken, List list)
@@ -630,12 +627,10 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
 
         protected async Task<IGraphResponse> InvokeGraphOperation(MicrosoftApiToken token, string commandName, Func<SecureString, string, Task<IGraphResponse>> graphOperation)
         {
-            var request = await ReauthenticateIfRequired(token, async () =>
+            return await ReauthenticateIfRequired(token, async () =>
             {
-                var response = await TryInvokeGraphOperation(token, commandName, graphOperation);
-                return response;
+                return await TryInvokeGraphOperation(token, commandName, graphOperation);
             });
-            return request;
         }
 
         protected async Task<T> ReauthenticateIfRequired<T>(MicrosoftApiToken token, Func<Task<T>> action)
