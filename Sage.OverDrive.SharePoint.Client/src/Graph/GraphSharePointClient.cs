@@ -195,11 +195,11 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
 
             foreach (var item in spitems)
             {
-                var i = new ListItem
+                var listItem = new ListItem
                 {
                     Values = item.Values
                 };
-                items.Add(i);
+                items.Add(listItem);
             }
 
             return items;
@@ -219,12 +219,12 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
             var lists = spLists.Where(list => list.Title.StartsWith(ListPrefix));
             {
                 var result = new List<List>();
-                foreach (var l in lists)
+                foreach (var spList in lists)
                 {
                     var list = new List
                     {
-                        Description = l.Description,
-                        Title = l.Title
+                        Description = spList.Description,
+                        Title = spList.Title
                     };
                     result.Add(list);
                 }
@@ -288,7 +288,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
             int count = 0;
             var totalRequests = items.Count();
             var batchRequestCount = 0;
-            var requests = (int)Math.Ceiling((double)totalRequests / BatchSizeLimit);
+            var batchCount = (int)Math.Ceiling((double)totalRequests / BatchSizeLimit);
             var requestMap = new Dictionary<string, TRequest>();
             var listItemBatchRequest = new List<BatchRequest>();
             var contentType = new ContentType
@@ -296,7 +296,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
                 Content_Type = "application/json"
             };
 
-            for (var request = 0; request < requests; request++)
+            for (var batchIndex = 0; batchIndex < batchCount; batchIndex++)
             {
                 requestMap.Clear();
                 listItemBatchRequest.Clear();
@@ -368,8 +368,8 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
                 if (retries.Any())
                 {
                     Trace.WriteLine($"Retries (try number = {tryNumber}) in '{operationName}' with statuses {string.Join(",", retries.Select(f => f.Status.ToString()))}");
-                    var hash = new HashSet<string>(retries.Select(r => r.Id));
-                    batch.Requests = batch.Requests.Where(req => hash.Contains(req.Id)).ToList();
+                    var retryIds = new HashSet<string>(retries.Select(r => r.Id));
+                    batch.Requests = batch.Requests.Where(req => retryIds.Contains(req.Id)).ToList();
                 }                
                 else
                 {
@@ -483,7 +483,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
         {
             var columns = GetColumns(list.Fields);
 
-            var lists = new Core.Microsoft.Graph.Entities.List
+            var newList = new Core.Microsoft.Graph.Entities.List
             {
                 Title = list.Title,
                 Description = list.Description,
@@ -493,7 +493,7 @@ namespace Sage.OverDrive.SharePoint.Client.Graph
             };
             var response = await InvokeGraphOperation(microsoftApiToken, $"{nameof(CreateList)}({list.Title})", 
                 async (graphToken, groupId) =>
-                await _graphSharePointRequest.SendRequestWithClient(string.Format(_getListsforASite, _baseUri, _version, groupId), graphToken, _HttpMethod.POST, body: lists));
+                await _graphSharePointRequest.SendRequestWithClient(string.Format(_getListsforASite, _baseUri, _version, groupId), graphToken, _HttpMethod.POST, body: newList));
             return response?.DeserializeObject<Core.Microsoft.Graph.Entities.List>();
         }
 
