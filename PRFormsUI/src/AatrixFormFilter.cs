@@ -198,22 +198,22 @@ namespace PRFormsUI
 
 		public AatrixFormFilter()
 		{
-			bool flag = false;
+			bool bInitialized = false;
 			try
 			{
 				this.InitializeComponent();
-				flag = true;
+				bInitialized = true;
 			}
 			finally
 			{
-				if (!flag)
+				if (!bInitialized)
 				{
 					base.Dispose(true);
 				}
 			}
 		}
 
-		private void cck()
+		private void DisposeComponents()
 		{
 			if (this.components != null)
 			{
@@ -225,7 +225,7 @@ namespace PRFormsUI
 			}
 		}
 
-		private void buttonCancel_Click(object A_0, EventArgs A_1)
+		private void buttonCancel_Click(object sender, EventArgs e)
 		{
 			base.DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			base.Close();
@@ -546,7 +546,7 @@ namespace PRFormsUI
 			return flag;
 		}
 
-		private void UpdateReportList(string m_Reports)
+		private void UpdateReportList(string strReportFilter)
 		{
 			AatrixFormFilter.AatrixForm aatrixForm = null;
 			this.listBoxReportList.Items.Clear();
@@ -554,7 +554,7 @@ namespace PRFormsUI
 			for (int i = 0; i < this.m_AatrixFormArrayList.Count; i++)
 			{
 				aatrixForm = this.m_AatrixFormArrayList[i] as AatrixFormFilter.AatrixForm;
-				if (m_Reports.Equals("1099"))
+				if (strReportFilter.Equals("1099"))
 				{
 					if (!aatrixForm.FormType.Equals("1099") || !aatrixForm.StateAbbrev.Equals("FE"))
 					{
@@ -562,7 +562,7 @@ namespace PRFormsUI
 					}
 					this.listBoxReportList.Items.Add(aatrixForm);
 				}
-				else if (m_Reports.Equals("FE"))
+				else if (strReportFilter.Equals("FE"))
 				{
 					if (!aatrixForm.StateAbbrev.Equals("FE"))
 					{
@@ -570,13 +570,13 @@ namespace PRFormsUI
 					}
 					this.listBoxReportList.Items.Add(aatrixForm);
 				}
-				else if (!this.comboBoxStateList.Items.Contains(m_Reports))
+				else if (!this.comboBoxStateList.Items.Contains(strReportFilter))
 				{
 					System.Diagnostics.Debug.Assert(false, "Unanticpated value in AatrixFormFilter.h::UpdateReportList()");
 				}
 				else
 				{
-					if (!aatrixForm.StateAbbrev.Equals(m_Reports))
+					if (!aatrixForm.StateAbbrev.Equals(strReportFilter))
 					{
 						continue;
 					}
@@ -593,7 +593,7 @@ namespace PRFormsUI
 			return flag;
 		}
 
-		private void radioButtonNewFederal_CheckedChanged(object A_0, EventArgs A_1)
+		private void radioButtonNewFederal_CheckedChanged(object sender, EventArgs e)
 		{
 			this.comboBoxStateList.Enabled = false;
 			this.listBoxReportList.Enabled = true;
@@ -625,12 +625,12 @@ namespace PRFormsUI
 			}
 		}
 
-		private void ComboBoxFrequency_SelectedValueChanged(object A_0, EventArgs A_1)
+		private void ComboBoxFrequency_SelectedValueChanged(object sender, EventArgs e)
 		{
 			this.AdjustUIOnFormSelection();
 		}
 
-		private void radioButtonNewState_CheckedChanged(object A_0, EventArgs A_1)
+		private void radioButtonNewState_CheckedChanged(object sender, EventArgs e)
 		{
 			this.comboBoxStateList.Enabled = true;
 			this.listBoxReportList.Enabled = true;
@@ -663,7 +663,7 @@ namespace PRFormsUI
 			}
 		}
 
-		private void radioButtonExistingReport_CheckedChanged(object A_0, EventArgs A_1)
+		private void radioButtonExistingReport_CheckedChanged(object sender, EventArgs e)
 		{
 			this.comboBoxStateList.Enabled = false;
 			this.comboBoxPeriod.Enabled = false;
@@ -680,22 +680,22 @@ namespace PRFormsUI
 			this.labelFormDescription.Text = "";
 		}
 
-		private void AdjustTypeOnFormSelection(AatrixFormFilter.AatrixForm m_SelectedForm)
+		private void AdjustTypeOnFormSelection(AatrixFormFilter.AatrixForm selectedForm)
 		{
 			this.ComboBoxFrequency.Items.Clear();
-			if (m_SelectedForm.ReportPeriod.Equals("2"))
+			if (selectedForm.ReportPeriod.Equals("2"))
 			{
 				this.ComboBoxFrequency.Items.Add("Yearly");
 			}
-			else if (m_SelectedForm.ReportPeriod.Equals("3"))
+			else if (selectedForm.ReportPeriod.Equals("3"))
 			{
 				this.ComboBoxFrequency.Items.Add("Quarterly");
 			}
-			else if (m_SelectedForm.ReportPeriod.Equals("4"))
+			else if (selectedForm.ReportPeriod.Equals("4"))
 			{
 				this.ComboBoxFrequency.Items.Add("Monthly");
 			}
-			else if (m_SelectedForm.ReportPeriod.Equals("5"))
+			else if (selectedForm.ReportPeriod.Equals("5"))
 			{
 				this.ComboBoxFrequency.Items.Add("Daily");
 			}
@@ -915,7 +915,7 @@ namespace PRFormsUI
 			}
 		}
 
-		private void comboBoxStateList_SelectedValueChanged(object A_0, EventArgs A_1)
+		private void comboBoxStateList_SelectedValueChanged(object sender, EventArgs e)
 		{
 			this.UpdateReportList(this.comboBoxStateList.Text);
 			if (this.listBoxReportList.Items.Count > 0)
@@ -984,7 +984,7 @@ namespace PRFormsUI
 			}
 		}
 
-		private void buttonHelp_Click(object A_0, EventArgs A_1)
+		private void buttonHelp_Click(object sender, EventArgs e)
 		{
 			int num;
 			IntPtr handle = this.Handle;
@@ -992,7 +992,7 @@ namespace PRFormsUI
 			this.m_DataInterface.PRFormsHelp(num, HelpLevel);
 		}
 
-		private void dateTimePickerStartDate_ValueChanged(object A_0, EventArgs A_1)
+		private void dateTimePickerStartDate_ValueChanged(object sender, EventArgs e)
 		{
 			if (this.ComboBoxFrequency.Text.Equals("Daily"))
 			{
@@ -1004,7 +1004,7 @@ namespace PRFormsUI
 			}
 		}
 
-		private void dateTimePickerEndDate_ValueChanged(object A_0, EventArgs A_1)
+		private void dateTimePickerEndDate_ValueChanged(object sender, EventArgs e)
 		{
 			if (this.ComboBoxFrequency.Text.Equals("Daily"))
 			{
@@ -1016,7 +1016,7 @@ namespace PRFormsUI
 			}
 		}
 
-		private void linkLabelMarketingText_Click(object __unnamed000, LinkLabelLinkClickedEventArgs e)
+		private void linkLabelMarketingText_Click(object sender, LinkLabelLinkClickedEventArgs e)
 		{
 			string str = null;
 			str = e.Link.LinkData.ToString();
@@ -1281,13 +1281,13 @@ namespace PRFormsUI
 		}
 
 		[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (A_0)
+			if (disposing)
 			{
 				try
 				{
-					this.cck();
+					this.DisposeComponents();
 				}
 				finally
 				{
