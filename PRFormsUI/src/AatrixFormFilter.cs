@@ -234,107 +234,107 @@ namespace PRFormsUI
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool LoadFormRecords()
 		{
-			string[] strArrays;
+			string[] strFields;
 			AatrixFormFilter.AatrixForm aatrixForm;
-			string str;
-			string str1 = null;
-			str = null;
-			bool flag;
-			char[] chrArray;
+			string strFormsFilePath;
+			string strLine = null;
+			strFormsFilePath = null;
+			bool bLoaded;
+			char[] separators;
 			System.IO.StreamReader streamReader = null;
 			aatrixForm = null;
-			chrArray = null;
-			strArrays = null;
-			str1 = null;
-			str = string.Empty;
-			str = string.Concat(str, this.m_strPAWCommonFilesPath);
-			if (str[str.Length - 1] != '\\')
+			separators = null;
+			strFields = null;
+			strLine = null;
+			strFormsFilePath = string.Empty;
+			strFormsFilePath = string.Concat(strFormsFilePath, this.m_strPAWCommonFilesPath);
+			if (strFormsFilePath[strFormsFilePath.Length - 1] != '\\')
 			{
-				str = string.Concat(str, "\\");
+				strFormsFilePath = string.Concat(strFormsFilePath, "\\");
 			}
-			str = string.Concat(str, "FormViewer\\");
-			str = string.Concat(str, "forms.txt");
-			str = str.Replace('\\', System.IO.Path.DirectorySeparatorChar);
+			strFormsFilePath = string.Concat(strFormsFilePath, "FormViewer\\");
+			strFormsFilePath = string.Concat(strFormsFilePath, "forms.txt");
+			strFormsFilePath = strFormsFilePath.Replace('\\', System.IO.Path.DirectorySeparatorChar);
 			try
 			{
-				if (!System.IO.File.Exists(str))
+				if (!System.IO.File.Exists(strFormsFilePath))
 				{
 					base.DialogResult = System.Windows.Forms.DialogResult.Cancel;
-					flag = false;
+					bLoaded = false;
 				}
 				else
 				{
-					streamReader = new System.IO.StreamReader(str);
+					streamReader = new System.IO.StreamReader(strFormsFilePath);
 					while (true)
 					{
-						str1 = streamReader.ReadLine();
-						if (!(str1 != null))
+						strLine = streamReader.ReadLine();
+						if (!(strLine != null))
 						{
 							break;
 						}
-						if (str1.Length > 0 && str1.EndsWith("\t"))
+						if (strLine.Length > 0 && strLine.EndsWith("\t"))
 						{
-							str1 = string.Concat(str1, " ");
+							strLine = string.Concat(strLine, " ");
 						}
 						aatrixForm = new AatrixFormFilter.AatrixForm();
-						chrArray = new char[] { '\t' };
-						strArrays = str1.Split(chrArray);
-						if (strArrays.Length > 0)
+						separators = new char[] { '\t' };
+						strFields = strLine.Split(separators);
+						if (strFields.Length > 0)
 						{
-							aatrixForm.FormName = strArrays[0];
+							aatrixForm.FormName = strFields[0];
 						}
-						if (strArrays.Length > 1)
+						if (strFields.Length > 1)
 						{
-							aatrixForm.DisplayName = strArrays[1];
+							aatrixForm.DisplayName = strFields[1];
 						}
-						if (strArrays.Length > 2)
+						if (strFields.Length > 2)
 						{
-							aatrixForm.StateAbbrev = strArrays[2];
+							aatrixForm.StateAbbrev = strFields[2];
 						}
-						if (strArrays.Length > 3)
+						if (strFields.Length > 3)
 						{
-							aatrixForm.FormType = strArrays[3];
+							aatrixForm.FormType = strFields[3];
 						}
-						if (strArrays.Length > 4)
+						if (strFields.Length > 4)
 						{
-							aatrixForm.ModifyDate = strArrays[4];
+							aatrixForm.ModifyDate = strFields[4];
 						}
-						if (strArrays.Length > 5)
+						if (strFields.Length > 5)
 						{
-							aatrixForm.Unused = strArrays[5];
+							aatrixForm.Unused = strFields[5];
 						}
-						if (strArrays.Length > 6)
+						if (strFields.Length > 6)
 						{
-							aatrixForm.ReportPeriod = strArrays[6];
+							aatrixForm.ReportPeriod = strFields[6];
 						}
-						if (strArrays.Length > 7)
+						if (strFields.Length > 7)
 						{
-							aatrixForm.DataBreakout = strArrays[7];
+							aatrixForm.DataBreakout = strFields[7];
 						}
-						if (strArrays.Length > 8)
+						if (strFields.Length > 8)
 						{
-							aatrixForm.Description = strArrays[8];
+							aatrixForm.Description = strFields[8];
 						}
-						if (strArrays.Length > 3)
+						if (strFields.Length > 3)
 						{
 							this.m_AatrixFormArrayList.Add(aatrixForm);
 						}
 					}
 					streamReader.Close();
-					flag = true;
+					bLoaded = true;
 				}
 			}
 			catch (System.IO.IOException)
 			{
 				base.DialogResult = System.Windows.Forms.DialogResult.Cancel;
-				flag = false;
+				bLoaded = false;
 			}
 			catch (Exception)
 			{
 				base.DialogResult = System.Windows.Forms.DialogResult.Cancel;
-				flag = false;
+				bLoaded = false;
 			}
-			return flag;
+			return bLoaded;
 		}
 
 		private void InitializeControls()
@@ -715,8 +715,8 @@ namespace PRFormsUI
 
 		private void AdjustUIOnFormSelection()
 		{
-			string str = null;
-			str = null;
+			string strFrequency = null;
+			strFrequency = null;
 			this.comboBoxYear.Visible = false;
 			this.labelYear.Visible = false;
 			this.comboBoxPeriod.Visible = false;
@@ -725,8 +725,8 @@ namespace PRFormsUI
 			this.labelStartDate.Visible = false;
 			this.dateTimePickerEndDate.Visible = false;
 			this.labelEndDate.Visible = false;
-			str = this.ComboBoxFrequency.Text;
-			if (str.Equals("Yearly"))
+			strFrequency = this.ComboBoxFrequency.Text;
+			if (strFrequency.Equals("Yearly"))
 			{
 				this.comboBoxPeriod.Items.Clear();
 				this.comboBoxPeriod.Text = "";
@@ -735,7 +735,7 @@ namespace PRFormsUI
 				this.labelYear.Visible = true;
 				this.ValidPRReportYears();
 			}
-			else if (str.Equals("Quarterly"))
+			else if (strFrequency.Equals("Quarterly"))
 			{
 				this.comboBoxYear.Visible = true;
 				this.labelYear.Visible = true;
@@ -759,7 +759,7 @@ namespace PRFormsUI
 					this.comboBoxPeriod.SelectedIndex = this.m_nPAWCurrentQuarter - 1;
 				}
 			}
-			else if (str.Equals("Monthly"))
+			else if (strFrequency.Equals("Monthly"))
 			{
 				this.comboBoxYear.Visible = true;
 				this.labelYear.Visible = true;
@@ -791,7 +791,7 @@ namespace PRFormsUI
 					this.comboBoxPeriod.SelectedIndex = this.m_nPAWCurrentMonth - 1;
 				}
 			}
-			else if (str.Equals("Daily"))
+			else if (strFrequency.Equals("Daily"))
 			{
 				this.comboBoxPeriod.Items.Clear();
 				this.comboBoxPeriod.Text = "";
@@ -822,26 +822,26 @@ namespace PRFormsUI
 
 		private void SetDates()
 		{
-			string str;
-			string str1;
-			string[] strArrays;
-			string str2;
+			string strMonth;
+			string strYear;
+			string[] strDateParts;
+			string strDay;
 			System.Globalization.Calendar gregorianCalendar = null;
-			str = null;
-			str2 = null;
-			str1 = null;
-			string str3 = null;
+			strMonth = null;
+			strDay = null;
+			strYear = null;
+			string strStartDate = null;
 			if (!this.radioButtonExistingReport.Checked)
 			{
 				gregorianCalendar = new System.Globalization.GregorianCalendar();
-				str = null;
-				str2 = null;
-				str1 = null;
+				strMonth = null;
+				strDay = null;
+				strYear = null;
 				DateTime dateTime = DateTime.Now;
 				DateTime date = dateTime.Date;
-				str = date.Month.ToString();
-				str2 = date.Day.ToString();
-				str1 = date.Year.ToString();
+				strMonth = date.Month.ToString();
+				strDay = date.Day.ToString();
+				strYear = date.Year.ToString();
 				if (this.ComboBoxFrequency.Text.Equals("Date Range"))
 				{
 					DateTime value = this.dateTimePickerStartDate.Value;
@@ -855,27 +855,27 @@ namespace PRFormsUI
 				else if (this.ComboBoxFrequency.Text.Equals("Monthly"))
 				{
 					int selectedIndex = this.comboBoxPeriod.SelectedIndex + 1;
-					str = selectedIndex.ToString();
-					str1 = this.comboBoxYear.Text;
-					DateTime dateTime2 = new DateTime(Convert.ToInt32(str1), Convert.ToInt32(str), 1);
+					strMonth = selectedIndex.ToString();
+					strYear = this.comboBoxYear.Text;
+					DateTime dateTime2 = new DateTime(Convert.ToInt32(strYear), Convert.ToInt32(strMonth), 1);
 					this.dateTimePickerStartDate.Value = dateTime2;
-					str2 = Convert.ToString(gregorianCalendar.GetDaysInMonth(Convert.ToInt32(str1), Convert.ToInt32(str)));
-					DateTime dateTime3 = new DateTime(Convert.ToInt32(str1), Convert.ToInt32(str), Convert.ToInt32(str2));
+					strDay = Convert.ToString(gregorianCalendar.GetDaysInMonth(Convert.ToInt32(strYear), Convert.ToInt32(strMonth)));
+					DateTime dateTime3 = new DateTime(Convert.ToInt32(strYear), Convert.ToInt32(strMonth), Convert.ToInt32(strDay));
 					this.dateTimePickerEndDate.Value = dateTime3;
 				}
 				else if (this.ComboBoxFrequency.Text.Equals("Quarterly"))
 				{
 					if (this.comboBoxPeriod.Text.Equals("1st Quarter"))
 					{
-						str = "1";
+						strMonth = "1";
 					}
 					else if (this.comboBoxPeriod.Text.Equals("2nd Quarter"))
 					{
-						str = "4";
+						strMonth = "4";
 					}
 					else if (this.comboBoxPeriod.Text.Equals("3rd Quarter"))
 					{
-						str = "7";
+						strMonth = "7";
 					}
 					else if (!this.comboBoxPeriod.Text.Equals("4th Quarter"))
 					{
@@ -883,18 +883,18 @@ namespace PRFormsUI
 					}
 					else
 					{
-						str = "10";
+						strMonth = "10";
 					}
 					if (!this.comboBoxYear.Text.Equals(""))
 					{
-						str1 = this.comboBoxYear.Text;
+						strYear = this.comboBoxYear.Text;
 					}
-					strArrays = new string[] { str, "/", "1", "/", str1 };
-					str3 = string.Concat(strArrays);
-					this.dateTimePickerStartDate.Text = str3;
-					str = Convert.ToString(Convert.ToInt32(str) + 2);
-					str2 = Convert.ToString(gregorianCalendar.GetDaysInMonth(Convert.ToInt32(str1), Convert.ToInt32(str)));
-					DateTime dateTime4 = new DateTime(Convert.ToInt32(str1), Convert.ToInt32(str), Convert.ToInt32(str2));
+					strDateParts = new string[] { strMonth, "/", "1", "/", strYear };
+					strStartDate = string.Concat(strDateParts);
+					this.dateTimePickerStartDate.Text = strStartDate;
+					strMonth = Convert.ToString(Convert.ToInt32(strMonth) + 2);
+					strDay = Convert.ToString(gregorianCalendar.GetDaysInMonth(Convert.ToInt32(strYear), Convert.ToInt32(strMonth)));
+					DateTime dateTime4 = new DateTime(Convert.ToInt32(strYear), Convert.ToInt32(strMonth), Convert.ToInt32(strDay));
 					this.dateTimePickerEndDate.Value = dateTime4;
 				}
 				else if (!this.ComboBoxFrequency.Text.Equals("Yearly"))
@@ -905,11 +905,11 @@ namespace PRFormsUI
 				{
 					if (!this.comboBoxYear.Text.Equals(""))
 					{
-						str1 = this.comboBoxYear.Text;
+						strYear = this.comboBoxYear.Text;
 					}
-					DateTime dateTime5 = new DateTime(Convert.ToInt32(str1), 1, 1);
+					DateTime dateTime5 = new DateTime(Convert.ToInt32(strYear), 1, 1);
 					this.dateTimePickerStartDate.Value = dateTime5;
-					DateTime dateTime6 = new DateTime(Convert.ToInt32(str1), 12, 31);
+					DateTime dateTime6 = new DateTime(Convert.ToInt32(strYear), 12, 31);
 					this.dateTimePickerEndDate.Value = dateTime6;
 				}
 			}
@@ -1018,10 +1018,10 @@ namespace PRFormsUI
 
 		private void linkLabelMarketingText_Click(object sender, LinkLabelLinkClickedEventArgs e)
 		{
-			string str = null;
-			str = e.Link.LinkData.ToString();
+			string strLinkData = null;
+			strLinkData = e.Link.LinkData.ToString();
 			this.Visible = false;
-			if (str.Equals("SyncSubscription"))
+			if (strLinkData.Equals("SyncSubscription"))
 			{
 				ActivationController.ShowSubscriptionUpdates();
 			}
