@@ -178,8 +178,7 @@ namespace PRFormsUI
 		{
 			get
 			{
-				CreateParams createParam = null;
-				createParam = base.CreateParams;
+				CreateParams createParam = base.CreateParams;
 				createParam.Style = createParam.Style | -2147483648;
 				return createParam;
 			}
@@ -217,11 +216,7 @@ namespace PRFormsUI
 		{
 			if (this.components != null)
 			{
-				IContainer container = this.components;
-				if (container != null)
-				{
-					container.Dispose();
-				}
+				this.components.Dispose();
 			}
 		}
 
@@ -238,14 +233,12 @@ namespace PRFormsUI
 			AatrixFormFilter.AatrixForm aatrixForm;
 			string strFormsFilePath;
 			string strLine = null;
-			strFormsFilePath = null;
 			bool bLoaded;
 			char[] separators;
 			System.IO.StreamReader streamReader = null;
 			aatrixForm = null;
 			separators = null;
 			strFields = null;
-			strLine = null;
 			strFormsFilePath = string.Empty;
 			strFormsFilePath = string.Concat(strFormsFilePath, this.m_strPAWCommonFilesPath);
 			if (strFormsFilePath[strFormsFilePath.Length - 1] != '\\')
@@ -268,7 +261,7 @@ namespace PRFormsUI
 					while (true)
 					{
 						strLine = streamReader.ReadLine();
-						if (!(strLine != null))
+						if (strLine == null)
 						{
 							break;
 						}
@@ -550,7 +543,6 @@ namespace PRFormsUI
 		{
 			AatrixFormFilter.AatrixForm aatrixForm = null;
 			this.listBoxReportList.Items.Clear();
-			aatrixForm = new AatrixFormFilter.AatrixForm();
 			for (int i = 0; i < this.m_AatrixFormArrayList.Count; i++)
 			{
 				aatrixForm = this.m_AatrixFormArrayList[i] as AatrixFormFilter.AatrixForm;
@@ -588,9 +580,7 @@ namespace PRFormsUI
 		[return: MarshalAs(UnmanagedType.U1)]
 		private bool ValidateFormSelectedOnOK()
 		{
-			bool flag;
-			flag = (this.listBoxReportList.SelectedIndex != -1 ? true : false);
-			return flag;
+			return this.listBoxReportList.SelectedIndex != -1;
 		}
 
 		private void radioButtonNewFederal_CheckedChanged(object sender, EventArgs e)
@@ -716,7 +706,6 @@ namespace PRFormsUI
 		private void AdjustUIOnFormSelection()
 		{
 			string strFrequency = null;
-			strFrequency = null;
 			this.comboBoxYear.Visible = false;
 			this.labelYear.Visible = false;
 			this.comboBoxPeriod.Visible = false;
@@ -804,8 +793,7 @@ namespace PRFormsUI
 				this.dateTimePickerStartDate.ValueChanged -= new System.EventHandler(this.dateTimePickerStartDate_ValueChanged);
 				this.dateTimePickerStartDate.Value = dateTime;
 				this.dateTimePickerStartDate.ValueChanged += new System.EventHandler(this.dateTimePickerStartDate_ValueChanged);
-				DateTime dateTime1 = Convert.ToDateTime(this.m_strPAWTodaysDate);
-				this.dateTimePickerEndDate.Value = dateTime1;
+				this.dateTimePickerEndDate.Value = Convert.ToDateTime(this.m_strPAWTodaysDate);
 			}
 			else
 			{
@@ -834,9 +822,6 @@ namespace PRFormsUI
 			if (!this.radioButtonExistingReport.Checked)
 			{
 				gregorianCalendar = new System.Globalization.GregorianCalendar();
-				strMonth = null;
-				strDay = null;
-				strYear = null;
 				DateTime dateTime = DateTime.Now;
 				DateTime date = dateTime.Date;
 				strMonth = date.Month.ToString();
@@ -844,24 +829,20 @@ namespace PRFormsUI
 				strYear = date.Year.ToString();
 				if (this.ComboBoxFrequency.Text.Equals("Date Range"))
 				{
-					DateTime value = this.dateTimePickerStartDate.Value;
-					this.comboBoxYear.Text = Convert.ToString(value.Year);
+					this.comboBoxYear.Text = Convert.ToString(this.dateTimePickerStartDate.Value.Year);
 				}
 				else if (this.ComboBoxFrequency.Text.Equals("Daily"))
 				{
-					DateTime dateTime1 = this.dateTimePickerStartDate.Value;
-					this.comboBoxYear.Text = Convert.ToString(dateTime1.Year);
+					this.comboBoxYear.Text = Convert.ToString(this.dateTimePickerStartDate.Value.Year);
 				}
 				else if (this.ComboBoxFrequency.Text.Equals("Monthly"))
 				{
 					int selectedIndex = this.comboBoxPeriod.SelectedIndex + 1;
 					strMonth = selectedIndex.ToString();
 					strYear = this.comboBoxYear.Text;
-					DateTime dateTime2 = new DateTime(Convert.ToInt32(strYear), Convert.ToInt32(strMonth), 1);
-					this.dateTimePickerStartDate.Value = dateTime2;
+					this.dateTimePickerStartDate.Value = new DateTime(Convert.ToInt32(strYear), Convert.ToInt32(strMonth), 1);
 					strDay = Convert.ToString(gregorianCalendar.GetDaysInMonth(Convert.ToInt32(strYear), Convert.ToInt32(strMonth)));
-					DateTime dateTime3 = new DateTime(Convert.ToInt32(strYear), Convert.ToInt32(strMonth), Convert.ToInt32(strDay));
-					this.dateTimePickerEndDate.Value = dateTime3;
+					this.dateTimePickerEndDate.Value = new DateTime(Convert.ToInt32(strYear), Convert.ToInt32(strMonth), Convert.ToInt32(strDay));
 				}
 				else if (this.ComboBoxFrequency.Text.Equals("Quarterly"))
 				{
@@ -894,8 +875,7 @@ namespace PRFormsUI
 					this.dateTimePickerStartDate.Text = strStartDate;
 					strMonth = Convert.ToString(Convert.ToInt32(strMonth) + 2);
 					strDay = Convert.ToString(gregorianCalendar.GetDaysInMonth(Convert.ToInt32(strYear), Convert.ToInt32(strMonth)));
-					DateTime dateTime4 = new DateTime(Convert.ToInt32(strYear), Convert.ToInt32(strMonth), Convert.ToInt32(strDay));
-					this.dateTimePickerEndDate.Value = dateTime4;
+					this.dateTimePickerEndDate.Value = new DateTime(Convert.ToInt32(strYear), Convert.ToInt32(strMonth), Convert.ToInt32(strDay));
 				}
 				else if (!this.ComboBoxFrequency.Text.Equals("Yearly"))
 				{
@@ -907,10 +887,8 @@ namespace PRFormsUI
 					{
 						strYear = this.comboBoxYear.Text;
 					}
-					DateTime dateTime5 = new DateTime(Convert.ToInt32(strYear), 1, 1);
-					this.dateTimePickerStartDate.Value = dateTime5;
-					DateTime dateTime6 = new DateTime(Convert.ToInt32(strYear), 12, 31);
-					this.dateTimePickerEndDate.Value = dateTime6;
+					this.dateTimePickerStartDate.Value = new DateTime(Convert.ToInt32(strYear), 1, 1);
+					this.dateTimePickerEndDate.Value = new DateTime(Convert.ToInt32(strYear), 12, 31);
 				}
 			}
 		}
@@ -986,18 +964,14 @@ namespace PRFormsUI
 
 		private void buttonHelp_Click(object sender, EventArgs e)
 		{
-			int num;
-			IntPtr handle = this.Handle;
-			num = handle.ToInt32();
-			this.m_DataInterface.PRFormsHelp(num, HelpLevel);
+			this.m_DataInterface.PRFormsHelp(this.Handle.ToInt32(), HelpLevel);
 		}
 
 		private void dateTimePickerStartDate_ValueChanged(object sender, EventArgs e)
 		{
 			if (this.ComboBoxFrequency.Text.Equals("Daily"))
 			{
-				DateTime value = this.dateTimePickerEndDate.Value;
-				if (this.dateTimePickerStartDate.Value != value)
+				if (this.dateTimePickerStartDate.Value != this.dateTimePickerEndDate.Value)
 				{
 					this.ComboBoxFrequency.Text = "Date Range";
 				}
@@ -1008,8 +982,7 @@ namespace PRFormsUI
 		{
 			if (this.ComboBoxFrequency.Text.Equals("Daily"))
 			{
-				DateTime value = this.dateTimePickerEndDate.Value;
-				if (this.dateTimePickerStartDate.Value != value)
+				if (this.dateTimePickerStartDate.Value != this.dateTimePickerEndDate.Value)
 				{
 					this.ComboBoxFrequency.Text = "Date Range";
 				}
@@ -1018,8 +991,7 @@ namespace PRFormsUI
 
 		private void linkLabelMarketingText_Click(object sender, LinkLabelLinkClickedEventArgs e)
 		{
-			string strLinkData = null;
-			strLinkData = e.Link.LinkData.ToString();
+			string strLinkData = e.Link.LinkData.ToString();
 			this.Visible = false;
 			if (strLinkData.Equals("SyncSubscription"))
 			{
@@ -1176,11 +1148,9 @@ namespace PRFormsUI
 
 		private void DisplayWebServiceStatusMsgBox(string msg)
 		{
-			bool flag = true;
-			if (this.m_DataInterface.GetbDataInterfaceDiagnosticMode() == flag)
+			if (this.m_DataInterface.GetbDataInterfaceDiagnosticMode())
 			{
-				MessageBoxButtons messageBoxButton = MessageBoxButtons.OK;
-				MessageBox.Show(this, msg, "Ledgerline Desktop", messageBoxButton);
+				MessageBox.Show(this, msg, "Ledgerline Desktop", MessageBoxButtons.OK);
 			}
 		}
 
@@ -1705,8 +1675,7 @@ namespace PRFormsUI
 
 			public override string ToString()
 			{
-				string displayName = this.DisplayName;
-				return displayName;
+				return this.DisplayName;
 			}
 		}
 	}
