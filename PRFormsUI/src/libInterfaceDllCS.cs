@@ -88,7 +88,6 @@ namespace PRFormsUI
 
 
 
-            AatrixFormFilter FormFilterDialogResult;
             if (lauchAatrixDLL != null &&
                 !PrFormData.SampleCompany &&
                 !PrFormData.EducationalVersion &&
@@ -132,7 +131,7 @@ namespace PRFormsUI
             if (!string.IsNullOrEmpty(PrFormData.FormName))
             {
                 AUF_passed_Info.strFormName = PrFormData.FormName;
-                AUF_passed_Info.pMainWindowHandle = (IntPtr)CWnd.GetSafeHwnd(AfxGetMainWnd());
+                AUF_passed_Info.pMainWindowHandle = CWnd.GetSafeHwnd(AfxGetMainWnd());
 
                 if (FormFilterDialog.DetermineE_FileState_NoDlg())
                 {
@@ -170,7 +169,7 @@ namespace PRFormsUI
                     AUF_passed_Info.nSelectedEmployeeCount = FormFilterDialog.m_nSelectedEmployeeCount;
                     AUF_passed_Info.pEmployeeRangeArray = FormFilterDialog.m_EmpRangeList;
                     AUF_passed_Info.bW2AllEmployees = FormFilterDialog.m_bAllEmpSelected;
-                    AUF_passed_Info.pMainWindowHandle = (IntPtr)CWnd.GetSafeHwnd((AfxGetMainWnd()));
+                    AUF_passed_Info.pMainWindowHandle = CWnd.GetSafeHwnd(AfxGetMainWnd());
                     AUF_passed_Info.nNumOfEINs = FormFilterDialog.m_nNumOfEINs;
                     AUF_passed_Info.nTaxPackage = FormFilterDialog.m_nTaxPackage;
                     AUF_passed_Info.strPackageExpirationDate = FormFilterDialog.m_strPackageExpirationDate;
@@ -178,8 +177,7 @@ namespace PRFormsUI
                 }
                 else
                 {
-                    FormFilterDialogResult = FormFilterDialog;
-                    (FormFilterDialogResult as IDisposable)?.Dispose();
+                    FormFilterDialog?.Dispose();
                     shouldRetry = 0;
                     return shouldRetry;
                 }
@@ -192,8 +190,7 @@ namespace PRFormsUI
                 shouldRetry = lauchAatrixDLL.LaunchAatrix((int)AUF_passed_Info.unMode, AUF_passed_Info);
             }
 
-            FormFilterDialogResult = FormFilterDialog;
-            (FormFilterDialogResult as IDisposable)?.Dispose();
+            FormFilterDialog?.Dispose();
             return shouldRetry;
         }
     }
