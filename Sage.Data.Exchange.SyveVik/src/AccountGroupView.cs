@@ -60,13 +60,13 @@ namespace Sage.Data.Exchange.SyveVik
             // Comparing IsInactive to false keeps only active accounts; it is combined with the
             // classification filter below so both must hold.
             FilterExpression filterIsActive = FilterExpression.Equal(FilterExpression.Constant(false), FilterExpression.Property("Account.IsInactive"));
-            FilterExpression filterChartOfAccounts = FilterExpression.Equal(FilterExpression.Property("Account.Classification"), FilterExpression.Constant(accountClassification));
+            FilterExpression filterClassification = FilterExpression.Equal(FilterExpression.Property("Account.Classification"), FilterExpression.Constant(accountClassification));
 
-            LoadModifiers lostModifiers = LoadModifiers.Create();
+            LoadModifiers loadModifiers = LoadModifiers.Create();
 
-            lostModifiers.Filters = FilterExpression.AndAlso(filterIsActive, filterChartOfAccounts);
+            loadModifiers.Filters = FilterExpression.AndAlso(filterIsActive, filterClassification);
 
-            items.Load(lostModifiers);
+            items.Load(loadModifiers);
 
             List<AccountGroupItem> returnList = new List<AccountGroupItem>();
 

@@ -63,16 +63,16 @@ namespace Sage.Data.Exchange.SyveVik
                 UseShellExecute = false
             };
 
-            Process pr = Process.Start(psi);
+            Process process = Process.Start(psi);
             progress?.UpdateProgress(2, null, string.Format(Resources.BackingUpDataSet, Dataset.Name));
-            pr.WaitForExit();
-            BackupStatus backupStatus = (BackupStatus)pr.ExitCode;
-            pr.Dispose();
+            process.WaitForExit();
+            BackupStatus backupStatus = (BackupStatus)process.ExitCode;
+            process.Dispose();
             if (backupStatus == BackupStatus.STATUS_OK)
             {
-                foreach (string p in Directory.EnumerateFiles(tempFolder))
+                foreach (string path in Directory.EnumerateFiles(tempFolder))
                 {
-                    string name = Path.GetFileName(p);
+                    string name = Path.GetFileName(path);
                     if (name != fileName)
                     {
                         if (Path.GetFileNameWithoutExtension(name) == Path.GetFileNameWithoutExtension(fileName) && Path.GetExtension(name) == ".log")
@@ -82,13 +82,13 @@ namespace Sage.Data.Exchange.SyveVik
                         string newName = CommonHelper.ReplaceUnsafeURLCharacters(name);
                         if (!newName.Equals(name))
                         {
-                            string newPath = p.Replace(name, newName);
-                            File.Move(p, newPath);
+                            string newPath = path.Replace(name, newName);
+                            File.Move(path, newPath);
                             FilesList.Add(newPath);
                         }
                         else
                         {
-                            FilesList.Add(Path.Combine(tempFolder, p));
+                            FilesList.Add(Path.Combine(tempFolder, path));
                         }
                         
                     }

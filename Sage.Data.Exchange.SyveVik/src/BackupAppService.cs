@@ -26,30 +26,30 @@ namespace Sage.Data.Exchange.SyveVik
 
         protected override List<string> OnToNotificationAddresses(IDataset dataset)
         {
-            List<string> l = GetConfig().DataSources.First(ds => ds.Identifier == dataset.Identifier).ToNotificationAddresses;
-            return l == null ? new List<string>() : l;
+            List<string> addresses = GetConfig().DataSources.First(ds => ds.Identifier == dataset.Identifier).ToNotificationAddresses;
+            return addresses == null ? new List<string>() : addresses;
         }
 
         protected override List<string> OnCcNotificationAddresses(IDataset dataset)
         {
-            List<string> l = GetConfig().DataSources.First(ds => ds.Identifier == dataset.Identifier).CcNotificationAddresses;
-            return l == null ? new List<string>() : l;
+            List<string> addresses = GetConfig().DataSources.First(ds => ds.Identifier == dataset.Identifier).CcNotificationAddresses;
+            return addresses == null ? new List<string>() : addresses;
         }
 
         protected override IEnumerable<IDataset> OnGetDatasets()
         {
-            List<IDataset> d = new List<IDataset>();
+            List<IDataset> datasets = new List<IDataset>();
 
             Config myConfig = GetConfig();
             if (myConfig != null)
             {
-                foreach (var s in myConfig.DataSources)
+                foreach (var dataSource in myConfig.DataSources)
                 {
-                    if (s.UseBackup)
-                        d.Add(new SyveVikBackupDataset(s));
+                    if (dataSource.UseBackup)
+                        datasets.Add(new SyveVikBackupDataset(dataSource));
                 }
             }
-            return d;
+            return datasets;
         }
 
         protected override string OnGetDescription()
@@ -79,9 +79,9 @@ namespace Sage.Data.Exchange.SyveVik
 
         protected override IEnumerable<IPersistentScheduledTask> OnGetPersistentScheduledTasks()
         {
-            List<IPersistentScheduledTask> l = new List<IPersistentScheduledTask>();
+            List<IPersistentScheduledTask> tasks = new List<IPersistentScheduledTask>();
 
-            l.AddRange(base.OnGetPersistentScheduledTasks());
+            tasks.AddRange(base.OnGetPersistentScheduledTasks());
 
             Config config = MyAppAdapter.GetConfig();
 
@@ -90,10 +90,10 @@ namespace Sage.Data.Exchange.SyveVik
 
                 DataSource ds = config.DataSources.Where(x => x.Identifier == dataset.Identifier).FirstOrDefault();
 
-                l.AddRange(GetDataBackupTasks(dataset, ds.ScheduledBackups));
+                tasks.AddRange(GetDataBackupTasks(dataset, ds.ScheduledBackups));
 
             }
-            return l;
+            return tasks;
         }
     }
 }

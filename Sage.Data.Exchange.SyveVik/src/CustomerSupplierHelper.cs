@@ -46,12 +46,12 @@ namespace Sage.Data.Exchange.SyveVik
         public static List<Customer> GetCustomers(Company company, QueryDeltaState stateBefore, bool showInactives = false)
         {
             CustomerList customerList = company.Factories.CustomerFactory.List();
-            LoadModifiers lm = LoadModifiers.Create();
-            lm.Sorts.Add(SortExpression.OrderByAscending("Customer.LastSavedAt"));
+            LoadModifiers modifiers = LoadModifiers.Create();
+            modifiers.Sorts.Add(SortExpression.OrderByAscending("Customer.LastSavedAt"));
 
             if (!showInactives)
             {
-                lm.Filters = FilterExpression.Equal(
+                modifiers.Filters = FilterExpression.Equal(
                     FilterExpression.Constant(false),
                     FilterExpression.Property("Customer.IsInactive"));
 
@@ -64,31 +64,31 @@ namespace Sage.Data.Exchange.SyveVik
 
                 if (!showInactives)
                 {
-                    lm.Filters = FilterExpression.AndAlso(lm.Filters, FilterExpression.GreaterThan(
+                    modifiers.Filters = FilterExpression.AndAlso(modifiers.Filters, FilterExpression.GreaterThan(
                         FilterExpression.Property("Customer.LastSavedAt"),
                         FilterExpression.Constant(stateBefore.GetValue())));
                 }
                 else
                 {
-                    lm.Filters = FilterExpression.GreaterThan(
+                    modifiers.Filters = FilterExpression.GreaterThan(
                         FilterExpression.Property("Customer.LastSavedAt"),
                         FilterExpression.Constant(stateBefore.GetValue()));
                 }
             }
 
-            customerList.Load(lm);
+            customerList.Load(modifiers);
             return customerList.ToList();
         }
 
         public static List<Vendor> GetVendors(Company company, QueryDeltaState stateBefore, bool showInactives = false)
         {
             VendorList vendorList = company.Factories.VendorFactory.List();
-            LoadModifiers lm = LoadModifiers.Create();
-            lm.Sorts.Add(SortExpression.OrderByAscending("Vendor.LastSavedAt"));
+            LoadModifiers modifiers = LoadModifiers.Create();
+            modifiers.Sorts.Add(SortExpression.OrderByAscending("Vendor.LastSavedAt"));
 
             if (!showInactives)
             {
-                lm.Filters = FilterExpression.Equal(
+                modifiers.Filters = FilterExpression.Equal(
                     FilterExpression.Constant(false),
                     FilterExpression.Property("Vendor.IsInactive"));
 
@@ -101,19 +101,19 @@ namespace Sage.Data.Exchange.SyveVik
 
                 if (!showInactives)
                 {
-                    lm.Filters = FilterExpression.AndAlso(lm.Filters, FilterExpression.GreaterThan(
+                    modifiers.Filters = FilterExpression.AndAlso(modifiers.Filters, FilterExpression.GreaterThan(
                         FilterExpression.Property("Vendor.LastSavedAt"),
                         FilterExpression.Constant(stateBefore.GetValue())));
                 }
                 else
                 {
-                    lm.Filters = FilterExpression.GreaterThan(
+                    modifiers.Filters = FilterExpression.GreaterThan(
                         FilterExpression.Property("Vendor.LastSavedAt"),
                         FilterExpression.Constant(stateBefore.GetValue()));
                 }
             }
 
-            vendorList.Load(lm);
+            vendorList.Load(modifiers);
             return vendorList.ToList();
         }
         #endregion

@@ -127,7 +127,7 @@ namespace Sage.Data.Exchange.SyveVik
 
         private void CheckApplyVerbsBacklog()
         {
-            CompanyIdentifierList myList = null;
+            CompanyIdentifierList companyList = null;
             var config = GetConfig();
             // We don't want this to run if we don't have a config
             if (config == null)
@@ -135,9 +135,9 @@ namespace Sage.Data.Exchange.SyveVik
                 return;
             }
             var selectedCompanies = config.DataSources.Where(x => x.UseDataSync).Select(x => x.Identifier.ToUpper()).ToList();
-            Task.Run(() => myList = _session.CompanyList()).Wait();
+            Task.Run(() => companyList = _session.CompanyList()).Wait();
 
-            foreach (var companyIdentifier in myList)
+            foreach (var companyIdentifier in companyList)
             {
                 var identifierStr = CommonHelper.GetDataSourceIdentifier(companyIdentifier.Guid.ToString(), companyIdentifier.Path);
                 if (selectedCompanies.Contains(identifierStr.ToUpper()))
@@ -153,9 +153,9 @@ namespace Sage.Data.Exchange.SyveVik
                             {
                                 try
                                 {
-                                    var verbRepository = verbRepo.PopVerb(this);
-                                    dynamic verbType = verbRepository.Item3;
-                                    verbType.ApplyVerb(verbRepository.Item1, company, verbRepository.Item2);
+                                    var queuedVerb = verbRepo.PopVerb(this);
+                                    dynamic verbType = queuedVerb.Item3;
+                                    verbType.ApplyVerb(queuedVerb.Item1, company, queuedVerb.Item2);
                                 }
 
                                 catch (Exception ex)

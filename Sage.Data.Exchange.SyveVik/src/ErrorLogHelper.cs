@@ -29,15 +29,15 @@ namespace Sage.Data.Exchange.SyveVik
 
         public void WriteError(string message)
         {
-            LogEntry le = new LogEntry();
-            le.AppAdapter = "SyveVik";
-            le.Dataset = CompanyIdentifier;
-            le.EngineType = EngineTypeString;
-            le.Message = message;
-            le.Severity = LogSeverity.Error;
+            LogEntry entry = new LogEntry();
+            entry.AppAdapter = "SyveVik";
+            entry.Dataset = CompanyIdentifier;
+            entry.EngineType = EngineTypeString;
+            entry.Message = message;
+            entry.Severity = LogSeverity.Error;
 
             DbLogWriter errorLogWriter = new DbLogWriter(null, SQLiteStorage.GetNewInstance());
-            errorLogWriter.Write(le);
+            errorLogWriter.Write(entry);
         }
     }
 }

@@ -197,21 +197,21 @@ namespace Sage.Data.Exchange.SyveVik
         {
             List<ExpenseRevenueView> returnList = new List<ExpenseRevenueView>();
 
-            int x = 0;
+            int viewCount = 0;
 
             foreach (var period in PeriodHelper.GetPeriodList(company, DateTime.Today))
             {
                 for (int i = 0; i < selectedAccounts.Count; i++)
                 {
-                    x++;
-                    returnList.Add(new ExpenseRevenueView(selectedAccounts, i, period, isRevenue, x));
+                    viewCount++;
+                    returnList.Add(new ExpenseRevenueView(selectedAccounts, i, period, isRevenue, viewCount));
                 }
 
-                x++;
-                returnList.Add(new ExpenseRevenueView(selectedAccounts, fullAccountList, period, isRevenue, x));
+                viewCount++;
+                returnList.Add(new ExpenseRevenueView(selectedAccounts, fullAccountList, period, isRevenue, viewCount));
 
-                x++;
-                returnList.Add(new ExpenseRevenueView(selectedBudgets, fullAccountList, period, isRevenue, x));
+                viewCount++;
+                returnList.Add(new ExpenseRevenueView(selectedBudgets, fullAccountList, period, isRevenue, viewCount));
             }
 
             return returnList;

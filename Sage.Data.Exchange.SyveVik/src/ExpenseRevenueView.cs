@@ -104,9 +104,9 @@ namespace Sage.Data.Exchange.SyveVik
         private decimal GetBudgetTotal(AccountList myAccounts, Budget myBudget, PeriodView myPeriod)
         {
             decimal sum = 0.0M;
-            foreach (Account currentAccounts in myAccounts)
+            foreach (Account account in myAccounts)
             {
-                sum += myBudget.Amounts(currentAccounts.Key, myPeriod.GetStartDate(), myPeriod.GetEndDate())[0].Value;
+                sum += myBudget.Amounts(account.Key, myPeriod.GetStartDate(), myPeriod.GetEndDate())[0].Value;
             }
             return sum;
         }

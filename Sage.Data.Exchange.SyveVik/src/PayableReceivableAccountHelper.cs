@@ -33,10 +33,10 @@ namespace Sage.Data.Exchange.SyveVik
                     }
                 }
 
-            foreach (var x in agingList)
+            foreach (var entity in agingList)
                 {
                 for (int i = 0; i < ageDefaults.Count; i++)
-                    totalList[i] += x.Value[i];
+                    totalList[i] += entity.Value[i];
                 }
 
             var keyList = agingList.Select(x => x.Key).ToList();

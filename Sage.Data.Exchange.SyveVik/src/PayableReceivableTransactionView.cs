@@ -59,8 +59,8 @@ namespace Sage.Data.Exchange.SyveVik
         public PayableReceivableTransactionView(Zenvato.API.Company company, Zenvato.API.SalesInvoice myInvoice, int transactionCount)
         {
             Id = transactionCount.ToString();
-            var InvoiceColl = new SalesInvoiceView(myInvoice, company);
-            ReceivableHelper(company, InvoiceColl, myInvoice);
+            var InvoiceView = new SalesInvoiceView(myInvoice, company);
+            ReceivableHelper(company, InvoiceView, myInvoice);
         }
 
         public PayableReceivableTransactionView(Zenvato.API.Company company, Zenvato.API.AdvanceReceipt myReceipt, int transactionCount)

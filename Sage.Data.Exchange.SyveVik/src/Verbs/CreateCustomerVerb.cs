@@ -47,13 +47,13 @@ namespace Sage.Data.Exchange.SyveVik.Verbs
                 String customerId = myCustomer.ID;
                 
                 //Load the FilteredCustomerData
-                LoadModifiers lmod = LoadModifiers.Create();
+                LoadModifiers modifiers = LoadModifiers.Create();
                     //Search for our customer
-                lmod.Filters = FilterExpression.Equal(FilterExpression.Property("Customer.ID"),FilterExpression.Constant(customerId));
+                modifiers.Filters = FilterExpression.Equal(FilterExpression.Property("Customer.ID"),FilterExpression.Constant(customerId));
 
                 // Load the customers list
                 CustomerList customers = company.Factories.CustomerFactory.List();
-                customers.Load(lmod);
+                customers.Load(modifiers);
 
                 myCustomer = customers.FirstOrDefault();
             }
