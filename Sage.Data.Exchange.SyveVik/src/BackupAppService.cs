@@ -7,11 +7,11 @@ namespace Sage.Data.Exchange.SyveVik
 {
     internal class BackupAppService : Sage.Data.Exchange.BackupAppService
     {
-        private BackupProcessor BackupProcesor { get; set; }
+        private BackupProcessor BackupProcessor { get; set; }
 
         public BackupAppService(AppAdapter appAdapter) : base(appAdapter)
         {
-            BackupProcesor = new BackupProcessor(this);
+            BackupProcessor = new BackupProcessor(this);
         }
 
         protected AppAdapter MyAppAdapter
@@ -21,7 +21,7 @@ namespace Sage.Data.Exchange.SyveVik
 
         protected override IBackupProcessor OnGetBackupProcessor()
         {
-            return BackupProcesor;
+            return BackupProcessor;
         }
 
         protected override List<string> OnToNotificationAddresses(IDataset dataset)
