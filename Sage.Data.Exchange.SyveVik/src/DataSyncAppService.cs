@@ -161,8 +161,7 @@ namespace Sage.Data.Exchange.SyveVik
                                 catch (Exception ex)
                                 {
 
-                                    var SJLogger = new ErrorLogHelper(company, EngineType.DataSync);
-                                    SJLogger.WriteError(ex.ToString());
+                                    new ErrorLogHelper(company, EngineType.DataSync).WriteError(ex.ToString());
                                 }
                             } while (verbRepo.Count > 0);
                             company.Close();
@@ -184,8 +183,7 @@ namespace Sage.Data.Exchange.SyveVik
             catch(Exception ex)
             {
                 var message = "Could not open " + myIdentifier.CompanyName + ": " + ex.ToString();
-                var SJLogger = new ErrorLogHelper(myIdentifier.CompanyName, EngineType.DataSync);
-                SJLogger.WriteError(message);
+                new ErrorLogHelper(myIdentifier.CompanyName, EngineType.DataSync).WriteError(message);
                 return null;
             }
             return result.Result;

@@ -67,8 +67,7 @@ namespace Sage.Data.Exchange.SyveVik
                     }
                     catch
                     {
-                        ErrorLogHelper myErrorLogHelper = new ErrorLogHelper(company, Data.Exchange.Engine.EngineType.Publish);
-                        myErrorLogHelper.WriteError("Selected account not found.");
+                        new ErrorLogHelper(company, Data.Exchange.Engine.EngineType.Publish).WriteError("Selected account not found.");
                     }
                 }
             }
@@ -133,8 +132,7 @@ namespace Sage.Data.Exchange.SyveVik
                 }
                 catch
                 {
-                    ErrorLogHelper myErrorLogHelper = new ErrorLogHelper(company, Data.Exchange.Engine.EngineType.Publish);
-                    myErrorLogHelper.WriteError("Selected budget not found.");
+                    new ErrorLogHelper(company, Data.Exchange.Engine.EngineType.Publish).WriteError("Selected budget not found.");
                 }
             }
             else

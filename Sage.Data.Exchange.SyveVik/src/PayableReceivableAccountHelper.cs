@@ -28,8 +28,7 @@ namespace Sage.Data.Exchange.SyveVik
                 catch (InvalidOperationException)
                     {
                     // No matching entity found in sync list
-                    var errorLogger = new ErrorLogHelper(company, EngineType.BackupAgeMonitor);
-                    errorLogger.WriteError("Aging Data found for " + typeof(T).Name + ", but matching " + typeof(T).Name + " not found.");
+                    new ErrorLogHelper(company, EngineType.BackupAgeMonitor).WriteError("Aging Data found for " + typeof(T).Name + ", but matching " + typeof(T).Name + " not found.");
                     }
                 }
 
