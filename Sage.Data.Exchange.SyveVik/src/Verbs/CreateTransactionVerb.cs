@@ -54,7 +54,7 @@ namespace Sage.Data.Exchange.SyveVik.Verbs
         private void CreatePurchasePaymentOnAccount(VerbDataContext context, Company company, TransactionVerbView myVerbView)
         {
             //Is the payment linked to a supplier?
-            bool isSupplierLinked = myVerbView.SupplierId != "NO-SUPPLIER";
+            bool isSupplierLinked = myVerbView.SupplierId != CustomerSupplierView.SUPPLIER_DOES_NOT_EXIST_GUID;
             Vendor myVendor = null;
             var myPayment = company.Factories.PaymentFactory.Create(); 
             myPayment.AccountReference = EntityReference.Create<Account>(new Guid(myVerbView.LinkId));
