@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zenvato = Sage.Zenvato.API;
  
 namespace Sage.Data.Exchange.SyveVik
 {
