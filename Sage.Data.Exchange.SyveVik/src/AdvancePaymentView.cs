@@ -17,8 +17,8 @@ namespace Sage.Data.Exchange.SyveVik {
             return TrxTypeString;
         }
 
-        protected override decimal GetNetAmount(dynamic receipt) {
-            return (decimal)receipt.Amount;
+        protected override decimal GetNetAmount(dynamic payment) {
+            return (decimal)payment.Amount;
         }
 
         protected override decimal GetOutstandingBalance(dynamic entity) {
